@@ -1,0 +1,527 @@
+/*
+ * Drives the editor each frame. F9 enters it; while it is active the cursor is freed, the
+ * placement ghost is updated, the gizmo follows the selected placed object, the level autosaves,
+ * and then camera and input are handled. The ghost is re-instantiated only when the palette
+ * selection changes. It is moved only when the mouse, camera, placed set, rotation offset or
+ * palette differ from cached values. With Ctrl held for rooms, it snaps to a 15-unit tile grid
+ * around the cached door anchor: tiles are packed into long keys by TileKey and turned into world
+ * positions by TileCentre. The rotations that R cycles through are then limited by room type and
+ * by which neighbouring tiles are occupied.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+
+namespace REPOLevelEditor
+{
+    public partial class LevelEditorManager
+    {
+        private void Update()
+        {
+            // While the editor is inactive, the only thing polled is the F9 key.
+            if (!Active)
+            {
+                if (Input.GetKeyDown(KeyCode.F9)) EnterEditor();
+                return;
+            }
+            // Reapplied every frame for as long as the editor is active.
+            Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
+            UpdatePlacementPreview();
+            // If the selection index is out of range or its object has been destroyed, the gizmo
+            // is removed.
+            if (selectedPlaced >= 0 && selectedPlaced < placed.Count && placed[selectedPlaced].go != null)
+            {
+                if (gizmoRoot == null) CreateGizmo();
+                gizmoRoot.transform.position = placed[selectedPlaced].go.transform.position;
+                // When gizmoLocal is set, the gizmo follows the object's rotation; otherwise it
+                // stays aligned to the world axes.
+                gizmoRoot.transform.rotation = gizmoLocal ? placed[selectedPlaced].go.transform.rotation : Quaternion.identity;
+            }
+            else DestroyGizmo();
+            // Saves only when the setting is absent or enabled, the placed set changed since the
+            // last save, and the throttle time has passed. Example: an edit at t=100 with
+            // nextAutosaveTime 0 saves at once and sets 130, so later edits wait until 130.
+            if ((REPOLevelEditorPlugin.AutosaveEnabled == null || REPOLevelEditorPlugin.AutosaveEnabled.Value) && placedVersion != lastSavedVersion && Time.realtimeSinceStartup >= nextAutosaveTime)
+            {
+                // The next time is set before the write. A failed write is swallowed and leaves
+                // lastSavedVersion unchanged, so it is retried 30 seconds later.
+                nextAutosaveTime = Time.realtimeSinceStartup + 30f;
+                try { string dir = REPOLevelEditorPlugin.GetLevelsDirectory(); Directory.CreateDirectory(dir); File.WriteAllText(Path.Combine(dir, "autosave.repo"), RepoSerializer.Serialize(BuildPlacedLevelData())); lastSavedVersion = placedVersion; }
+                catch { }
+            }
+            HandleCamera();
+            HandleInput();
+        }
+
+        // Ghost of the selected palette prefab under the cursor. Holding Ctrl snaps it to a free tile next to placed rooms;
+        // R then cycles through the rotations allowed there.
+        private void UpdatePlacementPreview()
+        {
+            // The ghost is removed for any tool other than index 0, for category 3, or for a
+            // palette selection outside currentPalette.
+            if (!Active || toolIndex != 0 || categoryIndex == 3 || selectedPalette < 0 || selectedPalette >= currentPalette.Count)
+            {
+                DestroyPreview();
+                return;
+            }
+            PrefabRef pref = currentPalette[selectedPalette];
+            if (pref == null || !pref.IsValid())
+            {
+                DestroyPreview();
+                return;
+            }
+
+            // Re-instantiates only when there is no ghost yet or the palette index has changed.
+            if (previewObj == null || previewPaletteIndex != selectedPalette)
+            {
+                DestroyPreview();
+                GameObject prefab = pref.Prefab;
+                // A null prefab leaves the ghost destroyed and previewPaletteIndex at -1, so the
+                // next frame tries again.
+                if (prefab == null) return;
+                previewObj = Instantiate(prefab);
+                previewObj.name = "Preview";
+                Module module = previewObj.GetComponent<Module>();
+                // The module type is cached once per ghost. Prefabs without a Module component
+                // report the enum's default value.
+                previewModuleType = module != null ? module.type : default(Module.Type);
+                previewHasModule = module != null;
+                DisablePhysics(previewObj);
+                // Colliders are turned off so the cursor raycast below cannot hit the ghost
+                // itself.
+                foreach (Collider col in previewObj.GetComponentsInChildren<Collider>()) col.enabled = false;
+                // If neither shader is found, the renderers keep their own shader, but the alpha
+                // is still lowered to 0.4.
+                Shader shader = Shader.Find("Transparent/Diffuse");
+                if (shader == null) shader = Shader.Find("Sprites/Default");
+                previewMats.Clear();
+                previewBaseColors.Clear();
+                previewTintState = -1;
+                // Reading rend.material gives each renderer its own material instance. Only that
+                // first material is faded and stored, with its faded colour kept beside it for
+                // tinting.
+                foreach (Renderer rend in previewObj.GetComponentsInChildren<Renderer>())
+                {
+                    if (shader != null) rend.material.shader = shader;
+                    Color c = rend.material.color;
+                    Color faded = new Color(c.r, c.g, c.b, 0.4f);
+                    rend.material.color = faded;
+                    previewMats.Add(rend.material);
+                    previewBaseColors.Add(faded);
+                }
+                previewPaletteIndex = selectedPalette;
+                // A new ghost starts unrotated, with the snap rotation cycle reset.
+                previewRotation = Quaternion.identity;
+                doorRotOffset = 0;
+            }
+
+            // Snapping needs Ctrl held, category 0 and at least one placed object.
+            bool doorSnap = Input.GetKey(KeyCode.LeftControl) && categoryIndex == 0 && placed.Count > 0;
+            if (Input.GetKeyDown(KeyCode.R))
+            {
+                // In snap mode, R steps through the allowed rotations; start rooms and free
+                // placement rotate by 90° about Y instead.
+                if (doorSnap && previewModuleType != Module.Type.Start) doorRotOffset++;
+                else previewRotation *= Quaternion.Euler(0f, 90f, 0f);
+            }
+            if (cam == null) return;
+
+            Vector2 mouse = Input.mousePosition;
+            bool changed = mouse != lastPreviewMouse || cam.transform.position != lastPreviewCamPos || cam.transform.rotation != lastPreviewCamRot
+                || placedVersion != lastPreviewPlacedVersion || doorRotOffset != lastPreviewDoorRot || previewRotation != lastPreviewRotation
+                || selectedPalette != lastPreviewPalette;
+            // A ghost created this frame always goes on to be positioned. Otherwise an unchanged
+            // frame skips the raycast.
+            if (!changed && previewObj != null) return;
+            lastPreviewMouse = mouse;
+            lastPreviewCamPos = cam.transform.position;
+            lastPreviewCamRot = cam.transform.rotation;
+            lastPreviewPlacedVersion = placedVersion;
+            lastPreviewDoorRot = doorRotOffset;
+            lastPreviewPalette = selectedPalette;
+
+            RaycastHit hit;
+            // The cached values are already updated, so on a miss the ghost stays where it was
+            // until something changes.
+            if (!Physics.Raycast(cam.ScreenPointToRay(Input.mousePosition), out hit, 1000f)) return;
+            Vector3 pos = hit.point;
+            // Only X and Z are rounded. Example: with snapSize 2, x=3.4 gives Round(1.7)=2, then
+            // 4.
+            if (snapEnabled && !doorSnap)
+                pos = new Vector3(Mathf.Round(pos.x / snapSize) * snapSize, pos.y, Mathf.Round(pos.z / snapSize) * snapSize);
+            Quaternion rot = previewRotation;
+            bool snapped = false;
+
+            if (doorSnap)
+            {
+                // The door cache is rebuilt lazily, only after the placed set has changed.
+                if (doorCacheVersion != placedVersion) RebuildDoorCache();
+                // Without a valid anchor, the ghost stays at the hit point and is tinted as not
+                // snapped.
+                if (doorAnchorValid)
+                {
+                    Vector3 anchor = doorAnchorPos;
+                    bool anchorIsStart = doorAnchorIsStart;
+                    if (previewModuleType == Module.Type.Start)
+                    {
+                        // A start room goes half a tile behind the nearest placed room, facing along its current rotation.
+                        PlacedHandle nearest = null;
+                        float nearestDist = float.MaxValue;
+                        foreach (PlacedHandle h in placed)
+                        {
+                            Module.Type t;
+                            if (h.go == null || !TryGetModuleType(h, out t) || t == Module.Type.Start) continue;
+                            Vector3 hp = h.go.transform.position;
+                            float dx = hp.x - pos.x;
+                            float dz = hp.z - pos.z;
+                            float dist = Mathf.Sqrt(dx * dx + dz * dz);
+                            if (dist < nearestDist)
+                            {
+                                nearestDist = dist;
+                                nearest = h;
+                            }
+                        }
+                        // Snaps only when a non-start room lies within 20 units horizontally. The
+                        // rotation is kept, and rot still holds previewRotation.
+                        if (nearest != null && nearestDist <= 20f)
+                        {
+                            Vector3 fwd = previewRotation * Vector3.forward;
+                            fwd.y = 0f;
+                            // A rotation whose forward vector points almost straight up or down
+                            // falls back to world forward.
+                            if (fwd.sqrMagnitude < 0.01f) fwd = Vector3.forward;
+                            fwd.Normalize();
+                            // Example: nearest room at (30,0,15) with an identity rotation gives
+                            // fwd (0,0,1), so the start room goes to (30,0,7.5).
+                            pos = nearest.go.transform.position - fwd * 7.5f;
+                            snapped = true;
+                        }
+                    }
+                    else if (previewModuleType == Module.Type.Mega)
+                    {
+                        // A mega room covers 2x2 tiles; try every block that touches an occupied tile.
+                        Dictionary<long, PlacedHandle> occupied = doorOccupiedCache;
+                        var candidates = new HashSet<long>();
+                        foreach (long key in occupied.Keys)
+                        {
+                            // The high 32 bits give gx; the low 32 bits, cast back to int, give
+                            // gy, negative values included.
+                            int gx = (int)(key >> 32);
+                            int gy = (int)(key & 0xFFFFFFFFL);
+                            candidates.Add(TileKey(gx - 1, gy - 1));
+                            candidates.Add(TileKey(gx - 1, gy));
+                            candidates.Add(TileKey(gx, gy - 1));
+                            candidates.Add(TileKey(gx, gy));
+                        }
+                        // With a start anchor, the four 2x2 blocks that have tile (0,0) as a
+                        // corner are also tried.
+                        if (anchorIsStart)
+                        {
+                            candidates.Add(TileKey(0, 0));
+                            candidates.Add(TileKey(-1, -1));
+                            candidates.Add(TileKey(-1, 0));
+                            candidates.Add(TileKey(0, -1));
+                        }
+                        float best = float.MaxValue;
+                        Vector3 bestPos = Vector3.zero;
+                        int bestX = 0, bestY = 0;
+                        bool found = false;
+                        foreach (long key in candidates)
+                        {
+                            int gx = (int)(key >> 32);
+                            int gy = (int)(key & 0xFFFFFFFFL);
+                            // With a start anchor, any block whose lowest row is negative is
+                            // rejected.
+                            if (anchorIsStart && gy < 0) continue;
+                            // A block is accepted only if all four of its tiles, (gx,gy) through
+                            // (gx+1,gy+1), are free.
+                            if (occupied.ContainsKey(TileKey(gx, gy)) || occupied.ContainsKey(TileKey(gx + 1, gy))
+                                || occupied.ContainsKey(TileKey(gx, gy + 1)) || occupied.ContainsKey(TileKey(gx + 1, gy + 1))) continue;
+                            // The block's centre is half a tile up in X and Z from its lowest
+                            // tile. Example: anchor (0,0,0), not a start room, with gx=1 and gy=2
+                            // gives tile (15,0,30) and a centre of (22.5,0,37.5).
+                            Vector3 centre = TileCentre(gx, gy, anchor, anchorIsStart) + Vector3.right * 7.5f + Vector3.forward * 7.5f;
+                            float dx = centre.x - pos.x;
+                            float dz = centre.z - pos.z;
+                            float dist = Mathf.Sqrt(dx * dx + dz * dz);
+                            if (dist < best)
+                            {
+                                best = dist;
+                                bestPos = centre;
+                                bestX = gx;
+                                bestY = gy;
+                                found = true;
+                            }
+                        }
+                        // Snaps within 12 units. Moving to another block resets the rotation
+                        // offset, so the cycle starts at 0°.
+                        if (found && best <= 12f)
+                        {
+                            string snapKey = "mega:" + bestX + "," + bestY;
+                            if (snapKey != doorSnapKey)
+                            {
+                                doorSnapKey = snapKey;
+                                doorRotOffset = 0;
+                            }
+                            int[] angles = { 0, 90, 180, 270 };
+                            // The double modulo keeps the index in 0..3 for any offset. Example:
+                            // -1 gives (-1 % 4 + 4) % 4 = 3, which is 270°.
+                            int angle = angles[(doorRotOffset % angles.Length + angles.Length) % angles.Length];
+                            pos = bestPos;
+                            snapped = true;
+                            rot = Quaternion.Euler(0f, angle, 0f);
+                        }
+                    }
+                    else
+                    {
+                        // Single-tile rooms: the nearest free tile beside an occupied one.
+                        Dictionary<long, PlacedHandle> occupied = doorOccupiedCache;
+                        var candidates = new HashSet<long>();
+                        foreach (long key in occupied.Keys)
+                        {
+                            // Every tile one step from an occupied tile, using the DoorDir tables,
+                            // becomes a candidate.
+                            int gx = (int)(key >> 32);
+                            int gy = (int)(key & 0xFFFFFFFFL);
+                            for (int d = 0; d < 4; d++) candidates.Add(TileKey(gx + DoorDirDX[d], gy + DoorDirDY[d]));
+                        }
+                        // A start anchor also offers tile (0,0), even when nothing around it is
+                        // occupied.
+                        if (anchorIsStart) candidates.Add(TileKey(0, 0));
+                        float best = float.MaxValue;
+                        Vector3 bestPos = Vector3.zero;
+                        int bestX = 0, bestY = 0;
+                        bool found = false;
+                        foreach (long key in candidates)
+                        {
+                            if (occupied.ContainsKey(key)) continue;
+                            int gx = (int)(key >> 32);
+                            int gy = (int)(key & 0xFFFFFFFFL);
+                            if (anchorIsStart && gy < 0) continue;
+                            Vector3 centre = TileCentre(gx, gy, anchor, anchorIsStart);
+                            float dx = centre.x - pos.x;
+                            float dz = centre.z - pos.z;
+                            float dist = Mathf.Sqrt(dx * dx + dz * dz);
+                            if (dist < best)
+                            {
+                                best = dist;
+                                bestPos = centre;
+                                bestX = gx;
+                                bestY = gy;
+                                found = true;
+                            }
+                        }
+                        // Snaps only when the chosen tile centre is within 11 units of the cursor.
+                        if (found && best <= 11f)
+                        {
+                            bool[] neighbour = new bool[4];
+                            for (int d = 0; d < 4; d++)
+                                neighbour[d] = occupied.ContainsKey(TileKey(bestX + DoorDirDX[d], bestY + DoorDirDY[d]));
+                            bool atStart = anchorIsStart && bestX == 0 && bestY == 0;
+                            // Beside the start anchor, direction 0 always counts as a neighbour,
+                            // standing for the start room.
+                            if (atStart) neighbour[0] = true;
+
+                            // Face the neighbour closest to the cursor.
+                            int facing = 0;
+                            float facingDist = float.MaxValue;
+                            for (int d = 0; d < 4; d++)
+                            {
+                                if (!neighbour[d]) continue;
+                                Vector3 np;
+                                // When tile (0,-1) is empty, the start anchor's own position
+                                // stands in for that neighbour.
+                                if (d == 0 && atStart && !occupied.ContainsKey(TileKey(bestX, bestY - 1))) np = anchor;
+                                else np = TileCentre(bestX + DoorDirDX[d], bestY + DoorDirDY[d], anchor, anchorIsStart);
+                                float dx = np.x - pos.x;
+                                float dz = np.z - pos.z;
+                                // Comparing squared distances picks the same neighbour as
+                                // comparing real distances would.
+                                float sq = dx * dx + dz * dz;
+                                if (sq < facingDist)
+                                {
+                                    facingDist = sq;
+                                    facing = d;
+                                }
+                            }
+
+                            // The list is ordered and has no duplicates. facingRy always comes
+                            // first, so offset 0 faces the neighbour nearest the cursor.
+                            var valid = new List<int>();
+                            Action<int> addRot = ry => { if (!valid.Contains(ry)) valid.Add(ry); };
+                            int facingRy = DoorDirRy[facing];
+                            // These room types may only face toward an occupied neighbour.
+                            if (previewModuleType == Module.Type.DeadEnd || previewModuleType == Module.Type.Extraction || previewModuleType == Module.Type.Special)
+                            {
+                                addRot(facingRy);
+                                for (int d = 0; d < 4; d++)
+                                    if (neighbour[d]) addRot(DoorDirRy[d]);
+                            }
+                            else if (previewModuleType == Module.Type.Passage)
+                            {
+                                // Occupied neighbours only in directions 0 and 2, or only in 1 and
+                                // 3, limit a passage to two rotations. Example: facingRy 180 gives
+                                // [180, 0].
+                                bool alongZ = neighbour[0] || neighbour[2];
+                                bool alongX = neighbour[1] || neighbour[3];
+                                if (alongZ && !alongX)
+                                {
+                                    addRot(facingRy);
+                                    addRot(facingRy == 0 ? 180 : 0);
+                                }
+                                else if (alongX && !alongZ)
+                                {
+                                    addRot(facingRy);
+                                    addRot(facingRy == 90 ? 270 : 90);
+                                }
+                                else
+                                {
+                                    addRot(facingRy);
+                                    addRot(0);
+                                    addRot(90);
+                                    addRot(180);
+                                    addRot(270);
+                                }
+                            }
+                            else
+                            {
+                                // Other room types allow all four angles, with the facing angle
+                                // first.
+                                addRot(facingRy);
+                                addRot(0);
+                                addRot(90);
+                                addRot(180);
+                                addRot(270);
+                            }
+                            if (valid.Count == 0) valid.Add(0);
+
+                            // Both the tile and the room type are part of the key, so a change in
+                            // either resets the cycle. Example: valid [90,0,180,270] with offset 5
+                            // gives index 1, which is 0°.
+                            string snapKey = bestX + "," + bestY + "|" + (int)previewModuleType;
+                            if (snapKey != doorSnapKey)
+                            {
+                                doorSnapKey = snapKey;
+                                doorRotOffset = 0;
+                            }
+                            int angle = valid[(doorRotOffset % valid.Count + valid.Count) % valid.Count];
+                            pos = bestPos;
+                            snapped = true;
+                            rot = Quaternion.Euler(0f, angle, 0f);
+                        }
+                    }
+                }
+            }
+
+            previewObj.transform.position = pos;
+            previewObj.transform.rotation = rot;
+            // Writing the result back means R and free placement carry on from the snapped angle.
+            // Updating lastPreviewRotation keeps this write from counting as a change next frame.
+            previewRotation = rot;
+            lastPreviewRotation = previewRotation;
+            if (doorSnap)
+            {
+                // Tint 1 marks a snapped ghost, 2 an unsnapped ghost in snap mode, and 0 free
+                // placement.
+                SetPreviewTint(snapped ? 1 : 2);
+                return;
+            }
+            SetPreviewTint(0);
+        }
+
+        private static long TileKey(int gx, int gy)
+        {
+            // Casting to uint stops a negative gy from sign-extending over gx. Example: (1,-1)
+            // packs to 0x00000001FFFFFFFF and unpacks back to 1 and -1.
+            return (long)gx << 32 | (uint)gy;
+        }
+
+        private bool TryGetModuleType(GameObject go, out Module.Type type)
+        {
+            type = default(Module.Type);
+            if (go == null) return false;
+            Module module = go.GetComponent<Module>();
+            if (module == null) return false;
+            type = module.type;
+            return true;
+        }
+
+        /// <summary>
+        /// After the first successful lookup, the type is cached on the handle, and the cached
+        /// value is returned even if the object is gone.
+        /// </summary>
+        private bool TryGetModuleType(PlacedHandle h, out Module.Type type)
+        {
+            type = default(Module.Type);
+            if (h == null) return false;
+            if (h.hasModuleType)
+            {
+                type = h.moduleType;
+                return true;
+            }
+            if (h.go == null) return false;
+            if (TryGetModuleType(h.go, out type))
+            {
+                h.moduleType = type;
+                h.hasModuleType = true;
+                return true;
+            }
+            return false;
+        }
+
+        private bool IsStartRoomPlaced(PlacedHandle h)
+        {
+            if (h == null || h.go == null) return false;
+            Module.Type type;
+            if (TryGetModuleType(h, out type) && type == Module.Type.Start) return true;
+            // If there is no Module component, the handle counts as a start room when its prefab
+            // name begins with "Start Room".
+            return !string.IsNullOrEmpty(h.prefabName) && h.prefabName.StartsWith("Start Room");
+        }
+
+        private static void WorldToTile(Vector3 pos, Vector3 anchorPos, bool anchorIsStart, out int gx, out int gy)
+        {
+            gx = Mathf.RoundToInt((pos.x - anchorPos.x) / 15f);
+            // This is the inverse of TileCentre. Example: with a start anchor at z=0, z=22.5 gives
+            // dz=15 and gy=1, and TileCentre(0,1) returns z=22.5.
+            float dz = pos.z - anchorPos.z - (anchorIsStart ? 7.5f : 0f);
+            gy = Mathf.RoundToInt(dz / 15f);
+        }
+
+        private static Vector3 TileCentre(int gx, int gy, Vector3 anchorPos, bool anchorIsStart)
+        {
+            // Height always copies the anchor's y. A start anchor shifts the whole grid by half a
+            // tile in Z.
+            return new Vector3(anchorPos.x + gx * 15f, anchorPos.y, anchorPos.z + (anchorIsStart ? 7.5f : 0f) + gy * 15f);
+        }
+
+        private void DisablePhysics(GameObject go)
+        {
+            if (go == null) return;
+            // Rigidbodies, joints and lights are destroyed, while audio sources are only disabled.
+            foreach (Rigidbody rb in go.GetComponentsInChildren<Rigidbody>()) Destroy(rb);
+            foreach (Joint joint in go.GetComponentsInChildren<Joint>()) Destroy(joint);
+            foreach (Light light in go.GetComponentsInChildren<Light>()) Destroy(light);
+            foreach (AudioSource audio in go.GetComponentsInChildren<AudioSource>()) audio.enabled = false;
+            // Particle systems and their children stop emitting, and particles already alive are
+            // cleared.
+            foreach (ParticleSystem ps in go.GetComponentsInChildren<ParticleSystem>()) ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
+        }
+
+        private void DestroyPreview()
+        {
+            if (previewObj != null)
+            {
+                Destroy(previewObj);
+                previewObj = null;
+                previewPaletteIndex = -1;
+            }
+            // The material lists are cleared even when no ghost exists, so they never refer to the
+            // materials of a destroyed ghost.
+            previewMats.Clear();
+            previewBaseColors.Clear();
+            previewTintState = -1;
+        }
+    }
+}
