@@ -379,6 +379,31 @@ namespace REPOLevelEditor
             }
         }
 
+        /// <summary>
+        /// Square texture of size by size pixels: fill inside, a border band borderWidth pixels
+        /// wide along the edge, corners rounded by radius, and transparent outside the outline.
+        /// </summary>
+        private static Texture2D MakeRoundedTexture(int size, Color fill, Color border, int borderWidth, int radius)
+        {
+            var tex = new Texture2D(size, size);
+            for (int y = 0; y < size; y++)
+                for (int x = 0; x < size; x++)
+                {
+                    // depth is how far the pixel centre lies inside the outline: the distance to
+                    // the nearest edge, or, in a corner square, to the arc of radius around the
+                    // corner's centre. Example: size 24, radius 5, pixel (0,0) gives 5 - 6.36 < 0,
+                    // so it stays transparent.
+                    float px = x + 0.5f, py = y + 0.5f;
+                    float dx = px - Mathf.Clamp(px, radius, size - radius);
+                    float dy = py - Mathf.Clamp(py, radius, size - radius);
+                    float depth = Mathf.Min(Mathf.Min(px, size - px), Mathf.Min(py, size - py));
+                    if (dx != 0f && dy != 0f) depth = radius - Mathf.Sqrt(dx * dx + dy * dy);
+                    tex.SetPixel(x, y, depth <= 0f ? Color.clear : (depth <= borderWidth ? border : fill));
+                }
+            tex.Apply();
+            return tex;
+        }
+
         private void OnGUI()
         {
             if (!Active) return;

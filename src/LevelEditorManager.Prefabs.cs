@@ -239,5 +239,44 @@ namespace REPOLevelEditor
                 prefabRefByName[r.PrefabName] = r;
             }
         }
+
+        /// <summary>
+        /// Fills currentPalette for the main window's category: 0 Rooms, 1 Valuables, 2 Monsters,
+        /// 3 Spawns (no palette), 4 All, 5 Carts. The selection is reset.
+        /// </summary>
+        private void RefreshPalette()
+        {
+            currentPalette.Clear();
+            selectedPalette = -1;
+
+            if (categoryIndex == 0)
+            {
+                currentPalette.AddRange(roomRefs);
+            }
+            else if (categoryIndex == 1)
+            {
+                currentPalette.AddRange(valuableRefs);
+            }
+            else if (categoryIndex == 2)
+            {
+                currentPalette.AddRange(monsterRefs);
+            }
+            else if (categoryIndex == 3)
+            {
+                // Spawns - no palette items, special place handling
+                currentPalette.Clear();
+            }
+            else if (categoryIndex == 5)
+            {
+                currentPalette.AddRange(cartRefs);
+            }
+            else // All
+            {
+                currentPalette.AddRange(roomRefs);
+                currentPalette.AddRange(valuableRefs);
+                currentPalette.AddRange(monsterRefs);
+                currentPalette.AddRange(cartRefs);
+            }
+        }
     }
 }

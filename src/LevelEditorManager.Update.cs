@@ -122,7 +122,7 @@ namespace REPOLevelEditor
             {
                 // In snap mode, R steps through the allowed rotations; start rooms and free
                 // placement rotate by 90° about Y instead.
-                if (doorSnap && previewModuleType != Module.Type.Start) doorRotOffset++;
+                if (doorSnap && previewModuleType != Module.Type.StartRoom) doorRotOffset++;
                 else previewRotation *= Quaternion.Euler(0f, 90f, 0f);
             }
             if (cam == null) return;
@@ -163,7 +163,7 @@ namespace REPOLevelEditor
                 {
                     Vector3 anchor = doorAnchorPos;
                     bool anchorIsStart = doorAnchorIsStart;
-                    if (previewModuleType == Module.Type.Start)
+                    if (previewModuleType == Module.Type.StartRoom)
                     {
                         // A start room goes half a tile behind the nearest placed room, facing along its current rotation.
                         PlacedHandle nearest = null;
@@ -171,7 +171,7 @@ namespace REPOLevelEditor
                         foreach (PlacedHandle h in placed)
                         {
                             Module.Type t;
-                            if (h.go == null || !TryGetModuleType(h, out t) || t == Module.Type.Start) continue;
+                            if (h.go == null || !TryGetModuleType(h, out t) || t == Module.Type.StartRoom) continue;
                             Vector3 hp = h.go.transform.position;
                             float dx = hp.x - pos.x;
                             float dz = hp.z - pos.z;
@@ -474,7 +474,7 @@ namespace REPOLevelEditor
         {
             if (h == null || h.go == null) return false;
             Module.Type type;
-            if (TryGetModuleType(h, out type) && type == Module.Type.Start) return true;
+            if (TryGetModuleType(h, out type) && type == Module.Type.StartRoom) return true;
             // If there is no Module component, the handle counts as a start room when its prefab
             // name begins with "Start Room".
             return !string.IsNullOrEmpty(h.prefabName) && h.prefabName.StartsWith("Start Room");
@@ -522,6 +522,295 @@ namespace REPOLevelEditor
             previewMats.Clear();
             previewBaseColors.Clear();
             previewTintState = -1;
+        }
+
+        /// <summary>
+        /// Keys are read wherever the pointer is, while clicks over the windows or the inspector
+        /// are left to the UI. During a gizmo drag only F9 and the button release are read.
+        /// </summary>
+        private void HandleInput()
+        {
+            // F9 toggles the editor: Update enters on it, and here it leaves.
+            if (Input.GetKeyDown(KeyCode.F9))
+            {
+                ExitEditor();
+                return;
+            }
+            if (cam == null) return;
+
+            // Gizmo dragging
+            if (isDraggingGizmo)
+            {
+                // Releasing the left button, or losing the selection, ends the drag. EndGizmoDrag
+                // pushes the snapshot taken at its start only if the object changed.
+                if (!Input.GetMouseButton(0) || selectedPlaced < 0 || selectedPlaced >= placed.Count || placed[selectedPlaced].go == null)
+                {
+                    EndGizmoDrag();
+                    return;
+                }
+
+                PlacedHandle h = placed[selectedPlaced];
+                Ray ray = cam.ScreenPointToRay(Input.mousePosition);
+                float enter;
+                if (dragPlane.Raycast(ray, out enter))
+                {
+                    Vector3 worldPoint = ray.GetPoint(enter);
+                    // Delta is measured from the point grabbed at drag start, not the last frame,
+                    // so the object moves relative to its starting transform without accumulating
+                    // error.
+                    Vector3 delta = worldPoint - dragStartWorldPoint;
+
+                    if (gizmoMode == 0) // move
+                    {
+                        // Only the part of the drag along dragAxisDir moves the object; with grid
+                        // snapping on, that distance is rounded to whole steps of snapSize.
+                        float amount = Vector3.Dot(delta, dragAxisDir);
+                        if (snapEnabled) amount = Mathf.Round(amount / snapSize) * snapSize;
+                        h.go.transform.position = dragStartObjectPos + dragAxisDir * amount;
+                    }
+                    else if (gizmoMode == 2) // scale
+                    {
+                        float amount = Vector3.Dot(delta, dragAxisDir);
+                        Vector3 s = dragStartObjectScale;
+                        // Scale on the chosen axis never drops below 0.01, so dragging past zero
+                        // cannot flip or collapse the object.
+                        float val = Mathf.Max(0.01f, s[dragAxis] + amount);
+                        s[dragAxis] = val;
+                        h.go.transform.localScale = s;
+                    }
+                    else if (gizmoMode == 1) // rotate
+                    {
+                        Vector3 centerToHit = Vector3.ProjectOnPlane(worldPoint - h.go.transform.position, dragAxisDir);
+                        // Near the pivot the direction to the cursor is undefined, so rotation
+                        // holds until the cursor moves away from the center.
+                        if (centerToHit.sqrMagnitude > 0.0001f)
+                        {
+                            // Atan2 of the sine (cross along the axis) and cosine (dot) gives a
+                            // signed angle in the range -180 to 180 from the start vector to the
+                            // current one.
+                            float angle = Mathf.Atan2(Vector3.Dot(Vector3.Cross(dragStartVector, centerToHit), dragAxisDir),
+                                                      Vector3.Dot(dragStartVector, centerToHit)) * Mathf.Rad2Deg;
+                            // The angle is applied on top of the starting rotation, so each frame
+                            // recomputes from the drag start rather than adding up.
+                            h.go.transform.rotation = Quaternion.AngleAxis(angle, dragAxisDir) * dragStartObjectRot;
+                        }
+                    }
+                }
+                return;
+            }
+
+            bool ctrl = Input.GetKey(KeyCode.LeftControl);
+            if (ctrl && Input.GetKeyDown(KeyCode.Z)) UndoOnce();
+            if (ctrl && Input.GetKeyDown(KeyCode.Y)) RedoOnce();
+            if (ctrl && Input.GetKeyDown(KeyCode.C)) CopySelectedPrefab();
+            if (ctrl && Input.GetKeyDown(KeyCode.V)) PasteClipboardPrefab();
+            if (Input.GetKeyDown(KeyCode.D)) DuplicateSelected();
+            if (Input.GetKeyDown(KeyCode.Delete)) DeletePlaced(selectedPlaced);
+
+            if (!Input.GetMouseButtonDown(0) || IsPointerOverUI()) return;
+            Ray clickRay = cam.ScreenPointToRay(Input.mousePosition);
+            RaycastHit hit;
+            bool didHit = Physics.Raycast(clickRay, out hit, 1000f);
+            // A hit counts for a placed object when the collider is the object, its child, or its
+            // parent, so clicking any collider part of a placed prefab finds it.
+            int hitIndex = didHit ? placed.FindIndex(p => p.go != null && (p.go == hit.collider.gameObject || p.go.transform.IsChildOf(hit.collider.transform) || hit.collider.transform.IsChildOf(p.go.transform))) : -1;
+
+            if (toolIndex == 0) // place
+            {
+                // Palette items go where the preview ghost stands, with its grid- or door-snapped
+                // position and rotation; spawn markers, which have no ghost, go where the click hits.
+                if (categoryIndex == 3)
+                {
+                    if (didHit) PlaceSelected(hit.point, Quaternion.identity);
+                }
+                else if (previewObj != null) PlaceSelected(previewObj.transform.position, previewObj.transform.rotation);
+            }
+            else if (toolIndex == 1) // select
+            {
+                GizmoHandle gh = didHit ? hit.collider.GetComponent<GizmoHandle>() : null;
+                if (gh != null && selectedPlaced >= 0 && selectedPlaced < placed.Count && placed[selectedPlaced].go != null)
+                {
+                    PlacedHandle h = placed[selectedPlaced];
+                    pendingDragUndo = CaptureSnapshot();
+                    isDraggingGizmo = true;
+                    dragAxis = gh.axis;
+                    dragStartObjectPos = h.go.transform.position;
+                    dragStartObjectRot = h.go.transform.rotation;
+                    dragStartObjectScale = h.go.transform.localScale;
+
+                    // With Local gizmo the handle stands for the object's own axis, turned by its
+                    // rotation at drag start.
+                    dragAxisDir = dragAxis == 0 ? Vector3.right : (dragAxis == 1 ? Vector3.up : Vector3.forward);
+                    if (gizmoLocal) dragAxisDir = dragStartObjectRot * dragAxisDir;
+                    if (gizmoMode == 1)
+                    {
+                        // Rotation drags on a plane perpendicular to the axis through the
+                        // object, so the cursor circles the pivot.
+                        dragPlane = new Plane(dragAxisDir, h.go.transform.position);
+                        dragStartVector = Vector3.ProjectOnPlane(hit.point - h.go.transform.position, dragAxisDir);
+                        // If the click lands on the pivot itself a fixed start direction
+                        // is used so the angle has a reference.
+                        if (dragStartVector.sqrMagnitude < 0.0001f)
+                            dragStartVector = Vector3.forward;
+                    }
+                    else
+                    {
+                        // Move and scale drag on a plane facing the camera through the
+                        // object, so the cursor always hits it.
+                        dragPlane = new Plane(cam.transform.forward, h.go.transform.position);
+                    }
+
+                    float enter;
+                    if (dragPlane.Raycast(clickRay, out enter))
+                    {
+                        dragStartWorldPoint = clickRay.GetPoint(enter);
+                    }
+                    return;
+                }
+                selectedPlaced = hitIndex;
+                // The gizmo is cleared so Update rebuilds it for the new selection, or
+                // removes it when nothing was hit.
+                DestroyGizmo();
+            }
+            else if (toolIndex == 2) // delete
+            {
+                DeletePlaced(hitIndex);
+            }
+        }
+
+        private void PlaceSelected(Vector3 point, Quaternion rotation)
+        {
+            string prefabName = null;
+
+            // Spawn markers are created directly rather than from a palette; the collider is
+            // removed so the sphere cannot be hit by the placement raycast.
+            if (categoryIndex == 3) // spawn point
+            {
+                PushUndoBeforeAction();
+                GameObject sp = new GameObject("SpawnPoint");
+                sp.AddComponent<SpawnPoint>();
+                GameObject marker = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+                marker.transform.SetParent(sp.transform, false);
+                marker.transform.localScale = Vector3.one * 0.5f;
+                Renderer ren = marker.GetComponent<Renderer>();
+                if (ren != null) { ren.material.color = Color.yellow; }
+                UnityEngine.Object.Destroy(marker.GetComponent<Collider>());
+
+                prefabName = "__SpawnPoint__";
+                // In this branch contentRoot is used without a null check, unlike the prefab
+                // branch below.
+                sp.transform.SetParent(contentRoot.transform, true);
+                // The marker is raised by its radius, 0.5 scale giving 0.25, so it sits on the
+                // surface instead of half inside it.
+                sp.transform.position = point + Vector3.up * 0.25f;
+                placed.Add(new PlacedHandle { go = sp, prefabName = prefabName });
+            }
+            else
+            {
+                if (selectedPalette < 0 || selectedPalette >= currentPalette.Count)
+                    return;
+
+                PrefabRef prefRef = currentPalette[selectedPalette];
+                if (prefRef == null || !prefRef.IsValid())
+                    return;
+
+                GameObject prefab = prefRef.Prefab;
+                if (prefab == null)
+                    return;
+
+                prefabName = prefRef.PrefabName;
+                PushUndoBeforeAction();
+
+                GameObject go = UnityEngine.Object.Instantiate(prefab, point, rotation);
+                go.name = prefabName + "(Clone)";
+                DisablePhysics(go);
+                if (contentRoot != null)
+                {
+                    go.transform.SetParent(contentRoot.transform, true);
+                }
+                // The module type cached for the preview ghost is the one of this prefab.
+                placed.Add(new PlacedHandle { go = go, prefabName = prefabName, moduleType = previewModuleType, hasModuleType = previewHasModule });
+                // An existing name entry is kept so a ref found during scanning is not replaced.
+                if (!prefabRefByName.ContainsKey(prefabName))
+                {
+                    prefabRefByName[prefabName] = prefRef;
+                }
+            }
+            placedVersion++;
+        }
+
+        /// <summary>
+        /// Removes placed[index] the way the inspector's Delete button does: undo first, then the
+        /// object is deactivated and dropped from placed. An index out of range does nothing.
+        /// </summary>
+        private void DeletePlaced(int index)
+        {
+            if (index < 0 || index >= placed.Count)
+                return;
+            PushUndoBeforeAction();
+            if (placed[index].go != null) placed[index].go.SetActive(false);
+            placed.RemoveAt(index);
+            placedVersion++;
+            // Removing the entry shifts indexes of later objects, so the selection is cleared
+            // with it.
+            selectedPlaced = -1;
+            DestroyGizmo();
+        }
+
+        private void CreateGizmo()
+        {
+            DestroyGizmo();
+
+            if (selectedPlaced < 0 || selectedPlaced >= placed.Count)
+                return;
+
+            GameObject target = placed[selectedPlaced].go;
+            if (target == null)
+                return;
+
+            gizmoRoot = new GameObject("GizmoRoot");
+
+            Color[] colors = new Color[] { Color.red, Color.green, Color.blue };
+            Vector3[] dirs = new Vector3[] { Vector3.right, Vector3.up, Vector3.forward };
+
+            for (int i = 0; i < 3; i++)
+            {
+                GameObject arrow = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                arrow.name = "GizmoHandle";
+                arrow.transform.SetParent(gizmoRoot.transform, false);
+                arrow.transform.localPosition = dirs[i];
+                if (gizmoMode == 0) // move
+                {
+                    // A bar 0.8 long along its own axis and 0.05 thick across it.
+                    arrow.transform.localScale = Vector3.one * 0.05f + dirs[i] * 0.75f;
+                }
+                else if (gizmoMode == 2) // scale
+                {
+                    arrow.transform.localScale = new Vector3(0.15f, 0.15f, 0.15f);
+                    arrow.transform.localPosition = dirs[i] * 1.2f;
+                }
+                else // rotate
+                {
+                    arrow.transform.localScale = new Vector3(0.15f, 0.15f, 0.15f);
+                    arrow.transform.localPosition = dirs[i] * 1.2f;
+                }
+                Renderer ren = arrow.GetComponent<Renderer>();
+                if (ren != null)
+                {
+                    ren.material.color = colors[i];
+                }
+                GizmoHandle gh = arrow.AddComponent<GizmoHandle>();
+                gh.axis = i;
+            }
+        }
+
+        private void DestroyGizmo()
+        {
+            if (gizmoRoot != null)
+            {
+                UnityEngine.Object.Destroy(gizmoRoot);
+                gizmoRoot = null;
+            }
         }
     }
 }

@@ -119,7 +119,7 @@ namespace REPOLevelEditor
         private Vector2 saveWindowScroll;
         private bool stylesReady;
 
-        void Awake() { Instance = this; REPOLevelEditorPlugin.Log.LogInfo("LevelEditorManager Awake"); }
+        void Awake() { Instance = this; REPOLevelEditorPlugin.Log.LogInfo("LevelEditorManager Awake"); SceneManager.sceneLoaded += OnSceneLoaded; StartCoroutine(PlayLevelWatcher()); }
 
         private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         {

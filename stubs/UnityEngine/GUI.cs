@@ -1,0 +1,289 @@
+// Stand-in for Unity's immediate-mode GUI (GUI, GUILayout, GUIStyle, GUISkin, Event, GUIUtility).
+// Nothing is rendered: each OnGUI pass records what it draws (windows, boxes, labels, buttons with
+// whether GUI.enabled let them take clicks, fields, toggles) in GUIRecord, and the host's queued
+// actions act in the next pass: a button or toggle by label is clicked, a text field showing some
+// text returns new text, a mouse event becomes Event.current. Windows move by GUI.DragWindow.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12, Ignore = 11 }
+    public enum FocusType { Keyboard = 1, Passive = 2 }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextClipping { Overflow, Clip }
+
+    public class Event
+    {
+        public static Event current { get; internal set; }
+        public EventType type { get; set; }
+        public Vector2 mousePosition { get; set; }
+        public Vector2 delta { get; set; }
+        public int button { get; set; }
+        public KeyCode keyCode { get; set; }
+        public void Use() { type = EventType.Used; }
+    }
+
+    public class RectOffset
+    {
+        public int left, right, top, bottom;
+        public RectOffset() { }
+        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
+        public int horizontal => left + right;
+        public int vertical => top + bottom;
+    }
+
+    public class GUIStyleState
+    {
+        public Texture2D background;
+        public Color textColor = Color.black;
+        internal GUIStyleState Copy() => new GUIStyleState { background = background, textColor = textColor };
+    }
+
+    public class GUIStyle
+    {
+        public GUIStyleState normal = new GUIStyleState(), hover = new GUIStyleState(), active = new GUIStyleState(), focused = new GUIStyleState();
+        public GUIStyleState onNormal = new GUIStyleState(), onHover = new GUIStyleState(), onActive = new GUIStyleState(), onFocused = new GUIStyleState();
+        public RectOffset border = new RectOffset(), padding = new RectOffset(), margin = new RectOffset(), overflow = new RectOffset();
+        public int fontSize;
+        public FontStyle fontStyle;
+        public TextAnchor alignment;
+        public bool wordWrap, richText = true, stretchWidth = true, stretchHeight;
+        public float fixedWidth, fixedHeight;
+        public TextClipping clipping;
+        public Vector2 contentOffset;
+        public string name = "";
+
+        public GUIStyle() { }
+        public GUIStyle(GUIStyle other)
+        {
+            normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy(); focused = other.focused.Copy();
+            onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy(); onFocused = other.onFocused.Copy();
+            border = new RectOffset(other.border.left, other.border.right, other.border.top, other.border.bottom);
+            padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
+            margin = new RectOffset(other.margin.left, other.margin.right, other.margin.top, other.margin.bottom);
+            overflow = new RectOffset(other.overflow.left, other.overflow.right, other.overflow.top, other.overflow.bottom);
+            fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment; wordWrap = other.wordWrap;
+            richText = other.richText; stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight;
+            fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight; clipping = other.clipping; contentOffset = other.contentOffset;
+            name = other.name;
+        }
+        public static GUIStyle none => new GUIStyle();
+    }
+
+    public class GUISkin
+    {
+        public GUIStyle label = new GUIStyle { name = "label" }, button = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter };
+        public GUIStyle box = new GUIStyle { name = "box" }, window = new GUIStyle { name = "window" };
+        public GUIStyle textField = new GUIStyle { name = "textfield" }, textArea = new GUIStyle { name = "textarea" }, toggle = new GUIStyle { name = "toggle" };
+        public GUIStyle scrollView = new GUIStyle(), verticalScrollbar = new GUIStyle(), verticalScrollbarThumb = new GUIStyle();
+        public GUIStyle horizontalScrollbar = new GUIStyle(), horizontalScrollbarThumb = new GUIStyle();
+    }
+
+    public sealed class GUILayoutOption
+    {
+        internal readonly string kind;
+        internal readonly float value;
+        internal GUILayoutOption(string kind, float value) { this.kind = kind; this.value = value; }
+    }
+
+    public static class GUIUtility
+    {
+        static int nextId = 1;
+        public static int hotControl { get; set; }
+        public static int keyboardControl { get; set; }
+        public static int GetControlID(FocusType focus) => nextId++;
+    }
+
+    /// <summary>What the last OnGUI pass drew, and the actions queued for the next one. Not part of Unity's API.</summary>
+    public static class GUIRecord
+    {
+        public class Item
+        {
+            public string Kind, Text;
+            public bool Enabled = true, On;
+            public Rect? Rect;
+            public int Depth;
+            public override string ToString() =>
+                new string(' ', Depth * 2) + Kind + (Rect.HasValue ? " " + Rect.Value : "") + (Text != null ? $" \"{Text}\"" : "")
+                + (Kind == "toggle" ? (On ? " [on]" : " [off]") : "") + (Enabled ? "" : " (disabled)");
+        }
+
+        public static List<Item> LastPass = new List<Item>();
+        internal static List<Item> current = new List<Item>();
+        internal static int depth;
+        /// <summary>Button, toggle or toolbar label to click, and which occurrence (1-based).</summary>
+        public static readonly List<(string label, int nth)> PendingClicks = new List<(string, int)>();
+        public static readonly List<(string oldText, string newText)> PendingTypes = new List<(string, string)>();
+        public static readonly Queue<Event> PendingEvents = new Queue<Event>();
+        /// <summary>Messages about clicks and typing that found their control, or did not.</summary>
+        public static readonly List<string> Outcomes = new List<string>();
+        static readonly Dictionary<string, int> seen = new Dictionary<string, int>();
+        static List<(string label, int nth)> clicks;
+        static List<(string oldText, string newText)> types;
+
+        /// <summary>Runs one OnGUI pass with the pending actions.</summary>
+        public static void Pass(Action pass)
+        {
+            current = new List<Item>();
+            depth = 0;
+            seen.Clear();
+            clicks = PendingClicks.ToList(); PendingClicks.Clear();
+            types = PendingTypes.ToList(); PendingTypes.Clear();
+            Event.current = PendingEvents.Count > 0 ? PendingEvents.Dequeue() : new Event { type = EventType.Repaint, mousePosition = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y) };
+            GUI.enabled = true;
+            GUI.color = Color.white;
+            GUI.backgroundColor = Color.white;
+            GUI.windowOffset = Vector2.zero;
+            pass();
+            foreach (var c in clicks) Outcomes.Add($"gui: no button \"{c.label}\"" + (c.nth > 1 ? $" #{c.nth}" : "") + " was drawn");
+            foreach (var t in types) Outcomes.Add($"type: no text field showing \"{t.oldText}\" was drawn");
+            LastPass = current;
+            Event.current = null;
+        }
+
+        internal static void Add(string kind, string text, Rect? rect = null, bool on = false) =>
+            current.Add(new Item { Kind = kind, Text = text, Rect = rect, Depth = depth, Enabled = GUI.enabled, On = on });
+
+        /// <summary>True when this control is the one a queued click names, and GUI.enabled lets it take it.</summary>
+        internal static bool Clicked(string kind, string text, Rect? rect = null, bool on = false)
+        {
+            Add(kind, text, rect, on);
+            if (text == null) return false;
+            seen.TryGetValue(text, out int n);
+            seen[text] = ++n;
+            int i = clicks.FindIndex(c => c.label == text && c.nth == n);
+            if (i < 0) return false;
+            clicks.RemoveAt(i);
+            if (!GUI.enabled) { Outcomes.Add($"gui: \"{text}\" is disabled"); return false; }
+            return true;
+        }
+
+        internal static string Typed(string text, Rect? rect = null)
+        {
+            Add("field", text, rect);
+            int i = types.FindIndex(t => t.oldText == (text ?? ""));
+            if (i < 0) return text;
+            string result = types[i].newText;
+            types.RemoveAt(i);
+            if (!GUI.enabled) { Outcomes.Add($"type: the field \"{text}\" is disabled"); return text; }
+            return result;
+        }
+    }
+
+    public static class GUI
+    {
+        static GUISkin skinValue = new GUISkin();
+        static int draggingWindow = -1;
+        internal static Vector2 windowOffset;
+        public static GUISkin skin { get => skinValue; set => skinValue = value ?? new GUISkin(); }
+        public static bool enabled { get; set; } = true;
+        public static Color color { get; set; } = Color.white;
+        public static Color backgroundColor { get; set; } = Color.white;
+        public static Color contentColor { get; set; } = Color.white;
+        public static int depth { get; set; }
+        static string focusedControl = "", nextControlName = "";
+
+        public delegate void WindowFunction(int id);
+
+        public static string GetNameOfFocusedControl() => focusedControl;
+        public static void SetNextControlName(string name) { nextControlName = name; }
+        public static void FocusControl(string name) { focusedControl = name ?? ""; }
+
+        public static void Box(Rect position, string text) => Box(position, text, skin.box);
+        public static void Box(Rect position, string text, GUIStyle style) => GUIRecord.Add("box", text, position);
+        public static void Label(Rect position, string text) => Label(position, text, skin.label);
+        public static void Label(Rect position, string text, GUIStyle style) => GUIRecord.Add("label", text, position);
+        public static bool Button(Rect position, string text) => Button(position, text, skin.button);
+        public static bool Button(Rect position, string text, GUIStyle style) => GUIRecord.Clicked("button", text, position);
+
+        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) => Window(id, clientRect, func, text, skin.window);
+        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style)
+        {
+            Event e = Event.current;
+            if (e != null && draggingWindow == id)
+            {
+                if (e.type == EventType.MouseDrag) { clientRect.x += e.delta.x; clientRect.y += e.delta.y; e.Use(); }
+                else if (e.type == EventType.MouseUp) { draggingWindow = -1; e.Use(); }
+            }
+            GUIRecord.Add("window", text, clientRect);
+            GUIRecord.depth++;
+            Vector2 outerOffset = windowOffset;
+            windowOffset = new Vector2(clientRect.x, clientRect.y);
+            bool wasEnabled = enabled;
+            if (e != null) e.mousePosition -= windowOffset;
+            windowRectForDrag = clientRect;
+            draggingCandidate = id;
+            try { func(id); }
+            finally
+            {
+                if (e != null) e.mousePosition += windowOffset;
+                windowOffset = outerOffset;
+                enabled = wasEnabled;
+                GUIRecord.depth--;
+            }
+            return clientRect;
+        }
+        static Rect windowRectForDrag;
+        static int draggingCandidate;
+
+        public static void DragWindow() => DragWindow(new Rect(0f, 0f, 10000f, 10000f));
+        public static void DragWindow(Rect position)
+        {
+            Event e = Event.current;
+            var local = new Rect(0f, 0f, windowRectForDrag.width, windowRectForDrag.height);
+            if (e != null && e.type == EventType.MouseDown && position.Contains(e.mousePosition) && local.Contains(e.mousePosition))
+            {
+                draggingWindow = draggingCandidate;
+                e.Use();
+            }
+        }
+    }
+
+    public static class GUILayout
+    {
+        public static GUILayoutOption Width(float w) => new GUILayoutOption("width", w);
+        public static GUILayoutOption Height(float h) => new GUILayoutOption("height", h);
+        public static GUILayoutOption MinWidth(float w) => new GUILayoutOption("minWidth", w);
+        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("expandWidth", expand ? 1f : 0f);
+        public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption("expandHeight", expand ? 1f : 0f);
+
+        public static void Label(string text, params GUILayoutOption[] options) => GUIRecord.Add("label", text);
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUIRecord.Add("label", text);
+        public static void Box(string text, params GUILayoutOption[] options) => GUIRecord.Add("box", text);
+        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => GUIRecord.Add("box", text);
+        public static bool Button(string text, params GUILayoutOption[] options) => GUIRecord.Clicked("button", text);
+        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUIRecord.Clicked("button", text);
+        public static string TextField(string text, params GUILayoutOption[] options) => GUIRecord.Typed(text);
+        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => GUIRecord.Typed(text);
+        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUIRecord.Clicked("toggle", text, null, value) ? !value : value;
+        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => Toggle(value, text, options);
+        public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options)
+        {
+            int result = selected;
+            GUIRecord.Add("toolbar", null);
+            GUIRecord.depth++;
+            for (int i = 0; i < texts.Length; i++)
+                if (GUIRecord.Clicked(i == selected ? "tab*" : "tab", texts[i])) result = i;
+            GUIRecord.depth--;
+            return result;
+        }
+        public static int Toolbar(int selected, string[] texts, GUIStyle style, params GUILayoutOption[] options) => Toolbar(selected, texts, options);
+        public static void Space(float pixels) { }
+        public static void FlexibleSpace() { }
+
+        public static void BeginArea(Rect screenRect) { GUIRecord.Add("area", null, screenRect); GUIRecord.depth++; }
+        public static void EndArea() => GUIRecord.depth--;
+        public static void BeginHorizontal(params GUILayoutOption[] options) { }
+        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { }
+        public static void EndHorizontal() { }
+        public static void BeginVertical(params GUILayoutOption[] options) { }
+        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
+        public static void EndVertical() { }
+        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) { GUIRecord.Add("scroll", null); GUIRecord.depth++; return scrollPosition; }
+        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle horizontal, GUIStyle vertical, params GUILayoutOption[] options) => BeginScrollView(scrollPosition, options);
+        public static void EndScrollView() => GUIRecord.depth--;
+    }
+}

@@ -1,0 +1,356 @@
+// Stand-in for UnityEngine's input, screen, resources, rendering, physics, audio and camera
+// components. Nothing is drawn: renderers, lights and particles hold their settings; Physics.Raycast
+// hits enabled plane, box and sphere colliders; Camera.ScreenPointToRay uses a perspective camera on
+// a 1920x1080 screen; Input reads the state the host sets for each frame.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum KeyCode
+    {
+        None, Backspace, Tab, Return, Escape, Space, Delete,
+        Alpha0, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        UpArrow, DownArrow, RightArrow, LeftArrow,
+        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        RightShift, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
+        Mouse0, Mouse1, Mouse2
+    }
+
+    public enum CursorLockMode { None, Locked, Confined }
+
+    /// <summary>The host sets the state of each frame: keys held, keys pressed this frame, mouse.</summary>
+    public static class Input
+    {
+        internal static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> queuedDown = new HashSet<KeyCode>(), queuedUp = new HashSet<KeyCode>();
+        static Vector3 lastMouse;
+        public static Vector3 mousePosition { get; set; } = new Vector3(960f, 540f, 0f);
+        public static float scrollDelta;
+        static Vector3 mouseDelta;
+        public static Vector2 mouseScrollDelta => new Vector2(0f, scrollDelta);
+
+        /// <summary>Presses a key (or mouse button, Mouse0 to Mouse2) from the next frame on.</summary>
+        public static void Press(KeyCode k) { queuedDown.Add(k); }
+        public static void Release(KeyCode k) { queuedUp.Add(k); }
+
+        internal static void BeginFrame()
+        {
+            down.Clear(); up.Clear();
+            foreach (KeyCode k in queuedDown) if (Held.Add(k)) down.Add(k);
+            foreach (KeyCode k in queuedUp) if (Held.Remove(k)) up.Add(k);
+            queuedDown.Clear(); queuedUp.Clear();
+            mouseDelta = mousePosition - lastMouse;
+            lastMouse = mousePosition;
+        }
+        internal static void EndFrame() { scrollDelta = 0f; }
+
+        public static bool GetKey(KeyCode k) => Held.Contains(k);
+        public static bool GetKeyDown(KeyCode k) => down.Contains(k);
+        public static bool GetKeyUp(KeyCode k) => up.Contains(k);
+        public static bool GetMouseButton(int b) => Held.Contains(KeyCode.Mouse0 + b);
+        public static bool GetMouseButtonDown(int b) => down.Contains(KeyCode.Mouse0 + b);
+        public static bool GetMouseButtonUp(int b) => up.Contains(KeyCode.Mouse0 + b);
+        public static bool anyKeyDown => down.Count > 0;
+
+        /// <summary>Mouse X / Mouse Y: pixels moved this frame scaled as Unity's default 0.1 sensitivity; the wheel in notches.</summary>
+        public static float GetAxis(string name)
+        {
+            switch (name)
+            {
+                case "Mouse X": return mouseDelta.x * 0.1f;
+                case "Mouse Y": return mouseDelta.y * 0.1f;
+                case "Mouse ScrollWheel": return scrollDelta * 0.1f;
+                case "Horizontal": return (GetKey(KeyCode.D) ? 1f : 0f) - (GetKey(KeyCode.A) ? 1f : 0f);
+                case "Vertical": return (GetKey(KeyCode.W) ? 1f : 0f) - (GetKey(KeyCode.S) ? 1f : 0f);
+                default: throw new ArgumentException($"Input Axis {name} is not setup.");
+            }
+        }
+    }
+
+    public static class Screen
+    {
+        public static int width { get; set; } = 1920;
+        public static int height { get; set; } = 1080;
+    }
+
+    public static class Cursor
+    {
+        public static bool visible { get; set; } = true;
+        public static CursorLockMode lockState { get; set; }
+    }
+
+    public static class Application
+    {
+        public static string persistentDataPath { get; set; } = Path.Combine(Path.GetTempPath(), "unity-persistent");
+        public static string version => "1.0";
+        public static bool isPlaying => true;
+    }
+
+    /// <summary>Assets by path; the host registers the game's content here.</summary>
+    public static class Resources
+    {
+        static readonly Dictionary<string, Object> assets = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
+
+        public static void Register(string path, Object asset) => assets[path] = Engine.AsAsset(asset);
+        public static T Load<T>(string path) where T : Object => assets.TryGetValue(path, out Object o) ? o as T ?? (o as GameObject)?.GetComponent<T>() : null;
+        public static Object Load(string path) => assets.TryGetValue(path, out Object o) ? o : null;
+        public static T[] LoadAll<T>(string path) where T : Object
+        {
+            string prefix = string.IsNullOrEmpty(path) ? "" : path.TrimEnd('/') + "/";
+            return assets.Where(a => a.Key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                .Select(a => a.Value as T ?? (a.Value as GameObject)?.GetComponent<T>()).Where(a => a != null).ToArray();
+        }
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindAll<T>();
+    }
+
+    public class Shader : Object
+    {
+        public static Shader Find(string name) => new Shader { name = name };
+    }
+
+    public class Texture : Object
+    {
+        public int width { get; protected set; }
+        public int height { get; protected set; }
+        public FilterMode filterMode { get; set; }
+        public TextureWrapMode wrapMode { get; set; }
+    }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
+
+    public class Texture2D : Texture
+    {
+        Color[] pixels;
+        public Texture2D(int width, int height) { this.width = width; this.height = height; pixels = new Color[width * height]; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
+        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
+        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
+        public void SetPixels(Color[] colors) { Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length)); }
+        public Color[] GetPixels() => (Color[])pixels.Clone();
+        public void Apply() { }
+    }
+
+    public class Sprite : Object
+    {
+        public Texture2D texture { get; set; }
+    }
+
+    public class Material : Object
+    {
+        public Shader shader { get; set; }
+        public Color color { get; set; } = Color.white;
+        public Texture mainTexture { get; set; }
+        public Vector2 mainTextureScale { get; set; } = Vector2.one;
+        public Material(Shader shader) { this.shader = shader; name = shader?.name; }
+        public Material(Material source) { shader = source.shader; color = source.color; mainTexture = source.mainTexture; name = source.name; }
+        public void SetColor(string prop, Color c) { if (prop == "_Color") color = c; }
+        public void SetFloat(string prop, float value) { }
+    }
+
+    public class Renderer : Component
+    {
+        Material mat;
+        public bool enabled { get; set; } = true;
+        public Material sharedMaterial { get => mat; set => mat = value; }
+        /// <summary>As in Unity, reading material gives this renderer its own copy.</summary>
+        public Material material
+        {
+            get { if (mat != null && !ownsMaterial) { mat = new Material(mat); ownsMaterial = true; } return mat; }
+            set { mat = value; ownsMaterial = true; }
+        }
+        bool ownsMaterial;
+        public Material[] materials { get => mat == null ? new Material[0] : new[] { material }; set => material = value.FirstOrDefault(); }
+        public Bounds bounds => new Bounds(transform.position, transform.lossyScale);
+    }
+    public class MeshRenderer : Renderer { }
+    public class MeshFilter : Component { }
+
+    public class Collider : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isTrigger { get; set; }
+        internal virtual bool Raycast(Ray ray, out float distance, out Vector3 normal) { distance = 0f; normal = Vector3.up; return false; }
+        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
+
+        // Tests the ray in the collider's local space, where the shape is axis-aligned.
+        protected bool LocalRay(Ray ray, Func<Vector3, Vector3, (bool hit, float t, Vector3 n)> test, out float distance, out Vector3 normal)
+        {
+            Vector3 o = transform.InverseTransformPoint(ray.origin);
+            Vector3 d = transform.InverseTransformPoint(ray.origin + ray.direction) - o;
+            var (hit, t, n) = test(o, d);
+            distance = 0f; normal = Vector3.up;
+            if (!hit) return false;
+            Vector3 world = transform.TransformPoint(o + d * t);
+            distance = Vector3.Distance(ray.origin, world);
+            normal = transform.TransformDirection(n).normalized;
+            return true;
+        }
+    }
+
+    public class BoxCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+        public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.Scale(size, transform.lossyScale));
+        internal override bool Raycast(Ray ray, out float distance, out Vector3 normal) => LocalRay(ray, (o, d) =>
+        {
+            Vector3 min = center - size * 0.5f, max = center + size * 0.5f;
+            float tMin = float.NegativeInfinity, tMax = float.PositiveInfinity;
+            Vector3 n = Vector3.up;
+            for (int i = 0; i < 3; i++)
+            {
+                if (Math.Abs(d[i]) < 1e-9f) { if (o[i] < min[i] || o[i] > max[i]) return (false, 0f, n); continue; }
+                float t1 = (min[i] - o[i]) / d[i], t2 = (max[i] - o[i]) / d[i];
+                Vector3 axis = Vector3.zero; axis[i] = t1 < t2 ? -1f : 1f;
+                if (t1 > t2) { float s = t1; t1 = t2; t2 = s; }
+                if (t1 > tMin) { tMin = t1; n = axis; }
+                tMax = Math.Min(tMax, t2);
+                if (tMin > tMax) return (false, 0f, n);
+            }
+            return tMin >= 0f ? (true, tMin, n) : (false, 0f, n);
+        }, out distance, out normal);
+    }
+
+    public class SphereCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        internal override bool Raycast(Ray ray, out float distance, out Vector3 normal) => LocalRay(ray, (o, d) =>
+        {
+            Vector3 oc = o - center;
+            float a = Vector3.Dot(d, d), b = 2f * Vector3.Dot(oc, d), c = Vector3.Dot(oc, oc) - radius * radius;
+            float disc = b * b - 4f * a * c;
+            if (disc < 0f) return (false, 0f, Vector3.up);
+            float t = (-b - Mathf.Sqrt(disc)) / (2f * a);
+            if (t < 0f) return (false, 0f, Vector3.up);
+            return (true, t, (oc + d * t).normalized);
+        }, out distance, out normal);
+    }
+
+    /// <summary>Stands for the mesh collider of a plane primitive: a flat square, planeSize wide, facing up.</summary>
+    public class MeshCollider : Collider
+    {
+        public float planeSize = 10f;
+        internal override bool Raycast(Ray ray, out float distance, out Vector3 normal) => LocalRay(ray, (o, d) =>
+        {
+            if (Math.Abs(d.y) < 1e-9f) return (false, 0f, Vector3.up);
+            float t = -o.y / d.y;
+            Vector3 p = o + d * t;
+            float h = planeSize / 2f;
+            return (t >= 0f && Math.Abs(p.x) <= h && Math.Abs(p.z) <= h, t, o.y >= 0f ? Vector3.up : Vector3.down);
+        }, out distance, out normal);
+    }
+
+    public class Rigidbody : Component
+    {
+        public bool isKinematic { get; set; }
+        public bool useGravity { get; set; } = true;
+    }
+    public class Joint : Component { }
+
+    public struct RaycastHit
+    {
+        public Vector3 point;
+        public Vector3 normal;
+        public float distance;
+        public Collider collider;
+        public Transform transform => collider != null ? collider.transform : null;
+    }
+
+    public static class Physics
+    {
+        public const int DefaultRaycastLayers = ~4;
+
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
+        {
+            hitInfo = default;
+            bool found = false;
+            foreach (RaycastHit h in RaycastAll(ray, maxDistance, layerMask))
+                if (!found || h.distance < hitInfo.distance) { hitInfo = h; found = true; }
+            return found;
+        }
+
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
+        {
+            var hits = new List<RaycastHit>();
+            foreach (Collider c in Object.FindObjectsOfType<Collider>())
+            {
+                if (!c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
+                if (c.Raycast(ray, out float dist, out Vector3 n) && dist <= maxDistance)
+                    hits.Add(new RaycastHit { point = ray.GetPoint(dist), normal = n, distance = dist, collider = c });
+            }
+            return hits.ToArray();
+        }
+    }
+
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+
+    public class Camera : Behaviour
+    {
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public float depth { get; set; }
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public Color backgroundColor { get; set; }
+        public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.CompareTag("MainCamera")) ?? FindObjectsOfType<Camera>().FirstOrDefault();
+
+        public Ray ScreenPointToRay(Vector3 p)
+        {
+            float tan = (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            float aspect = (float)Screen.width / Screen.height;
+            float nx = (p.x / Screen.width * 2f - 1f) * tan * aspect, ny = (p.y / Screen.height * 2f - 1f) * tan;
+            Vector3 dir = transform.rotation * new Vector3(nx, ny, 1f);
+            return new Ray(transform.position, dir);
+        }
+
+        public Vector3 WorldToScreenPoint(Vector3 world)
+        {
+            Vector3 v = Quaternion.Inverse(transform.rotation) * (world - transform.position);
+            float tan = (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            float aspect = (float)Screen.width / Screen.height;
+            if (Math.Abs(v.z) < 1e-6f) return new Vector3(0f, 0f, v.z);
+            return new Vector3((v.x / (v.z * tan * aspect) + 1f) * 0.5f * Screen.width, (v.y / (v.z * tan) + 1f) * 0.5f * Screen.height, v.z);
+        }
+    }
+
+    public enum LightType { Spot, Directional, Point }
+    public enum LightShadows { None, Hard, Soft }
+    public class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public Color color { get; set; } = Color.white;
+        public LightShadows shadows { get; set; }
+    }
+
+    public class AudioListener : Behaviour { }
+
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public class ParticleSystem : Component
+    {
+        public bool isPlaying { get; private set; } = true;
+        public void Play() { isPlaying = true; }
+        public void Stop(bool withChildren, ParticleSystemStopBehavior behavior)
+        {
+            isPlaying = false;
+            if (withChildren) foreach (ParticleSystem ps in GetComponentsInChildren<ParticleSystem>(true)) if (ps != this) ps.isPlaying = false;
+        }
+    }
+
+    public static class Random
+    {
+        static System.Random rng = new System.Random();
+        public static void InitState(int seed) { rng = new System.Random(seed); }
+        public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
+        public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
+        public static float value => (float)rng.NextDouble();
+    }
+}
