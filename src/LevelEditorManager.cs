@@ -643,13 +643,10 @@ namespace REPOLevelEditor
             {
                 // Level JSON stored in the room takes precedence over the local file, so clients
                 // that read it all build from the same data.
-                if (PhotonNetwork.InRoom && PhotonNetwork.CurrentRoom != null && PhotonNetwork.CurrentRoom.CustomProperties.ContainsKey("repo_data"))
+                string roomData = CustomLevelLoader.GetSharedLevelData();
+                if (!string.IsNullOrEmpty(roomData))
                 {
-                    string roomData = PhotonNetwork.CurrentRoom.CustomProperties["repo_data"] as string;
-                    if (!string.IsNullOrEmpty(roomData))
-                    {
-                        json = roomData;
-                    }
+                    json = roomData;
                 }
             }
             catch { }

@@ -332,6 +332,7 @@ public static class GameBoot
         sb.AppendLine($"game state: {GameDirector.instance.currentState}, game mode: {(SemiFunc.IsMultiplayer() ? "multiplayer" : "singleplayer")}");
         if (lg == null) { sb.Append("no level scene"); return sb.ToString(); }
         sb.AppendLine($"generator: state {lg.State}, generated {lg.Generated}, grid {lg.LevelWidth}x{lg.LevelHeight}, {lg.PreparedPrefabs.Count} prefabs prepared, {lg.SpareCopies} spare copies, {lg.BlockObjectCount} block objects");
+        sb.AppendLine($"path points: {lg.LevelPathPoints?.Count(p => p != null) ?? 0}, truck point: {(lg.LevelPathTruck != null ? lg.LevelPathTruck.transform.position.ToString() : "none")}");
         Scene scene = lg.gameObject.scene;
 
         List<Module> modules = Object.FindObjectsOfType<Module>().Where(m => m.gameObject.scene == scene).ToList();

@@ -1,8 +1,9 @@
 // Stand-in for Unity's immediate-mode GUI (GUI, GUILayout, GUIStyle, GUISkin, Event, GUIUtility).
-// Nothing is rendered: each OnGUI pass records what it draws (windows, boxes, labels, buttons with
-// whether GUI.enabled let them take clicks, fields, toggles) in GUIRecord, and the host's queued
-// actions act in the next pass: a button or toggle by label is clicked, a text field showing some
-// text returns new text, a mouse event becomes Event.current. Windows move by GUI.DragWindow.
+// Nothing is rendered: each OnGUI pass records what it draws (windows, boxes with their text colour,
+// labels, buttons with whether GUI.enabled let them take clicks, fields, toggles) in GUIRecord, and
+// the host's queued actions act in the next pass: a button or toggle by label is clicked, a text
+// field showing some text returns new text, a mouse event becomes Event.current. Windows move by
+// GUI.DragWindow.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -106,9 +107,12 @@ namespace UnityEngine
             public bool Enabled = true, On;
             public Rect? Rect;
             public int Depth;
+            /// <summary>The text colour a box with text is drawn in (its style's normal state).</summary>
+            public Color? TextColor;
             public override string ToString() =>
                 new string(' ', Depth * 2) + Kind + (Rect.HasValue ? " " + Rect.Value : "") + (Text != null ? $" \"{Text}\"" : "")
-                + (Kind == "toggle" ? (On ? " [on]" : " [off]") : "") + (Enabled ? "" : " (disabled)");
+                + (Kind == "toggle" ? (On ? " [on]" : " [off]") : "") + (Enabled ? "" : " (disabled)")
+                + (TextColor.HasValue ? " text " + TextColor.Value : "");
         }
 
         public static List<Item> LastPass = new List<Item>();
@@ -146,6 +150,12 @@ namespace UnityEngine
 
         internal static void Add(string kind, string text, Rect? rect = null, bool on = false) =>
             current.Add(new Item { Kind = kind, Text = text, Rect = rect, Depth = depth, Enabled = GUI.enabled, On = on });
+
+        internal static void AddBox(string text, GUIStyle style, Rect? rect = null)
+        {
+            Add("box", text, rect);
+            if (!string.IsNullOrEmpty(text) && style != null) current[current.Count - 1].TextColor = style.normal.textColor;
+        }
 
         /// <summary>True when this control is the one a queued click names, and GUI.enabled lets it take it.</summary>
         internal static bool Clicked(string kind, string text, Rect? rect = null, bool on = false)
@@ -193,7 +203,7 @@ namespace UnityEngine
         public static void FocusControl(string name) { focusedControl = name ?? ""; }
 
         public static void Box(Rect position, string text) => Box(position, text, skin.box);
-        public static void Box(Rect position, string text, GUIStyle style) => GUIRecord.Add("box", text, position);
+        public static void Box(Rect position, string text, GUIStyle style) => GUIRecord.AddBox(text, style, position);
         public static void Label(Rect position, string text) => Label(position, text, skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => GUIRecord.Add("label", text, position);
         public static bool Button(Rect position, string text) => Button(position, text, skin.button);
@@ -253,7 +263,7 @@ namespace UnityEngine
         public static void Label(string text, params GUILayoutOption[] options) => GUIRecord.Add("label", text);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUIRecord.Add("label", text);
         public static void Box(string text, params GUILayoutOption[] options) => GUIRecord.Add("box", text);
-        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => GUIRecord.Add("box", text);
+        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => GUIRecord.AddBox(text, style);
         public static bool Button(string text, params GUILayoutOption[] options) => GUIRecord.Clicked("button", text);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUIRecord.Clicked("button", text);
         public static string TextField(string text, params GUILayoutOption[] options) => GUIRecord.Typed(text);
