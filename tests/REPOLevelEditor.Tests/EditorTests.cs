@@ -392,5 +392,19 @@ namespace REPOLevelEditor.Tests
             Assert.Contains("label \"Active level: level.repo\"", Last(output, "screen"));
         }
 
+        // Rule: with nothing placed, Save takes the content root's children (here the vase that
+        // Clear All hid), and with no content at all the scene scan, which skips the editor's own
+        // camera, light and ground.
+        [Fact]
+        public void SaveFallsBackToContentThenToTheSceneScan()
+        {
+            string game = HostRun.NewGameDir();
+
+            EditIn(game, new[] { "type my_level => empty", "gui Save" }.Concat(PlaceVase).Concat(new[] { "gui Clear All", "type empty => cleared", "gui Save" }).ToArray());
+
+            static string[] ObjectLines(string file) => File.ReadAllLines(file).Where(l => l.Length > 0 && !l.StartsWith("REPO2") && !l.StartsWith("L")).ToArray();
+            Assert.Empty(ObjectLines(Levels(game, "empty.repo")));
+            Assert.Single(ObjectLines(Levels(game, "cleared.repo")));
+        }
     }
 }
