@@ -392,6 +392,21 @@ namespace REPOLevelEditor.Tests
             Assert.Contains("label \"Active level: level.repo\"", Last(output, "screen"));
         }
 
+        // Rule: Load skips a prefab this install lacks and builds the rest of the file.
+        [Fact]
+        public void LoadSkipsAMissingPrefab()
+        {
+            string game = HostRun.NewGameDir();
+            Directory.CreateDirectory(HostRun.LevelsDir(game));
+            File.WriteAllText(Levels(game, "mixed.repo"), "{\"objects\":[{\"prefabName\":\"Module - Nowhere\",\"px\":4},{\"prefabName\":\"" + Lib + "\",\"pz\":3}]}");
+
+            string output = EditIn(game, "type my_level => mixed", "gui Load", "scene", "screen");
+
+            At(Objects(Last(output, "scene"), LibClone).Single(), 0, 0, 3);
+            Assert.DoesNotContain("Module - Nowhere", Last(output, "scene"));
+            Assert.Contains($"box \"Loaded: {HostRun.LevelsDir(game)}/mixed.repo (2 objs)\" {Ok}", Last(output, "screen"));
+        }
+
         // Rule: with nothing placed, Save takes the content root's children (here the vase that
         // Clear All hid), and with no content at all the scene scan, which skips the editor's own
         // camera, light and ground.

@@ -229,5 +229,19 @@ namespace REPOLevelEditor.Tests
             Assert.Equal(1, Play.Count(Play.Part(output, "run", 2) + Play.Part(output, "wait 3", 3), "Loaded custom level: saved.repo"));
         }
 
+        [Fact]
+        public void ClientPlaySideBuildsFromTheLevelSharedInTheRoom()
+        {
+            string shared = Play.Level(Play.O("Start Room - Manor Hall", 0f, 0f), Play.O("Module - Manor - N - Library", 0f, 7.5f));
+            string game = Play.NewGame(NoPrompt, ("a.repo", shared));
+
+            // The host shares a.repo, then saves a different a.repo locally; as a client the room's copy wins.
+            string output = HostRun.Run(game, "room create", "multiplayer", "menu lobby", "press Select Repo Level", "press a.repo",
+                "key F9", "frames 3", "gui Valuables", "gui Valuable Vase", "click 960 540", "type my_level => a", "gui Save .repo", "key F9", "frames 3",
+                "room leave", "room join", "run", "wait 2", "level");
+
+            Assert.Contains("Loaded custom level: a.repo (2 objects, 2 modules)", output);
+            Play.Has(Play.Part(output, "level"), "modules: 2\n", "Module - Manor - N - Library [Normal]", "props: 0\n");
+        }
     }
 }
