@@ -20,7 +20,6 @@ public class RunManager : MonoBehaviour
     public Level levelArena;
     /// <summary>The level asked for next; null lets SetRunLevel pick one.</summary>
     public Level levelNext;
-    public int levelsCompleted;
 
     void Awake() { instance = this; }
 

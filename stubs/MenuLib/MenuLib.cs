@@ -84,7 +84,6 @@ namespace MenuLib.MonoBehaviors
         public enum PresetSide { Left, Right }
         public string headerText;
         public PresetSide presetSide;
-        public RectTransform menuPage => (RectTransform)transform;
         Transform scrollView;
 
         public void AddElement(MenuAPI.BuilderDelegate builder) => builder(transform);

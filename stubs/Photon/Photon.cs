@@ -1,8 +1,7 @@
-// Stand-in for Photon PUN, Realtime and Voice: one room in this process (created as master client,
-// joined as a client, or left), its custom properties (a merge where a null value removes a key),
-// room objects that take a view ID from a pool bounded by the writable PhotonNetwork.MAX_VIEW_IDS,
-// PhotonView.RPC invoking the named method on the view's components, and Voice's Recorder with the
-// settings the plugin drives.
+// Stand-in for Photon PUN and Realtime: one room in this process (created as master client, joined
+// as a client, or left), its custom properties (a merge where a null value removes a key), room
+// objects that take a view ID from a pool bounded by the writable PhotonNetwork.MAX_VIEW_IDS, and
+// PhotonView.RPC invoking the named method on the view's components.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,7 +30,6 @@ namespace Photon.Realtime
     public class Player
     {
         public int ActorNumber { get; internal set; }
-        public string NickName { get; set; } = "";
         public bool IsLocal { get; internal set; }
     }
 
@@ -73,7 +71,6 @@ namespace Photon.Pun
         public static Room CurrentRoom { get; private set; }
         public static bool InRoom => CurrentRoom != null;
         public static bool IsMasterClient { get; private set; }
-        public static bool OfflineMode { get; set; }
         public static Player LocalPlayer { get; } = new Player { ActorNumber = 1, IsLocal = true };
 
         /// <summary>Creates the room and enters it as its master client.</summary>

@@ -23,7 +23,6 @@ namespace UnityEngine
         public Vector2 mousePosition { get; set; }
         public Vector2 delta { get; set; }
         public int button { get; set; }
-        public KeyCode keyCode { get; set; }
         public void Use() { type = EventType.Used; }
     }
 
@@ -94,7 +93,6 @@ namespace UnityEngine
     {
         static int nextId = 1;
         public static int hotControl { get; set; }
-        public static int keyboardControl { get; set; }
         public static int GetControlID(FocusType focus) => nextId++;
     }
 
@@ -192,15 +190,12 @@ namespace UnityEngine
         public static bool enabled { get; set; } = true;
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static int depth { get; set; }
         static string focusedControl = "", nextControlName = "";
 
         public delegate void WindowFunction(int id);
 
         public static string GetNameOfFocusedControl() => focusedControl;
-        public static void SetNextControlName(string name) { nextControlName = name; }
-        public static void FocusControl(string name) { focusedControl = name ?? ""; }
 
         public static void Box(Rect position, string text) => Box(position, text, skin.box);
         public static void Box(Rect position, string text, GUIStyle style) => GUIRecord.AddBox(text, style, position);
@@ -256,9 +251,7 @@ namespace UnityEngine
     {
         public static GUILayoutOption Width(float w) => new GUILayoutOption("width", w);
         public static GUILayoutOption Height(float h) => new GUILayoutOption("height", h);
-        public static GUILayoutOption MinWidth(float w) => new GUILayoutOption("minWidth", w);
         public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("expandWidth", expand ? 1f : 0f);
-        public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption("expandHeight", expand ? 1f : 0f);
 
         public static void Label(string text, params GUILayoutOption[] options) => GUIRecord.Add("label", text);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUIRecord.Add("label", text);
@@ -270,19 +263,7 @@ namespace UnityEngine
         public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => GUIRecord.Typed(text);
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUIRecord.Clicked("toggle", text, null, value) ? !value : value;
         public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => Toggle(value, text, options);
-        public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options)
-        {
-            int result = selected;
-            GUIRecord.Add("toolbar", null);
-            GUIRecord.depth++;
-            for (int i = 0; i < texts.Length; i++)
-                if (GUIRecord.Clicked(i == selected ? "tab*" : "tab", texts[i])) result = i;
-            GUIRecord.depth--;
-            return result;
-        }
-        public static int Toolbar(int selected, string[] texts, GUIStyle style, params GUILayoutOption[] options) => Toolbar(selected, texts, options);
         public static void Space(float pixels) { }
-        public static void FlexibleSpace() { }
 
         public static void BeginArea(Rect screenRect) { GUIRecord.Add("area", null, screenRect); GUIRecord.depth++; }
         public static void EndArea() => GUIRecord.depth--;

@@ -10,8 +10,6 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
-
     public class Object
     {
         static int nextId = 1;
@@ -23,7 +21,6 @@ namespace UnityEngine
         public Object() { Live.Add(this); }
 
         public virtual string name { get => objName; set => objName = value; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => id;
 
         public static bool operator ==(Object a, Object b)
@@ -46,7 +43,6 @@ namespace UnityEngine
             else Engine.StartRoutine(null, DestroyLater(obj, t));
         }
         static IEnumerator DestroyLater(Object obj, float t) { yield return new WaitForSeconds(t); Destroy(obj); }
-        public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
 
         public static void DontDestroyOnLoad(Object target)
         {
@@ -206,7 +202,6 @@ namespace UnityEngine
                     Engine.SendMessage(this, value ? "OnEnable" : "OnDisable");
             }
         }
-        public bool isActiveAndEnabled => enabled && gameObject != null && gameObject.activeInHierarchy;
     }
 
     public class Coroutine
@@ -223,11 +218,8 @@ namespace UnityEngine
         internal bool awoken, started;
 
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartRoutine(this, routine);
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopAllCoroutines() { foreach (Coroutine c in Engine.Routines.Where(r => r.owner == this)) c.done = true; }
         public void Invoke(string methodName, float time) => Engine.StartRoutine(this, InvokeLater(methodName, time));
         IEnumerator InvokeLater(string methodName, float time) { yield return new WaitForSeconds(time); Engine.SendMessage(this, methodName); }
-        public static void print(object message) => Debug.Log(message);
     }
 
     public static class Debug

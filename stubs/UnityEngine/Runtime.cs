@@ -32,7 +32,6 @@ namespace UnityEngine
         public static Vector3 mousePosition { get; set; } = new Vector3(960f, 540f, 0f);
         public static float scrollDelta;
         static Vector3 mouseDelta;
-        public static Vector2 mouseScrollDelta => new Vector2(0f, scrollDelta);
 
         /// <summary>Presses a key (or mouse button, Mouse0 to Mouse2) from the next frame on.</summary>
         public static void Press(KeyCode k) { queuedDown.Add(k); }
@@ -51,11 +50,8 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode k) => Held.Contains(k);
         public static bool GetKeyDown(KeyCode k) => down.Contains(k);
-        public static bool GetKeyUp(KeyCode k) => up.Contains(k);
         public static bool GetMouseButton(int b) => Held.Contains(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonDown(int b) => down.Contains(KeyCode.Mouse0 + b);
-        public static bool GetMouseButtonUp(int b) => up.Contains(KeyCode.Mouse0 + b);
-        public static bool anyKeyDown => down.Count > 0;
 
         /// <summary>Mouse X / Mouse Y: pixels moved this frame scaled as Unity's default 0.1 sensitivity; the wheel in notches.</summary>
         public static float GetAxis(string name)
@@ -117,22 +113,13 @@ namespace UnityEngine
     {
         public int width { get; protected set; }
         public int height { get; protected set; }
-        public FilterMode filterMode { get; set; }
-        public TextureWrapMode wrapMode { get; set; }
     }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp }
-    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
 
     public class Texture2D : Texture
     {
         Color[] pixels;
         public Texture2D(int width, int height) { this.width = width; this.height = height; pixels = new Color[width * height]; }
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        public void SetPixels(Color[] colors) { Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length)); }
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         public void Apply() { }
     }
 
@@ -149,15 +136,12 @@ namespace UnityEngine
         public Vector2 mainTextureScale { get; set; } = Vector2.one;
         public Material(Shader shader) { this.shader = shader; name = shader?.name; }
         public Material(Material source) { shader = source.shader; color = source.color; mainTexture = source.mainTexture; name = source.name; }
-        public void SetColor(string prop, Color c) { if (prop == "_Color") color = c; }
-        public void SetFloat(string prop, float value) { }
     }
 
     public class Renderer : Component
     {
         Material mat;
         public bool enabled { get; set; } = true;
-        public Material sharedMaterial { get => mat; set => mat = value; }
         /// <summary>As in Unity, reading material gives this renderer its own copy.</summary>
         public Material material
         {
@@ -165,8 +149,6 @@ namespace UnityEngine
             set { mat = value; ownsMaterial = true; }
         }
         bool ownsMaterial;
-        public Material[] materials { get => mat == null ? new Material[0] : new[] { material }; set => material = value.FirstOrDefault(); }
-        public Bounds bounds => new Bounds(transform.position, transform.lossyScale);
     }
     public class MeshRenderer : Renderer { }
     public class MeshFilter : Component { }
@@ -174,9 +156,7 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
         internal virtual bool Raycast(Ray ray, out float distance, out Vector3 normal) { distance = 0f; normal = Vector3.up; return false; }
-        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
         // Tests the ray in the collider's local space, where the shape is axis-aligned.
         protected bool LocalRay(Ray ray, Func<Vector3, Vector3, (bool hit, float t, Vector3 n)> test, out float distance, out Vector3 normal)
@@ -197,7 +177,6 @@ namespace UnityEngine
     {
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
-        public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.Scale(size, transform.lossyScale));
         internal override bool Raycast(Ray ray, out float distance, out Vector3 normal) => LocalRay(ray, (o, d) =>
         {
             Vector3 min = center - size * 0.5f, max = center + size * 0.5f;
@@ -249,8 +228,6 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
     }
     public class Joint : Component { }
 
@@ -289,15 +266,12 @@ namespace UnityEngine
         }
     }
 
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-
     public class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public float depth { get; set; }
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; }
         public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.CompareTag("MainCamera")) ?? FindObjectsOfType<Camera>().FirstOrDefault();
 
@@ -309,26 +283,15 @@ namespace UnityEngine
             Vector3 dir = transform.rotation * new Vector3(nx, ny, 1f);
             return new Ray(transform.position, dir);
         }
-
-        public Vector3 WorldToScreenPoint(Vector3 world)
-        {
-            Vector3 v = Quaternion.Inverse(transform.rotation) * (world - transform.position);
-            float tan = (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            float aspect = (float)Screen.width / Screen.height;
-            if (Math.Abs(v.z) < 1e-6f) return new Vector3(0f, 0f, v.z);
-            return new Vector3((v.x / (v.z * tan * aspect) + 1f) * 0.5f * Screen.width, (v.y / (v.z * tan) + 1f) * 0.5f * Screen.height, v.z);
-        }
     }
 
     public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
     public class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
         public Color color { get; set; } = Color.white;
-        public LightShadows shadows { get; set; }
     }
 
     public class AudioListener : Behaviour { }
@@ -348,7 +311,6 @@ namespace UnityEngine
     public static class Random
     {
         static System.Random rng = new System.Random();
-        public static void InitState(int seed) { rng = new System.Random(seed); }
         public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
         public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
         public static float value => (float)rng.NextDouble();

@@ -18,8 +18,6 @@ namespace UnityEngine
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
-        public int GetSiblingIndex() => parentRef != null ? parentRef.children.IndexOf(this) : 0;
-        public void SetAsLastSibling() { if (parentRef != null) { parentRef.children.Remove(this); parentRef.children.Add(this); } }
 
         public bool IsChildOf(Transform p)
         {
@@ -71,7 +69,6 @@ namespace UnityEngine
             set => localRotation = parentRef == null ? value : Quaternion.Inverse(parentRef.rotation) * value;
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => parentRef == null ? localScale : Vector3.Scale(parentRef.lossyScale, localScale);
 
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
@@ -90,7 +87,6 @@ namespace UnityEngine
             return new Vector3(Div(v.x, localScale.x), Div(v.y, localScale.y), Div(v.z, localScale.z));
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public void Rotate(float x, float y, float z) => localRotation = localRotation * Quaternion.Euler(x, y, z);
         public void Rotate(Vector3 axis, float angle, Space space = Space.Self)
@@ -98,9 +94,6 @@ namespace UnityEngine
             if (space == Space.Self) localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
             else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
         }
-        public void Translate(Vector3 d) => position += rotation * d;
-        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
-        public void LookAt(Transform target) => LookAt(target.position);
     }
 
     public enum Space { World, Self }
