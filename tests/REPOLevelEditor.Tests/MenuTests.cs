@@ -3,7 +3,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using BepInEx.Logging;
@@ -81,8 +80,6 @@ namespace REPOLevelEditor.Tests
     /// <summary>The chunk rules called directly, with the stand-in room in this process.</summary>
     public class SharedLevelChunkTests
     {
-        static readonly MethodInfo Shared = typeof(CustomLevelLoader).GetMethod("GetSharedLevelData", BindingFlags.NonPublic | BindingFlags.Static);
-
         public SharedLevelChunkTests() { REPOLevelEditorPlugin.Log ??= new ManualLogSource("test"); }
 
         // As Photon sends them to the other players: each string in UTF-8.
@@ -112,10 +109,10 @@ namespace REPOLevelEditor.Tests
                 Assert.Equal(3, sent.Length);
                 Assert.All(sent, c => Assert.InRange(Encoding.UTF8.GetByteCount(c), 1, 28000));
                 Assert.Equal(payload, string.Concat(sent));
-                Assert.Equal(payload, Shared.Invoke(null, null));
+                Assert.Equal(payload, CustomLevelLoader.GetSharedLevelData());
 
                 REPOLevelEditorPlugin.SyncRepoLevelData("short");
-                Assert.Equal("short", Shared.Invoke(null, null));
+                Assert.Equal("short", CustomLevelLoader.GetSharedLevelData());
                 Assert.False(PhotonNetwork.CurrentRoom.CustomProperties.ContainsKey("repo_data_1"));
                 Assert.False(PhotonNetwork.CurrentRoom.CustomProperties.ContainsKey("repo_data_2"));
                 Assert.Equal("long.repo", PhotonNetwork.CurrentRoom.CustomProperties["repo_level"]);
