@@ -68,8 +68,6 @@ namespace Host
             }
         }
 
-        static Vector2 GuiPoint(float x, float y) => new Vector2(x, y);
-
         public void Execute(string line)
         {
             int hash = line.IndexOf('#');
@@ -100,15 +98,15 @@ namespace Host
                         Frames(1);
                         break;
                     case "guidrag":
-                        GUIRecord.PendingEvents.Enqueue(new Event { type = EventType.MouseDown, mousePosition = GuiPoint(F(1), F(2)) });
-                        GUIRecord.PendingEvents.Enqueue(new Event { type = EventType.MouseDrag, mousePosition = GuiPoint(F(3), F(4)), delta = new Vector2(F(3) - F(1), F(4) - F(2)) });
-                        GUIRecord.PendingEvents.Enqueue(new Event { type = EventType.MouseUp, mousePosition = GuiPoint(F(3), F(4)) });
+                        GUIRecord.PendingEvents.Enqueue(new Event { type = EventType.MouseDown, mousePosition = new Vector2(F(1), F(2)) });
+                        GUIRecord.PendingEvents.Enqueue(new Event { type = EventType.MouseDrag, mousePosition = new Vector2(F(3), F(4)), delta = new Vector2(F(3) - F(1), F(4) - F(2)) });
+                        GUIRecord.PendingEvents.Enqueue(new Event { type = EventType.MouseUp, mousePosition = new Vector2(F(3), F(4)) });
                         Frames(3);
                         break;
                     case "mouse": Input.mousePosition = new Vector3(F(1), F(2), 0f); Frames(1); break;
                     case "click":
                         if (w.Length >= 3) { Input.mousePosition = new Vector3(F(1), F(2), 0f); Frames(1); }
-                        Vector2 gp = GuiPoint(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
+                        Vector2 gp = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
                         GUIRecord.PendingEvents.Enqueue(new Event { type = EventType.MouseDown, mousePosition = gp });
                         Input.Press(KeyCode.Mouse0); Frames(1);
                         GUIRecord.PendingEvents.Enqueue(new Event { type = EventType.MouseUp, mousePosition = gp });
