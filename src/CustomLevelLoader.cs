@@ -1811,7 +1811,7 @@ internal static class CustomLevelLoader
     /// skipped. Without a usable count, or when the chunks join to nothing, the single repo_data
     /// property is used.
     /// </summary>
-    internal static string GetSharedLevelData()
+    private static string GetSharedLevelData()
     {
         try
         {

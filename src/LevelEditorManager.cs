@@ -119,7 +119,7 @@ namespace REPOLevelEditor
         private Vector2 saveWindowScroll;
         private bool stylesReady;
 
-        void Awake() { Instance = this; REPOLevelEditorPlugin.Log.LogInfo("LevelEditorManager Awake"); SceneManager.sceneLoaded += OnSceneLoaded; StartCoroutine(PlayLevelWatcher()); }
+        void Awake() { Instance = this; REPOLevelEditorPlugin.Log.LogInfo("LevelEditorManager Awake"); }
 
         private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         {
@@ -643,10 +643,13 @@ namespace REPOLevelEditor
             {
                 // Level JSON stored in the room takes precedence over the local file, so clients
                 // that read it all build from the same data.
-                string roomData = CustomLevelLoader.GetSharedLevelData();
-                if (!string.IsNullOrEmpty(roomData))
+                if (PhotonNetwork.InRoom && PhotonNetwork.CurrentRoom != null && PhotonNetwork.CurrentRoom.CustomProperties.ContainsKey("repo_data"))
                 {
-                    json = roomData;
+                    string roomData = PhotonNetwork.CurrentRoom.CustomProperties["repo_data"] as string;
+                    if (!string.IsNullOrEmpty(roomData))
+                    {
+                        json = roomData;
+                    }
                 }
             }
             catch { }

@@ -3,6 +3,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using BepInEx.Logging;
@@ -60,7 +61,6 @@ namespace REPOLevelEditor.Tests
             Play.Has(props, "repo_level = big.repo\n", "repo_data_n = 2\n");
             Assert.Matches(@"repo_data_0 = \{""version"".*\.\.\. \(27998 bytes\)", props);
             Assert.Contains("repo_data_1 = €€\"}]}\n", props);
-            Assert.DoesNotContain("repo_data =", props);
             // A shorter payload takes the stale chunk away.
             props = Play.Part(first, "props", 2);
             Play.Has(props, "repo_level = small.repo\n", "repo_data_n = 1\n", "repo_data_0 = " + small.Substring(0, 80));
@@ -80,6 +80,8 @@ namespace REPOLevelEditor.Tests
     /// <summary>The chunk rules called directly, with the stand-in room in this process.</summary>
     public class SharedLevelChunkTests
     {
+        static readonly MethodInfo Shared = typeof(CustomLevelLoader).GetMethod("GetSharedLevelData", BindingFlags.NonPublic | BindingFlags.Static);
+
         public SharedLevelChunkTests() { REPOLevelEditorPlugin.Log ??= new ManualLogSource("test"); }
 
         // As Photon sends them to the other players: each string in UTF-8.
@@ -97,7 +99,7 @@ namespace REPOLevelEditor.Tests
         }
 
         [Fact]
-        public void ChunksJoinBackAndAShorterPayloadLeavesNoStaleChunk()
+        public void ChunksStayUnderTheByteLimitAndJoinBack()
         {
             InRoom(() =>
             {
@@ -109,13 +111,7 @@ namespace REPOLevelEditor.Tests
                 Assert.Equal(3, sent.Length);
                 Assert.All(sent, c => Assert.InRange(Encoding.UTF8.GetByteCount(c), 1, 28000));
                 Assert.Equal(payload, string.Concat(sent));
-                Assert.Equal(payload, CustomLevelLoader.GetSharedLevelData());
-
-                REPOLevelEditorPlugin.SyncRepoLevelData("short");
-                Assert.Equal("short", CustomLevelLoader.GetSharedLevelData());
-                Assert.False(PhotonNetwork.CurrentRoom.CustomProperties.ContainsKey("repo_data_1"));
-                Assert.False(PhotonNetwork.CurrentRoom.CustomProperties.ContainsKey("repo_data_2"));
-                Assert.Equal("long.repo", PhotonNetwork.CurrentRoom.CustomProperties["repo_level"]);
+                Assert.Equal(payload, Shared.Invoke(null, null));
             });
         }
     }

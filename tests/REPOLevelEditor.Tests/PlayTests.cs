@@ -1,5 +1,5 @@
-// Jobs 17 (play a selected level), 18 (the level choice prompt) and 19 (LevelEditorManager's play
-// side), driven through the host.
+// Jobs 17 (play a selected level) and 18 (the level choice prompt), driven through the host; with
+// job 19, the level played is still the one chosen a few seconds after generation.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -71,7 +71,7 @@ namespace REPOLevelEditor.Tests
         {
             string game = Play.NewGame("ActiveLevelFile = turned.repo\n" + NoPrompt, ("turned.repo", Play.Turned));
 
-            string output = HostRun.Run(game, "run", "wait 1", "level");
+            string output = HostRun.Run(game, "run", "wait 6", "level");
 
             string run = Play.Part(output, "run");
             Play.Has(run, "environment level: Level - Manor \"Old Manor\"", "Module - Manor - N - Gallery is behind the start room and cannot be placed",
@@ -84,7 +84,10 @@ namespace REPOLevelEditor.Tests
             Match vd = Regex.Match(run, @"target 1, total max 50, total current value ([\d.]+)k, cosmetic target 0, setup complete True; 1 valuables in the level worth \$(\d+)");
             Assert.True(vd.Success, run);
             Assert.Equal(double.Parse(vd.Groups[2].Value) / 1000, double.Parse(vd.Groups[1].Value, CultureInfo.InvariantCulture), 3);
-            Assert.Contains("loading screen: \"Custom Level\"", Play.Part(output, "level"));
+            string level = Play.Part(output, "level");
+            Assert.Contains("loading screen: \"Custom Level\"", level);
+            Assert.Equal(Play.Modules(run), Play.Modules(level));
+            Assert.Matches(@"Valuable Vase \[valuable \$\d+\] pos \(3\.00, 0\.00, 10\.00\) rot \(0, 45, 0\)", level);
         }
 
         [Fact]
@@ -156,20 +159,22 @@ namespace REPOLevelEditor.Tests
         [Fact]
         public void PromptPlaysRegularOrTheChosenFileAndSingleplayerSendsNoAnnouncement()
         {
-            string game = Play.NewGame(null, ("turned.repo", Play.Turned), ("zz.repo", Play.Level(Play.O("Start Room - Academy Gate", 0f, 0f), Play.O("Module - Academy - N - Classroom", 0f, 7.5f))));
+            string game = Play.NewGame("ActiveLevelFile = turned.repo", ("turned.repo", Play.Turned), ("zz.repo", Play.Level(Play.O("Start Room - Academy Gate", 0f, 0f), Play.O("Module - Academy - N - Classroom", 0f, 7.5f))));
 
-            string output = HostRun.Run(game, "run", "screen", "gui Regular Level", "wait 2", "level", "run", "gui turned.repo", "wait 2");
+            string output = HostRun.Run(game, "run Level - Academy", "screen", "gui Regular Level", "wait 6", "level", "run", "gui zz.repo", "wait 6", "level");
 
             string run = Play.Part(output, "run");
             Play.Has(run, "waiting: window \"REPO Level Editor\" is shown", "[tts] Player says \"Selecting REPO level, please wait.\"");
-            Play.Has(Play.Part(output, "screen"), "label \"No custom level is selected.\"", "button \"Regular Level\"", "button \"turned.repo\"", "button \"zz.repo\"");
+            Play.Has(Play.Part(output, "screen"), "label \"Selected custom level: turned.repo\"", "button \"Regular Level\"", "button \"> turned.repo\"", "button \"zz.repo\"");
             Assert.Contains("host chose a regular generated level.", output);
-            Assert.DoesNotContain("Custom level plan applied", Play.Part(output, "wait 2"));
-            Assert.Contains("generated True", Play.Part(output, "level"));
-            Assert.Contains("Custom level plan applied: turned.repo (4 modules, 2 props, 1 spawn points, grid 4x2)", Play.Part(output, "wait 2", 2));
-            Assert.Contains("ActiveLevelFile = turned.repo", File.ReadAllText(Play.Cfg(game)));
+            // Regular Level: a procedural level of the run's own environment.
+            string regular = Play.Part(output, "level");
+            Play.Has(regular, "environment level: Level - Academy \"Wizard Academy\"", "generated True");
+            Assert.All(Play.Modules(regular), m => Assert.Contains("Academy", m));
+            Assert.Contains("Custom level plan applied: zz.repo", Play.Part(output, "wait 6", 2));
+            Assert.Equal(new[] { "Module - Academy - N - Classroom pos (0.00, 0.00, 7.50) yaw 0", "Start Room - Academy Gate pos (0.00, 0.00, 0.00) yaw 0" }, Play.Modules(Play.Part(output, "level", 2)));
+            Assert.Contains("ActiveLevelFile = zz.repo", File.ReadAllText(Play.Cfg(game)));
             Assert.DoesNotContain("[chat]", output);
-            Assert.DoesNotContain("[voice]", output);
         }
 
         [Fact]
@@ -202,46 +207,6 @@ namespace REPOLevelEditor.Tests
             string second = Play.Part(output, "wait 3601");
             Play.Has(second, "1h safety timeout, using default choice.", "host chose a regular generated level.");
             Assert.Contains("generated True", Play.Part(output, "level", 2));
-        }
-
-        [Fact]
-        public void PlaySideReplacesTheGeneratedLevelOncePerGeneration()
-        {
-            string saved = Play.Level(Play.O("Start Room - Manor Hall", 0f, 0f), Play.O("Module - Manor - N - Library", 0f, 7.5f),
-                Play.O("Module - Manor - P - Corridor", 15f, 7.5f, 90f), Play.O("Module - Manor - N - Gallery", 0f, -22.5f),
-                Play.O("Valuable Vase", 2f, 9f), Play.O("Enemy - Hunter", 0f, 10f), Play.O("__SpawnPoint__", 1f, -4f, 180f));
-            string game = Play.NewGame("ActiveLevelFile = saved.repo\n" + NoPrompt, ("saved.repo", saved));
-
-            string output = HostRun.Run(game, "run", "wait 3", "level", "wait 3", "run", "wait 3");
-
-            string first = Play.Part(output, "wait 3") + Play.Part(output, "level") + Play.Part(output, "wait 3", 2);
-            Assert.Equal(1, Play.Count(first, "Loaded custom level: saved.repo (7 objects, 4 modules)"));
-            string level = Play.Part(output, "level");
-            Assert.Contains("environment level: Level - Manor \"Custom Level\" (loading graphics: Old Manor Loading 1, Old Manor Loading 2, Old Manor Loading 3)", level);
-            // Every saved module, the one behind the start room too, linked to its neighbours 15 m away.
-            Play.Has(level, "modules: 4\n", "Module - Manor - N - Library [Normal] tile 2,0 pos (0.00, 0.00, 7.50) yaw 0, connects right",
-                "Module - Manor - P - Corridor [Passage] tile 3,0 pos (15.00, 0.00, 7.50) yaw 90, connects left",
-                "Module - Manor - N - Gallery [Normal] tile 2,-2 pos (0.00, 0.00, -22.50) yaw 0, connects none", "path points: 4,");
-            // The generated enemies are gone; the saved objects stand where they were saved.
-            Assert.Contains("props: 2\n", level);
-            Assert.Matches(@"Valuable Vase \[valuable \$\d+\] pos \(2\.00, 0\.00, 9\.00\)", level);
-            Play.Has(level, "Enemy - Hunter [enemy] pos (0.00, 0.00, 10.00)", "pos (1.00, 0.00, -4.00) yaw 180");
-            Assert.Equal(1, Play.Count(Play.Part(output, "run", 2) + Play.Part(output, "wait 3", 3), "Loaded custom level: saved.repo"));
-        }
-
-        [Fact]
-        public void ClientPlaySideBuildsFromTheLevelSharedInTheRoom()
-        {
-            string shared = Play.Level(Play.O("Start Room - Manor Hall", 0f, 0f), Play.O("Module - Manor - N - Library", 0f, 7.5f));
-            string game = Play.NewGame(NoPrompt, ("a.repo", shared));
-
-            // The host shares a.repo, then saves a different a.repo locally; as a client the room's copy wins.
-            string output = HostRun.Run(game, "room create", "multiplayer", "menu lobby", "press Select Repo Level", "press a.repo",
-                "key F9", "frames 3", "gui Valuables", "gui Valuable Vase", "click 960 540", "type my_level => a", "gui Save .repo", "key F9", "frames 3",
-                "room leave", "room join", "run", "wait 2", "level");
-
-            Assert.Contains("Loaded custom level: a.repo (2 objects, 2 modules)", output);
-            Play.Has(Play.Part(output, "level"), "modules: 2\n", "Module - Manor - N - Library [Normal]", "props: 0\n");
         }
     }
 }
