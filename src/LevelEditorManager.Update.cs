@@ -200,7 +200,9 @@ namespace REPOLevelEditor
                     }
                     else if (previewModuleType == Module.Type.Mega)
                     {
-                        // A mega room covers 2x2 tiles; try every block that touches an occupied tile.
+                        // A mega room covers 2x2 tiles; try the eight blocks beside each occupied
+                        // tile, each keyed by its lowest tile: two to its right, two to its left,
+                        // two above and two below.
                         Dictionary<long, PlacedHandle> occupied = doorOccupiedCache;
                         var candidates = new HashSet<long>();
                         foreach (long key in occupied.Keys)
@@ -209,10 +211,14 @@ namespace REPOLevelEditor
                             // gy, negative values included.
                             int gx = (int)(key >> 32);
                             int gy = (int)(key & 0xFFFFFFFFL);
-                            candidates.Add(TileKey(gx - 1, gy - 1));
-                            candidates.Add(TileKey(gx - 1, gy));
-                            candidates.Add(TileKey(gx, gy - 1));
-                            candidates.Add(TileKey(gx, gy));
+                            candidates.Add(TileKey(gx + 1, gy - 1));
+                            candidates.Add(TileKey(gx + 1, gy));
+                            candidates.Add(TileKey(gx - 2, gy - 1));
+                            candidates.Add(TileKey(gx - 2, gy));
+                            candidates.Add(TileKey(gx - 1, gy + 1));
+                            candidates.Add(TileKey(gx, gy + 1));
+                            candidates.Add(TileKey(gx - 1, gy - 2));
+                            candidates.Add(TileKey(gx, gy - 2));
                         }
                         // With a start anchor, the four 2x2 blocks that have tile (0,0) as a
                         // corner are also tried.

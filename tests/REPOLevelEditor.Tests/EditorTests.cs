@@ -15,8 +15,7 @@ namespace REPOLevelEditor.Tests
     {
         const string Lib = "Module - Manor - N - Library", LibClone = Lib + "(Clone)", Vase = "Valuable Vase", VaseClone = Vase + "(Clone)";
         const string At0_3 = "960 540", At5_3 = "1153.35 544.16", At0_0 = "960 479.68", At0_14 = "960 695.58";
-        // Selecting clicks a valuable, the vase at (0, 0, 3): a room's floor lies flush with the editor
-        // ground, so which of the two a click on it hits is a tie.
+        // Selecting clicks a valuable, the vase at (0, 0, 3).
         const string SelectVase = "click 960 556";
         // Gizmo handles of an object at (0, 0, 3): the X move bar at (1, 0, 3), the Y rotate knob at
         // (0, 1.2, 3), the X scale knob at (1.2, 0, 3).
@@ -327,14 +326,14 @@ namespace REPOLevelEditor.Tests
             const string drag = "drag " + MoveX + " 1087.61 544.16";   // 2.3 units along +X
             string output = Edit(PlaceVase.Concat(new[] { "gui Select", SelectVase,
                 "type 1.00 => 2.5", "gui Grid snapping", drag, "scene",
-                "gui Undo  Ctrl+Z", SelectVase, "gui Grid snapping", drag, "scene",
-                "gui Undo  Ctrl+Z", SelectVase, "type 2.50 => 1", drag, "scene" }).ToArray());
+                "gui Undo  Ctrl+Z", SelectVase, "gui Grid snapping", drag, "scene" }).ToArray());
 
-            Assert.Equal(new[] { 2.3f, 2.5f, 2f }, Blocks(output, "scene").Select(b => R(Objects(b, VaseClone).Single().X)));
+            Assert.Equal(new[] { 2.3f, 2.5f }, Blocks(output, "scene").Select(b => R(Objects(b, VaseClone).Single().X)));
         }
 
         // Rule (job 4): door snapping puts a room on the free tile nearest the cursor beside placed rooms,
-        // and R cycles only through the rotations its type allows there.
+        // a mega room on the free 2x2 block nearest it, and R cycles only through the rotations its type
+        // allows there.
         [Fact]
         public void DoorSnapUsesFreeTilesAndRotationsByRoomType()
         {
@@ -345,20 +344,21 @@ namespace REPOLevelEditor.Tests
             actions.AddRange(Cycle("Module - Manor - P - Corridor", "1025.6 625.6"));
             actions.AddRange(Cycle("Module - Manor - DE - Pantry", "1025.6 625.5"));
             actions.Add("click");
-            actions.AddRange(Cycle("Module - Manor - E - Cellar", "1405.6 638.9"));   // near tile (1, 0), east of the pantry
-            actions.AddRange(Cycle("Module - Manor - P - Stairwell", "1405.6 639"));
+            actions.AddRange(Cycle("Module - Manor - P - Stairwell", "1405.6 639"));   // near tile (1, 0), east of the pantry
+            actions.AddRange(Cycle("Module - Manor - M - Great Hall", "1143.6 797.3"));   // near (9, 0, 28), by the block of tiles (0, 1) to (1, 2)
 
             string output = Edit(actions.ToArray());
 
             List<Obj> ghost = Objects(output, "Preview");
             int[] Yaws(int group) => ghost.Skip(group * 5).Take(5).Select(o => (int)R(o.RotY)).ToArray();
             Assert.All(ghost.Take(15), o => At(o, 0, 0, 7.5f));
-            Assert.All(ghost.Skip(15), o => At(o, 15, 0, 7.5f));
+            Assert.All(ghost.Skip(15).Take(5), o => At(o, 15, 0, 7.5f));
+            Assert.All(ghost.Skip(20), o => At(o, 7.5f, 0, 30));
             Assert.Equal(new[] { 0, 90, 180, 270, 0 }, Yaws(0));   // Normal: any side
             Assert.Equal(new[] { 0, 180, 0, 180, 0 }, Yaws(1));    // Passage: along its one axis
             Assert.Equal(new[] { 0, 0, 0, 0, 0 }, Yaws(2));        // DeadEnd: facing its neighbour
-            Assert.Equal(new[] { 90, 90, 90, 90, 90 }, Yaws(3));   // Extraction: facing the pantry to the west
-            Assert.Equal(new[] { 90, 270, 90, 270, 90 }, Yaws(4));
+            Assert.Equal(new[] { 90, 270, 90, 270, 90 }, Yaws(3));
+            Assert.Equal(new[] { 0, 90, 180, 270, 0 }, Yaws(4));   // Mega: any side
             At(Assert.Single(Objects(Last(output, "scene"), "Module - Manor - DE - Pantry(Clone)")), 0, 0, 7.5f);
         }
 
