@@ -207,16 +207,17 @@ public static class GameBoot
         return box;
     }
 
-    // A 15 x 15 room with a floor and a path point. The start room lies behind its doorway at the
-    // origin and holds the truck and four player spawn points; other rooms are centred on their
-    // tile and have four valuable volumes.
+    // A 15 x 15 room with a floor and a path point. The floor's top stands a millimetre above y 0,
+    // so a click on a placed room hits the room, not the editor's ground. The start room lies behind
+    // its doorway at the origin and holds the truck and four player spawn points; other rooms are
+    // centred on their tile and have four valuable volumes.
     static PrefabRef Room(string name, Module.Type type)
     {
         if (rooms.TryGetValue(name, out PrefabRef known)) return known;
         GameObject go = Prefab(name);
         go.AddComponent<Module>().type = type;
         float back = type == Module.Type.StartRoom ? -7.5f : 0f;
-        Box(go, new Vector3(0f, -0.1f, back), new Vector3(15f, 0.2f, 15f));
+        Box(go, new Vector3(0f, -0.099f, back), new Vector3(15f, 0.2f, 15f));
         Child(go, "Level Point", new Vector3(0f, 0f, back)).AddComponent<LevelPoint>().Truck = type == Module.Type.StartRoom;
         if (type == Module.Type.StartRoom)
         {

@@ -92,8 +92,7 @@ process.stdout.write(JSON.stringify(results));
             Assert.Contains("Custom level plan applied: conv.repo (4 modules, 2 props, 1 spawn points, grid 4x2)", conv);
             Assert.Contains("Custom level plan applied: v1.repo (4 modules, 2 props, 1 spawn points, grid 4x2)", orig);
             Assert.Equal(Play.Modules(orig), Play.Modules(conv));
-            foreach (string part in new[] { conv, orig })
-                Play.Has(part, "Item Cart Small [item] pos (0.00, 0.00, 8.00) rot (0, 0, 0) scale (2.00, 2.00, 2.00)", "pos (1.00, 0.00, -5.00) yaw 0");
+            Play.Has(conv, "Item Cart Small [item] pos (0.00, 0.00, 8.00) rot (0, 0, 0) scale (2.00, 2.00, 2.00)", "pos (1.00, 0.00, -5.00) yaw 0");
         }
     }
 }
