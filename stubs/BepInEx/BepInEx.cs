@@ -25,9 +25,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public string DependencyGUID { get; }
-        public string MinimumVersion { get; }
-        public BepInDependency(string DependencyGUID, string MinimumVersion) { this.DependencyGUID = DependencyGUID; this.MinimumVersion = MinimumVersion; }
+        public BepInDependency(string DependencyGUID, string MinimumVersion) { }
     }
 
     public static class Paths

@@ -87,7 +87,7 @@ public class Module : MonoBehaviour
     public enum Type { Normal, Passage, DeadEnd, Extraction, StartRoom, Mega, Special }
 
     public Type type;
-    public bool ConnectingTop, ConnectingBottom, ConnectingRight, ConnectingLeft, First;
+    public bool ConnectingTop, ConnectingBottom, ConnectingRight, ConnectingLeft;
     public bool SetupDone;
 
     /// <summary>Which neighbouring tiles (+z, -z, +x, -x in the world) this room opens into.</summary>
@@ -97,7 +97,6 @@ public class Module : MonoBehaviour
         ConnectingBottom = _bottom;
         ConnectingRight = _right;
         ConnectingLeft = _left;
-        First = _first;
         SetupDone = true;
     }
 }
@@ -120,7 +119,6 @@ public class ValuableVolume : MonoBehaviour
 
 public class ValuableObject : MonoBehaviour
 {
-    public ValuableVolume.Type volumeType;
     public float valueMin = 100f, valueMax = 1000f;
     public float dollarValueOriginal, dollarValueCurrent;
     public bool dollarValueSet;
@@ -140,10 +138,7 @@ public class ValuableObject : MonoBehaviour
     }
 }
 
-public class Enemy : MonoBehaviour
-{
-    public int difficulty;
-}
+public class Enemy : MonoBehaviour { }
 
 /// <summary>One enemy kind the director can spawn: the prefabs that make it up.</summary>
 public class EnemySetup : ScriptableObject

@@ -58,8 +58,6 @@ public static class GameBoot
         PlayerAvatar.instance = MakeAvatar("Player", true);
         remoteAvatar = MakeAvatar("Remote Player", false);
 
-        foreach (string scene in new[] { "Main", "Level" })
-            if (!Engine.BuildScenes.Contains(scene)) Engine.BuildScenes.Add(scene);
         Engine.SceneBuilders["Main"] = BuildMainMenu;
         Engine.SceneBuilders["Level"] = BuildLevelScene;
         SceneManager.LoadScene("Main");
@@ -247,7 +245,6 @@ public static class GameBoot
         string[] range = item.Substring(cut + 1).Split('-');
         GameObject go = Prefab(name);
         ValuableObject v = go.AddComponent<ValuableObject>();
-        v.volumeType = size;
         v.valueMin = float.Parse(range[0], CultureInfo.InvariantCulture);
         v.valueMax = float.Parse(range[1], CultureInfo.InvariantCulture);
         Vector3 box = ValuableBoxes[(int)size];
@@ -286,7 +283,6 @@ public static class GameBoot
         avatar.playerName = playerName;
         GameObject voice = Child(go, "Voice", Vector3.zero);
         PlayerVoiceChat chat = voice.AddComponent<PlayerVoiceChat>();
-        chat.playerAvatar = avatar;
         if (local) chat.SetRecorder(voice.AddComponent<Recorder>());
         GameObject speech = Child(voice, "TTS Voice", Vector3.zero);
         speech.AddComponent<AudioSource>();
@@ -300,7 +296,7 @@ public static class GameBoot
 
     static void BuildMainMenu(Scene scene)
     {
-        GameObject cam = new GameObject("Main Menu Camera") { tag = "MainCamera" };
+        GameObject cam = new GameObject("Main Menu Camera");
         cam.AddComponent<Camera>();
         cam.AddComponent<AudioListener>();
         new GameObject("Main Menu");

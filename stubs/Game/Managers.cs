@@ -87,7 +87,6 @@ public class GameDirector : MonoBehaviour
 public static class SemiFunc
 {
     public static bool IsMultiplayer() => GameManager.instance != null && GameManager.instance.gameMode == 1;
-    public static bool IsMasterClient() => IsMultiplayer() && PhotonNetwork.IsMasterClient;
     public static bool IsMasterClientOrSingleplayer() => !IsMultiplayer() || PhotonNetwork.IsMasterClient;
     /// <summary>True while the run plays one of its levels (not the menu, the arena or nothing).</summary>
     public static bool RunIsLevel() => RunManager.instance != null && RunManager.instance.levelCurrent != null && RunManager.instance.levels.Contains(RunManager.instance.levelCurrent);
@@ -128,19 +127,17 @@ public class LoadingUI : MonoBehaviour
 {
     public static LoadingUI instance;
     public TextMeshProUGUI levelNameText;
-    public Sprite[] levelGraphics = new Sprite[3];
     public bool loadingActive;
 
     void Awake() { instance = this; }
 
-    /// <summary>The loading screen for the run's level: its name and its three loading graphics.</summary>
+    /// <summary>The loading screen for the run's level: its name.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LevelAnimationStart()
     {
         Level level = RunManager.instance.levelCurrent;
         loadingActive = true;
         levelNameText.text = level != null ? level.NarrativeName : "";
-        levelGraphics = level != null ? new[] { level.LoadingGraphic01, level.LoadingGraphic02, level.LoadingGraphic03 } : new Sprite[3];
     }
 
     public void StopLoading() { loadingActive = false; }
@@ -150,30 +147,21 @@ public class EnemyDirector : MonoBehaviour
 {
     public static EnemyDirector instance;
     public List<EnemySetup> enemiesDifficulty1 = new List<EnemySetup>(), enemiesDifficulty2 = new List<EnemySetup>(), enemiesDifficulty3 = new List<EnemySetup>();
-    public List<EnemySetup> enemiesSpawned = new List<EnemySetup>();
 
     void Awake() { instance = this; }
 
     /// <summary>One enemy of each difficulty, each at a path point of a room other than the start room.</summary>
     public void SpawnLevelEnemies(LevelGenerator lg)
     {
-        enemiesSpawned.Clear();
         List<LevelPoint> points = lg.LevelPathPoints.Where(p => p != null && !p.Truck).ToList();
         if (points.Count == 0) return;
-        int difficulty = 0;
         foreach (List<EnemySetup> list in new[] { enemiesDifficulty1, enemiesDifficulty2, enemiesDifficulty3 })
         {
-            difficulty++;
             if (list.Count == 0) continue;
             EnemySetup setup = list[Random.Range(0, list.Count)];
             LevelPoint point = points[Random.Range(0, points.Count)];
             foreach (PrefabRef r in setup.spawnObjects)
-            {
-                GameObject go = SemiFunc.SpawnPrefab(r, point.transform.position, Quaternion.Euler(0f, Random.Range(0, 4) * 90f, 0f), lg.EnemyParent.transform);
-                Enemy e = go != null ? go.GetComponent<Enemy>() : null;
-                if (e != null) e.difficulty = difficulty;
-            }
-            enemiesSpawned.Add(setup);
+                SemiFunc.SpawnPrefab(r, point.transform.position, Quaternion.Euler(0f, Random.Range(0, 4) * 90f, 0f), lg.EnemyParent.transform);
         }
     }
 }

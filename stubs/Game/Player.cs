@@ -15,7 +15,6 @@ public class PlayerAvatar : MonoBehaviour
     public string playerName = "Player";
     public PlayerVoiceChat voiceChat;
     public bool isCrouching;
-    public string lastChatMessage;
 
     void Awake() { photonView = GetComponent<PhotonView>(); }
 
@@ -34,7 +33,6 @@ public class PlayerAvatar : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ChatMessageSendRPC(string _message, bool crouching, string _localeCode)
     {
-        lastChatMessage = _message;
         Debug.Log($"[chat] {playerName}: {_message}");
         if (GameDirector.instance != null && GameDirector.instance.currentState == GameDirector.gameState.Main && voiceChat != null && voiceChat.ttsVoice != null)
             voiceChat.ttsVoice.TTSSpeakNow(_message, crouching, _localeCode);
@@ -43,7 +41,6 @@ public class PlayerAvatar : MonoBehaviour
 
 public class PlayerVoiceChat : MonoBehaviour
 {
-    public PlayerAvatar playerAvatar;
     public TTSVoice ttsVoice;
     public bool microphoneEnabled = true;
     private Recorder recorder;
@@ -68,7 +65,6 @@ public class TTSVoice : MonoBehaviour
     public PlayerAvatar playerAvatar;
     public AudioSource audioSource;
     private bool isSpeaking;
-    public string currentText;
     const int Rate = 22050;
 
     void Awake() { audioSource = GetComponent<AudioSource>(); }
@@ -85,7 +81,6 @@ public class TTSVoice : MonoBehaviour
         audioSource.clip = clip;
         audioSource.Play();
         isSpeaking = audioSource.isPlaying;
-        currentText = text;
         Debug.Log($"[tts] {(playerAvatar != null ? playerAvatar.playerName : name)} says \"{text}\" ({clip.length:0.00} s, {locale})");
     }
 

@@ -52,14 +52,13 @@ namespace MenuLib
             var go = new GameObject("Popup Page - " + headerText, typeof(RectTransform));
             REPOPopupPage page = go.AddComponent<REPOPopupPage>();
             page.headerText = headerText;
-            page.presetSide = presetSide;
             return page;
         }
 
+        /// <summary>Shows a popup: its header and text go to the game's log. Its buttons are the user's to press, so neither action runs here.</summary>
         public static void OpenPopup(string header, Color headerColor, string content, Action onLeftClicked, Action onRightClicked = null)
         {
             Debug.Log($"[popup] {header}\n{content}");
-            onLeftClicked?.Invoke();
         }
 
         /// <summary>The buttons of the open menu and pages, topmost page first.</summary>
@@ -83,7 +82,6 @@ namespace MenuLib.MonoBehaviors
     {
         public enum PresetSide { Left, Right }
         public string headerText;
-        public PresetSide presetSide;
         Transform scrollView;
 
         public void AddElement(MenuAPI.BuilderDelegate builder) => builder(transform);

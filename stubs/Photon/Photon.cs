@@ -4,7 +4,6 @@
 // PhotonView.RPC invoking the named method on the view's components.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using UnityEngine;
 
@@ -27,12 +26,6 @@ namespace Photon.Realtime
 
     public class WebFlags { }
 
-    public class Player
-    {
-        public int ActorNumber { get; internal set; }
-        public bool IsLocal { get; internal set; }
-    }
-
     public class Room
     {
         public string Name { get; }
@@ -41,7 +34,6 @@ namespace Photon.Realtime
 
         public bool SetCustomProperties(Hashtable propertiesToSet, Hashtable expectedProperties = null, WebFlags webFlags = null)
         {
-            if (expectedProperties != null && expectedProperties.Any(e => !Equals(CustomProperties[e.Key], e.Value))) return false;
             foreach (KeyValuePair<object, object> p in propertiesToSet)
             {
                 if (p.Value == null) CustomProperties.Remove(p.Key);
@@ -71,7 +63,6 @@ namespace Photon.Pun
         public static Room CurrentRoom { get; private set; }
         public static bool InRoom => CurrentRoom != null;
         public static bool IsMasterClient { get; private set; }
-        public static Player LocalPlayer { get; } = new Player { ActorNumber = 1, IsLocal = true };
 
         /// <summary>Creates the room and enters it as its master client.</summary>
         public static bool CreateRoom(string roomName)
@@ -86,7 +77,6 @@ namespace Photon.Pun
         {
             CurrentRoom = rooms != null && rooms.Name == roomName ? rooms : rooms = new Room(roomName);
             IsMasterClient = false;
-            LocalPlayer.ActorNumber = 2;
             return true;
         }
 
@@ -94,7 +84,6 @@ namespace Photon.Pun
         {
             CurrentRoom = null;
             IsMasterClient = false;
-            LocalPlayer.ActorNumber = 1;
             return true;
         }
 
@@ -149,10 +138,5 @@ namespace Photon.Pun
         }
 
         void OnDestroy() { if (viewId != 0) PhotonNetwork.ReleaseViewID(viewId); }
-    }
-
-    public class MonoBehaviourPun : MonoBehaviour
-    {
-        public PhotonView photonView => GetComponent<PhotonView>();
     }
 }

@@ -16,8 +16,6 @@ namespace Photon.Voice.Unity
         public bool LoopAudioClip { get; set; } = true;
         public bool RecordingEnabled { get; set; }
         public bool TransmitEnabled { get; set; }
-        /// <summary>True while samples went to the room this frame.</summary>
-        public bool IsCurrentlyTransmitting { get; private set; }
         /// <summary>Sample frames of the current clip sent so far.</summary>
         public int FramesSent { get; private set; }
 
@@ -27,7 +25,6 @@ namespace Photon.Voice.Unity
 
         void Update()
         {
-            IsCurrentlyTransmitting = false;
             if (SourceType != InputSourceType.AudioClip || AudioClip == null) { sending = null; return; }
             if (!ReferenceEquals(sending, AudioClip))
             {
@@ -40,7 +37,6 @@ namespace Photon.Voice.Unity
             due += Time.deltaTime * sending.frequency;
             int frames = (int)due;
             due -= frames;
-            IsCurrentlyTransmitting = frames > 0;
             FramesSent += frames;
             position += frames;
             if (position < sending.samples) return;

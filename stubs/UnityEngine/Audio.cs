@@ -38,14 +38,6 @@ namespace UnityEngine
             return true;
         }
 
-        public bool GetData(float[] values, int offsetSamples)
-        {
-            int start = offsetSamples * channels;
-            if (values == null || start < 0 || start >= data.Length) return false;
-            Array.Copy(data, start, values, 0, Math.Min(values.Length, data.Length - start));
-            return true;
-        }
-
         internal float Sample(int frame, int channel) => data[frame * channels + Math.Min(channel, channels - 1)];
     }
 
@@ -55,8 +47,6 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public bool loop { get; set; }
         public bool isPlaying { get; private set; }
-        /// <summary>Playback position in seconds.</summary>
-        public float time { get; private set; }
         int playId;
 
         public void Play()
@@ -71,7 +61,6 @@ namespace UnityEngine
         {
             playId++;
             isPlaying = false;
-            time = 0f;
         }
 
         IEnumerator Playback(int id)
@@ -100,7 +89,6 @@ namespace UnityEngine
                     for (int c = 0; c < ch; c++) buffer[i * ch + c] = clip.Sample(f, c) * volume;
                     position += step;
                 }
-                time = (float)(position / clip.frequency);
                 Filter(buffer, ch);
                 if (ended || id != playId) { if (id == playId) Stop(); yield break; }
             }

@@ -14,7 +14,6 @@ namespace UnityEngine
     public enum FocusType { Keyboard = 1, Passive = 2 }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextClipping { Overflow, Clip }
 
     public class Event
     {
@@ -22,17 +21,13 @@ namespace UnityEngine
         public EventType type { get; set; }
         public Vector2 mousePosition { get; set; }
         public Vector2 delta { get; set; }
-        public int button { get; set; }
         public void Use() { type = EventType.Used; }
     }
 
     public class RectOffset
     {
-        public int left, right, top, bottom;
         public RectOffset() { }
-        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
-        public int horizontal => left + right;
-        public int vertical => top + bottom;
+        public RectOffset(int left, int right, int top, int bottom) { }
     }
 
     public class GUIStyleState
@@ -46,47 +41,35 @@ namespace UnityEngine
     {
         public GUIStyleState normal = new GUIStyleState(), hover = new GUIStyleState(), active = new GUIStyleState(), focused = new GUIStyleState();
         public GUIStyleState onNormal = new GUIStyleState(), onHover = new GUIStyleState(), onActive = new GUIStyleState(), onFocused = new GUIStyleState();
-        public RectOffset border = new RectOffset(), padding = new RectOffset(), margin = new RectOffset(), overflow = new RectOffset();
+        public RectOffset border = new RectOffset(), padding = new RectOffset();
         public int fontSize;
         public FontStyle fontStyle;
         public TextAnchor alignment;
-        public bool wordWrap, richText = true, stretchWidth = true, stretchHeight;
+        public bool wordWrap;
         public float fixedWidth, fixedHeight;
-        public TextClipping clipping;
-        public Vector2 contentOffset;
-        public string name = "";
 
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
             normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy(); focused = other.focused.Copy();
             onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy(); onFocused = other.onFocused.Copy();
-            border = new RectOffset(other.border.left, other.border.right, other.border.top, other.border.bottom);
-            padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
-            margin = new RectOffset(other.margin.left, other.margin.right, other.margin.top, other.margin.bottom);
-            overflow = new RectOffset(other.overflow.left, other.overflow.right, other.overflow.top, other.overflow.bottom);
             fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment; wordWrap = other.wordWrap;
-            richText = other.richText; stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight;
-            fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight; clipping = other.clipping; contentOffset = other.contentOffset;
-            name = other.name;
+            fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
         }
-        public static GUIStyle none => new GUIStyle();
     }
 
     public class GUISkin
     {
-        public GUIStyle label = new GUIStyle { name = "label" }, button = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter };
-        public GUIStyle box = new GUIStyle { name = "box" }, window = new GUIStyle { name = "window" };
-        public GUIStyle textField = new GUIStyle { name = "textfield" }, textArea = new GUIStyle { name = "textarea" }, toggle = new GUIStyle { name = "toggle" };
+        public GUIStyle label = new GUIStyle(), button = new GUIStyle { alignment = TextAnchor.MiddleCenter };
+        public GUIStyle box = new GUIStyle(), window = new GUIStyle();
+        public GUIStyle textField = new GUIStyle(), toggle = new GUIStyle();
         public GUIStyle scrollView = new GUIStyle(), verticalScrollbar = new GUIStyle(), verticalScrollbarThumb = new GUIStyle();
         public GUIStyle horizontalScrollbar = new GUIStyle(), horizontalScrollbarThumb = new GUIStyle();
     }
 
     public sealed class GUILayoutOption
     {
-        internal readonly string kind;
-        internal readonly float value;
-        internal GUILayoutOption(string kind, float value) { this.kind = kind; this.value = value; }
+        internal GUILayoutOption() { }
     }
 
     public static class GUIUtility
@@ -186,23 +169,18 @@ namespace UnityEngine
         static GUISkin skinValue = new GUISkin();
         static int draggingWindow = -1;
         internal static Vector2 windowOffset;
-        public static GUISkin skin { get => skinValue; set => skinValue = value ?? new GUISkin(); }
+        public static GUISkin skin => skinValue;
         public static bool enabled { get; set; } = true;
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
-        public static int depth { get; set; }
-        static string focusedControl = "", nextControlName = "";
+        static string focusedControl = "";
 
         public delegate void WindowFunction(int id);
 
         public static string GetNameOfFocusedControl() => focusedControl;
 
-        public static void Box(Rect position, string text) => Box(position, text, skin.box);
         public static void Box(Rect position, string text, GUIStyle style) => GUIRecord.AddBox(text, style, position);
-        public static void Label(Rect position, string text) => Label(position, text, skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => GUIRecord.Add("label", text, position);
-        public static bool Button(Rect position, string text) => Button(position, text, skin.button);
-        public static bool Button(Rect position, string text, GUIStyle style) => GUIRecord.Clicked("button", text, position);
 
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) => Window(id, clientRect, func, text, skin.window);
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style)
@@ -249,17 +227,15 @@ namespace UnityEngine
 
     public static class GUILayout
     {
-        public static GUILayoutOption Width(float w) => new GUILayoutOption("width", w);
-        public static GUILayoutOption Height(float h) => new GUILayoutOption("height", h);
-        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("expandWidth", expand ? 1f : 0f);
+        public static GUILayoutOption Width(float w) => new GUILayoutOption();
+        public static GUILayoutOption Height(float h) => new GUILayoutOption();
+        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption();
 
         public static void Label(string text, params GUILayoutOption[] options) => GUIRecord.Add("label", text);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUIRecord.Add("label", text);
-        public static void Box(string text, params GUILayoutOption[] options) => GUIRecord.Add("box", text);
         public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => GUIRecord.AddBox(text, style);
         public static bool Button(string text, params GUILayoutOption[] options) => GUIRecord.Clicked("button", text);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUIRecord.Clicked("button", text);
-        public static string TextField(string text, params GUILayoutOption[] options) => GUIRecord.Typed(text);
         public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => GUIRecord.Typed(text);
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUIRecord.Clicked("toggle", text, null, value) ? !value : value;
         public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => Toggle(value, text, options);
@@ -268,13 +244,10 @@ namespace UnityEngine
         public static void BeginArea(Rect screenRect) { GUIRecord.Add("area", null, screenRect); GUIRecord.depth++; }
         public static void EndArea() => GUIRecord.depth--;
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
         public static void BeginVertical(params GUILayoutOption[] options) { }
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
         public static void EndVertical() { }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) { GUIRecord.Add("scroll", null); GUIRecord.depth++; return scrollPosition; }
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle horizontal, GUIStyle vertical, params GUILayoutOption[] options) => BeginScrollView(scrollPosition, options);
         public static void EndScrollView() => GUIRecord.depth--;
     }
 }

@@ -30,19 +30,15 @@ namespace UnityEngine
             return ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => o != null;
         public override bool Equals(object o) => o is Object u ? this == u : o == null && destroyed;
         public override int GetHashCode() => id;
         public override string ToString() => destroyed ? "null" : $"{name} ({GetType().Name})";
 
-        public static void Destroy(Object obj) => Destroy(obj, 0f);
-        public static void Destroy(Object obj, float t)
+        public static void Destroy(Object obj)
         {
             if (obj == null) return;
-            if (t <= 0f) Engine.PendingDestroy.Add(obj);
-            else Engine.StartRoutine(null, DestroyLater(obj, t));
+            Engine.PendingDestroy.Add(obj);
         }
-        static IEnumerator DestroyLater(Object obj, float t) { yield return new WaitForSeconds(t); Destroy(obj); }
 
         public static void DontDestroyOnLoad(Object target)
         {
@@ -54,8 +50,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Engine.Clone(original, null, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Engine.Clone(original, parent, position, rotation);
-        public static Object Instantiate(Object original) => Engine.Clone(original, null, null, null);
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType(typeof(T)).Cast<T>().ToArray();
@@ -76,10 +70,8 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         internal Engine.SceneData sceneData;
         bool activeSelfValue = true;
-        public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -91,11 +83,9 @@ namespace UnityEngine
         internal GameObject(string name, Engine.SceneData scene) { this.name = name; sceneData = scene; AddComponentInternal(new Transform()); }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public Scene scene => new Scene(transform.root.gameObject.sceneData);
         public bool activeSelf => activeSelfValue;
         public bool activeInHierarchy => !destroyed && activeSelfValue && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public bool CompareTag(string t) => tag == t;
 
         public void SetActive(bool value)
         {
@@ -123,10 +113,8 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type t) => components.FirstOrDefault(c => !c.destroyed && t.IsInstanceOfType(c));
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null && !(component is Object o && o == null); }
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var list = new List<T>();
@@ -139,15 +127,6 @@ namespace UnityEngine
             if (!includeInactive && !go.activeInHierarchy) return;
             list.AddRange(go.GetComponents<T>());
             foreach (Transform child in go.transform.children.ToArray()) Collect(child.gameObject, includeInactive, list);
-        }
-        public T GetComponentInParent<T>()
-        {
-            for (Transform t = transform; t != null; t = t.parent)
-            {
-                T c = t.gameObject.GetComponent<T>();
-                if (c != null && !(c is Object o && o == null)) return c;
-            }
-            return default;
         }
 
         public static GameObject Find(string name) =>
@@ -174,34 +153,15 @@ namespace UnityEngine
         internal GameObject gameObjectRef;
         public GameObject gameObject => gameObjectRef;
         public Transform transform => gameObjectRef.transform;
-        public string tag { get => gameObjectRef.tag; set => gameObjectRef.tag = value; }
         public override string name { get => gameObjectRef != null ? gameObjectRef.name : base.name; set { if (gameObjectRef != null) gameObjectRef.name = value; else base.name = value; } }
-        public bool CompareTag(string t) => gameObjectRef.CompareTag(t);
         public T GetComponent<T>() => gameObjectRef.GetComponent<T>();
-        public Component GetComponent(Type t) => gameObjectRef.GetComponent(t);
-        public bool TryGetComponent<T>(out T component) => gameObjectRef.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObjectRef.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObjectRef.GetComponentInChildren<T>(includeInactive);
-        public T GetComponentInChildren<T>() => gameObjectRef.GetComponentInChildren<T>(false);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObjectRef.GetComponentsInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => gameObjectRef.GetComponentsInChildren<T>(false);
-        public T GetComponentInParent<T>() => gameObjectRef.GetComponentInParent<T>();
     }
 
     public class Behaviour : Component
     {
-        bool enabledValue = true;
-        public bool enabled
-        {
-            get => enabledValue;
-            set
-            {
-                if (enabledValue == value) return;
-                enabledValue = value;
-                if (gameObject != null && gameObject.activeInHierarchy && this is MonoBehaviour mb && mb.awoken)
-                    Engine.SendMessage(this, value ? "OnEnable" : "OnDisable");
-            }
-        }
+        public bool enabled { get; set; } = true;
     }
 
     public class Coroutine
@@ -218,8 +178,6 @@ namespace UnityEngine
         internal bool awoken, started;
 
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartRoutine(this, routine);
-        public void Invoke(string methodName, float time) => Engine.StartRoutine(this, InvokeLater(methodName, time));
-        IEnumerator InvokeLater(string methodName, float time) { yield return new WaitForSeconds(time); Engine.SendMessage(this, methodName); }
     }
 
     public static class Debug

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's input, screen, resources, rendering, physics, audio and camera
-// components. Nothing is drawn: renderers, lights and particles hold their settings; Physics.Raycast
+// components. Nothing is drawn: renderers and lights hold their settings; Physics.Raycast
 // hits enabled plane, box and sphere colliders; Camera.ScreenPointToRay uses a perspective camera on
 // a 1920x1080 screen; Input reads the state the host sets for each frame.
 using System;
@@ -26,7 +26,7 @@ namespace UnityEngine
     public static class Input
     {
         internal static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
-        static readonly HashSet<KeyCode> down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> queuedDown = new HashSet<KeyCode>(), queuedUp = new HashSet<KeyCode>();
         static Vector3 lastMouse;
         public static Vector3 mousePosition { get; set; } = new Vector3(960f, 540f, 0f);
@@ -39,9 +39,9 @@ namespace UnityEngine
 
         internal static void BeginFrame()
         {
-            down.Clear(); up.Clear();
+            down.Clear();
             foreach (KeyCode k in queuedDown) if (Held.Add(k)) down.Add(k);
-            foreach (KeyCode k in queuedUp) if (Held.Remove(k)) up.Add(k);
+            foreach (KeyCode k in queuedUp) Held.Remove(k);
             queuedDown.Clear(); queuedUp.Clear();
             mouseDelta = mousePosition - lastMouse;
             lastMouse = mousePosition;
@@ -83,8 +83,6 @@ namespace UnityEngine
     public static class Application
     {
         public static string persistentDataPath { get; set; } = Path.Combine(Path.GetTempPath(), "unity-persistent");
-        public static string version => "1.0";
-        public static bool isPlaying => true;
     }
 
     /// <summary>Assets by path; the host registers the game's content here.</summary>
@@ -94,7 +92,6 @@ namespace UnityEngine
 
         public static void Register(string path, Object asset) => assets[path] = Engine.AsAsset(asset);
         public static T Load<T>(string path) where T : Object => assets.TryGetValue(path, out Object o) ? o as T ?? (o as GameObject)?.GetComponent<T>() : null;
-        public static Object Load(string path) => assets.TryGetValue(path, out Object o) ? o : null;
         public static T[] LoadAll<T>(string path) where T : Object
         {
             string prefix = string.IsNullOrEmpty(path) ? "" : path.TrimEnd('/') + "/";
@@ -109,24 +106,16 @@ namespace UnityEngine
         public static Shader Find(string name) => new Shader { name = name };
     }
 
-    public class Texture : Object
-    {
-        public int width { get; protected set; }
-        public int height { get; protected set; }
-    }
+    public class Texture : Object { }
 
     public class Texture2D : Texture
     {
-        Color[] pixels;
-        public Texture2D(int width, int height) { this.width = width; this.height = height; pixels = new Color[width * height]; }
-        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
+        public Texture2D(int width, int height) { }
+        public void SetPixel(int x, int y, Color c) { }
         public void Apply() { }
     }
 
-    public class Sprite : Object
-    {
-        public Texture2D texture { get; set; }
-    }
+    public class Sprite : Object { }
 
     public class Material : Object
     {
@@ -141,7 +130,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         Material mat;
-        public bool enabled { get; set; } = true;
         /// <summary>As in Unity, reading material gives this renderer its own copy.</summary>
         public Material material
         {
@@ -156,19 +144,18 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        internal virtual bool Raycast(Ray ray, out float distance, out Vector3 normal) { distance = 0f; normal = Vector3.up; return false; }
+        internal virtual bool Raycast(Ray ray, out float distance) { distance = 0f; return false; }
 
         // Tests the ray in the collider's local space, where the shape is axis-aligned.
-        protected bool LocalRay(Ray ray, Func<Vector3, Vector3, (bool hit, float t, Vector3 n)> test, out float distance, out Vector3 normal)
+        protected bool LocalRay(Ray ray, Func<Vector3, Vector3, (bool hit, float t)> test, out float distance)
         {
             Vector3 o = transform.InverseTransformPoint(ray.origin);
             Vector3 d = transform.InverseTransformPoint(ray.origin + ray.direction) - o;
-            var (hit, t, n) = test(o, d);
-            distance = 0f; normal = Vector3.up;
+            var (hit, t) = test(o, d);
+            distance = 0f;
             if (!hit) return false;
             Vector3 world = transform.TransformPoint(o + d * t);
             distance = Vector3.Distance(ray.origin, world);
-            normal = transform.TransformDirection(n).normalized;
             return true;
         }
     }
@@ -177,53 +164,51 @@ namespace UnityEngine
     {
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
-        internal override bool Raycast(Ray ray, out float distance, out Vector3 normal) => LocalRay(ray, (o, d) =>
+        internal override bool Raycast(Ray ray, out float distance) => LocalRay(ray, (o, d) =>
         {
             Vector3 min = center - size * 0.5f, max = center + size * 0.5f;
             float tMin = float.NegativeInfinity, tMax = float.PositiveInfinity;
-            Vector3 n = Vector3.up;
             for (int i = 0; i < 3; i++)
             {
-                if (Math.Abs(d[i]) < 1e-9f) { if (o[i] < min[i] || o[i] > max[i]) return (false, 0f, n); continue; }
+                if (Math.Abs(d[i]) < 1e-9f) { if (o[i] < min[i] || o[i] > max[i]) return (false, 0f); continue; }
                 float t1 = (min[i] - o[i]) / d[i], t2 = (max[i] - o[i]) / d[i];
-                Vector3 axis = Vector3.zero; axis[i] = t1 < t2 ? -1f : 1f;
                 if (t1 > t2) { float s = t1; t1 = t2; t2 = s; }
-                if (t1 > tMin) { tMin = t1; n = axis; }
+                if (t1 > tMin) tMin = t1;
                 tMax = Math.Min(tMax, t2);
-                if (tMin > tMax) return (false, 0f, n);
+                if (tMin > tMax) return (false, 0f);
             }
-            return tMin >= 0f ? (true, tMin, n) : (false, 0f, n);
-        }, out distance, out normal);
+            return tMin >= 0f ? (true, tMin) : (false, 0f);
+        }, out distance);
     }
 
     public class SphereCollider : Collider
     {
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
-        internal override bool Raycast(Ray ray, out float distance, out Vector3 normal) => LocalRay(ray, (o, d) =>
+        internal override bool Raycast(Ray ray, out float distance) => LocalRay(ray, (o, d) =>
         {
             Vector3 oc = o - center;
             float a = Vector3.Dot(d, d), b = 2f * Vector3.Dot(oc, d), c = Vector3.Dot(oc, oc) - radius * radius;
             float disc = b * b - 4f * a * c;
-            if (disc < 0f) return (false, 0f, Vector3.up);
+            if (disc < 0f) return (false, 0f);
             float t = (-b - Mathf.Sqrt(disc)) / (2f * a);
-            if (t < 0f) return (false, 0f, Vector3.up);
-            return (true, t, (oc + d * t).normalized);
-        }, out distance, out normal);
+            if (t < 0f) return (false, 0f);
+            return (true, t);
+        }, out distance);
     }
 
     /// <summary>Stands for the mesh collider of a plane primitive: a flat square, planeSize wide, facing up.</summary>
     public class MeshCollider : Collider
     {
         public float planeSize = 10f;
-        internal override bool Raycast(Ray ray, out float distance, out Vector3 normal) => LocalRay(ray, (o, d) =>
+        internal override bool Raycast(Ray ray, out float distance) => LocalRay(ray, (o, d) =>
         {
-            if (Math.Abs(d.y) < 1e-9f) return (false, 0f, Vector3.up);
+            if (Math.Abs(d.y) < 1e-9f) return (false, 0f);
             float t = -o.y / d.y;
             Vector3 p = o + d * t;
             float h = planeSize / 2f;
-            return (t >= 0f && Math.Abs(p.x) <= h && Math.Abs(p.z) <= h, t, o.y >= 0f ? Vector3.up : Vector3.down);
-        }, out distance, out normal);
+            return (t >= 0f && Math.Abs(p.x) <= h && Math.Abs(p.z) <= h, t);
+        }, out distance);
     }
 
     public class Rigidbody : Component
@@ -234,10 +219,8 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point;
-        public Vector3 normal;
         public float distance;
         public Collider collider;
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public static class Physics
@@ -259,8 +242,8 @@ namespace UnityEngine
             foreach (Collider c in Object.FindObjectsOfType<Collider>())
             {
                 if (!c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
-                if (c.Raycast(ray, out float dist, out Vector3 n) && dist <= maxDistance)
-                    hits.Add(new RaycastHit { point = ray.GetPoint(dist), normal = n, distance = dist, collider = c });
+                if (c.Raycast(ray, out float dist) && dist <= maxDistance)
+                    hits.Add(new RaycastHit { point = ray.GetPoint(dist), distance = dist, collider = c });
             }
             return hits.ToArray();
         }
@@ -271,9 +254,6 @@ namespace UnityEngine
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
-        public float depth { get; set; }
-        public Color backgroundColor { get; set; }
-        public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.CompareTag("MainCamera")) ?? FindObjectsOfType<Camera>().FirstOrDefault();
 
         public Ray ScreenPointToRay(Vector3 p)
         {
@@ -290,8 +270,6 @@ namespace UnityEngine
     {
         public LightType type { get; set; } = LightType.Point;
         public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
-        public Color color { get; set; } = Color.white;
     }
 
     public class AudioListener : Behaviour { }
@@ -299,13 +277,7 @@ namespace UnityEngine
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
     public class ParticleSystem : Component
     {
-        public bool isPlaying { get; private set; } = true;
-        public void Play() { isPlaying = true; }
-        public void Stop(bool withChildren, ParticleSystemStopBehavior behavior)
-        {
-            isPlaying = false;
-            if (withChildren) foreach (ParticleSystem ps in GetComponentsInChildren<ParticleSystem>(true)) if (ps != this) ps.isPlaying = false;
-        }
+        public void Stop(bool withChildren, ParticleSystemStopBehavior behavior) { }
     }
 
     public static class Random

@@ -13,7 +13,7 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent { get => parentRef; set => SetParent(value, true); }
+        public Transform parent => parentRef;
         public Transform root { get { Transform t = this; while (t.parentRef != null) t = t.parentRef; return t; } }
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
@@ -25,18 +25,6 @@ namespace UnityEngine
             return false;
         }
 
-        public Transform Find(string n)
-        {
-            Transform t = this;
-            foreach (string part in n.Split('/'))
-            {
-                t = t.children.Find(c => c.name == part);
-                if (t == null) return null;
-            }
-            return t;
-        }
-
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             Vector3 pos = position, scale = lossyScale;
@@ -68,12 +56,10 @@ namespace UnityEngine
             get => parentRef == null ? localRotation : parentRef.rotation * localRotation;
             set => localRotation = parentRef == null ? value : Quaternion.Inverse(parentRef.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 lossyScale => parentRef == null ? localScale : Vector3.Scale(parentRef.lossyScale, localScale);
 
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
+        public Vector3 forward => rotation * Vector3.forward;
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -86,17 +72,7 @@ namespace UnityEngine
             Vector3 v = Quaternion.Inverse(localRotation) * (inParent - localPosition);
             return new Vector3(Div(v.x, localScale.x), Div(v.y, localScale.y), Div(v.z, localScale.z));
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-
-        public void Rotate(float x, float y, float z) => localRotation = localRotation * Quaternion.Euler(x, y, z);
-        public void Rotate(Vector3 axis, float angle, Space space = Space.Self)
-        {
-            if (space == Space.Self) localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
     }
-
-    public enum Space { World, Self }
 
     public class RectTransform : Transform
     {

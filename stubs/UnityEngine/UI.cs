@@ -25,7 +25,6 @@ namespace TMPro
         public bool enableAutoSizing { get; set; }
         public float fontSizeMin { get; set; }
         public float fontSizeMax { get; set; }
-        public Color color { get; set; } = Color.white;
     }
     public class TextMeshProUGUI : TMP_Text { }
 }
