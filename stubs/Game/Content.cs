@@ -88,7 +88,6 @@ public class Module : MonoBehaviour
 
     public Type type;
     public bool ConnectingTop, ConnectingBottom, ConnectingRight, ConnectingLeft;
-    public bool SetupDone;
 
     /// <summary>Which neighbouring tiles (+z, -z, +x, -x in the world) this room opens into.</summary>
     public void ModuleConnectionSet(bool _top, bool _bottom, bool _right, bool _left, bool _first)
@@ -97,7 +96,6 @@ public class Module : MonoBehaviour
         ConnectingBottom = _bottom;
         ConnectingRight = _right;
         ConnectingLeft = _left;
-        SetupDone = true;
     }
 }
 

@@ -329,7 +329,6 @@ public static class GameBoot
         sb.AppendLine($"game state: {GameDirector.instance.currentState}, game mode: {(SemiFunc.IsMultiplayer() ? "multiplayer" : "singleplayer")}");
         if (lg == null) { sb.Append("no level scene"); return sb.ToString(); }
         sb.AppendLine($"generator: state {lg.State}, generated {lg.Generated}, grid {lg.LevelWidth}x{lg.LevelHeight}, {lg.PreparedPrefabs.Count} prefabs prepared, {lg.SpareCopies} spare copies, {lg.BlockObjectCount} block objects");
-        sb.AppendLine($"path points: {lg.LevelPathPoints?.Count(p => p != null) ?? 0}, truck point: {(lg.LevelPathTruck != null ? lg.LevelPathTruck.transform.position.ToString() : "none")}");
         Scene scene = lg.gameObject.scene;
 
         List<Module> modules = Object.FindObjectsOfType<Module>().Where(m => m.gameObject.scene == scene).ToList();
@@ -339,12 +338,7 @@ public static class GameBoot
             Vector3 p = m.transform.position;
             string tile = m.type == Module.Type.StartRoom ? "start room"
                 : $"tile {Mathf.RoundToInt(p.x / 15f) + lg.LevelWidth / 2},{Mathf.RoundToInt((p.z - 7.5f) / 15f)}";
-            var links = new List<string>();
-            if (m.ConnectingTop) links.Add("top");
-            if (m.ConnectingBottom) links.Add("bottom");
-            if (m.ConnectingRight) links.Add("right");
-            if (m.ConnectingLeft) links.Add("left");
-            sb.AppendLine($"  {Clean(m.name)} [{m.type}] {tile} pos {p} yaw {Angle(m.transform.eulerAngles.y)}{(m.SetupDone ? ", connects " + (links.Count > 0 ? string.Join(" ", links) : "none") : "")}");
+            sb.AppendLine($"  {Clean(m.name)} [{m.type}] {tile} pos {p} yaw {Angle(m.transform.eulerAngles.y)}");
         }
 
         var props = new List<GameObject>();

@@ -83,7 +83,6 @@ public class LevelGenerator : MonoBehaviour
         yield return null;
 
         LevelPathPoints = FindObjectsOfType<LevelPoint>().Where(p => p.gameObject.scene == gameObject.scene).ToList();
-        LevelPathTruck = LevelPathPoints.FirstOrDefault(p => p.Truck);
         if (SemiFunc.IsMasterClientOrSingleplayer())
         {
             State = LevelState.Valuable;
