@@ -2358,7 +2358,8 @@ internal static class CustomLevelLoader
     }
 
     /// <summary>
-    /// Writes the header, then the local name line when needed, then one line per non-null object.
+    /// Writes the header, then the local name line when needed, then one line per non-null object
+    /// with a prefab name.
     /// Example: a spawn point at (1.5, 0, -2.25) with yaw 90 and unit scale becomes "@ 150 0 -225 0
     /// 900 0 1000 1000 1000".
     /// </summary>
@@ -2407,7 +2408,8 @@ internal static class CustomLevelLoader
         for (int i = 0; i < objs.Count; i++)
         {
             PlacedObjectData o = objs[i];
-            if (o == null)
+            // Objects without a prefab name were left out of the first pass too.
+            if (o == null || string.IsNullOrEmpty(o.prefabName))
             {
                 continue;
             }

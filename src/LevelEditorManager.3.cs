@@ -655,9 +655,10 @@ namespace REPOLevelEditor
             GUILayout.EndHorizontal();
             GUILayout.Space(3f);
             float result;
-            // Parsing uses the current culture, like the ToString above. Input that does not
-            // parse, such as an empty string, a lone minus or letters, returns value unchanged.
-            return float.TryParse(str, out result) ? result : value;
+            // Parsing uses the current culture, like the ToString above. Untouched text, and input
+            // that does not parse, such as an empty string, a lone minus or letters, return value
+            // unchanged, so showing a value never rounds it.
+            return str != value.ToString("F2") && float.TryParse(str, out result) ? result : value;
         }
 
         // segmented tabs in a horizontal layout 

@@ -226,8 +226,8 @@ namespace REPOLevelEditor
                         string path = Path.Combine(levelsDir, safeName + ".repo");
                         LevelData data = new LevelData { version = "1.0" };
                         // The objects to save come from the first source that has any: tracked
-                        // handles with live objects, then the children of `contentRoot`, and
-                        // otherwise a scan of every GameObject in the scene.
+                        // handles with live objects, then the active children of `contentRoot`,
+                        // and otherwise a scan of every GameObject in the scene.
                         if (placed.Count > 0 && placed.Exists(h => h.go != null))
                         {
                             foreach (var h in placed)
@@ -246,7 +246,8 @@ namespace REPOLevelEditor
                         {
                             foreach (Transform child in contentRoot.transform)
                             {
-                                if (child == null) continue;
+                                // Children hidden by Clear All, Delete or Load are not saved.
+                                if (child == null || !child.gameObject.activeSelf) continue;
                                 // "(Clone)" is stripped so the saved name matches the prefab name
                                 // that Load looks up.
                                 string name = child.name.Replace("(Clone)", "").Trim();
@@ -310,8 +311,8 @@ namespace REPOLevelEditor
                         foreach (char c in Path.GetInvalidFileNameChars()) safeName = safeName.Replace(c, '_');
                         string path = Path.Combine(levelsDir, safeName + ".repo");
                         // Returning here skips the rest of the window for this pass, so the open
-                        // horizontal group is closed first.
-                        if (!File.Exists(path)) { status = "File not found: " + path; GUILayout.EndHorizontal(); return; }
+                        // groups are closed and the window made draggable first.
+                        if (!File.Exists(path)) { status = "File not found: " + path; GUILayout.EndHorizontal(); GUILayout.EndVertical(); GUI.DragWindow(); return; }
                         string json = File.ReadAllText(path);
                         LevelData data = RepoSerializer.Deserialize(json);
                         // The undo snapshot is pushed before anything is cleared, so the level as
@@ -323,6 +324,7 @@ namespace REPOLevelEditor
                         placed.Clear();
                         placedVersion++;
                         selectedPlaced = -1;
+                        string missing = "";
                         foreach (var entry in data.objects)
                         {
                             // The "__SpawnPoint__" name marks a spawn marker, not a prefab. It is
@@ -356,10 +358,10 @@ namespace REPOLevelEditor
                             GameObject prefabGO = null;
                             // Prefabs are found first through `prefabRefByName`, then through
                             // Resources.Load; an entry neither can resolve is skipped and its name
-                            // is written to the status text.
+                            // is added to the status text.
                             if (prefabRefByName.TryGetValue(entry.prefabName, out r) && r != null) prefabGO = r.Prefab;
                             if (prefabGO == null) prefabGO = Resources.Load<GameObject>(entry.prefabName);
-                            if (prefabGO == null) { status = "Missing prefab: " + entry.prefabName; continue; }
+                            if (prefabGO == null) { missing = ", missing prefab: " + entry.prefabName; continue; }
                             Vector3 pos = new Vector3(entry.px, entry.py, entry.pz);
                             Quaternion rot = Quaternion.Euler(entry.rx, entry.ry, entry.rz);
                             GameObject go = Instantiate(prefabGO, pos, rot);
@@ -386,8 +388,8 @@ namespace REPOLevelEditor
                         }
                         REPOLevelEditorPlugin.SetSelectedRepoLevel(safeName + ".repo");
                         // The count shown is the number of entries in the file, including any that
-                        // were skipped as missing.
-                        status = $"Loaded: {path} ({data.objects.Count} objs)";
+                        // were skipped as missing; the last missing name follows it.
+                        status = $"Loaded: {path} ({data.objects.Count} objs)" + missing;
                     }
                     catch (Exception ex) { status = "Load failed: " + ex.Message; }
                 }

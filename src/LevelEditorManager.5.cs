@@ -229,12 +229,12 @@ public partial class LevelEditorManager : MonoBehaviour
                 }
                 else if (contentRoot != null && contentRoot.transform.childCount > 0)
                 {
-                    // Second source: direct children of contentRoot. Their prefab name is the
-                    // object name with "(Clone)" removed and trimmed, which undoes the name Load
-                    // gives to the objects it creates.
+                    // Second source: direct active children of contentRoot. Their prefab name is
+                    // the object name with "(Clone)" removed and trimmed, which undoes the name
+                    // Load gives to the objects it creates.
                     foreach (Transform child2 in contentRoot.transform)
                     {
-                        if (child2 == null)
+                        if (child2 == null || !child2.gameObject.activeSelf)
                         {
                             continue;
                         }
@@ -363,6 +363,7 @@ public partial class LevelEditorManager : MonoBehaviour
                         // door caches, that placed has changed.
                         placedVersion++;
                         selectedPlaced = -1;
+                        string missing = "";
                         foreach (PlacedObjectData obj in levelData2.objects)
                         {
                             // "__SpawnPoint__" is a reserved name with no prefab. The marker is
@@ -412,11 +413,11 @@ public partial class LevelEditorManager : MonoBehaviour
                                 {
                                     val2 = Resources.Load<GameObject>(obj.prefabName);
                                 }
-                                // A prefab that cannot be found is reported in status and skipped,
-                                // and the remaining records still load.
+                                // A prefab that cannot be found is skipped and reported after the
+                                // load, and the remaining records still load.
                                 if (val2 == null)
                                 {
-                                    status = "Missing prefab: " + obj.prefabName;
+                                    missing = ", missing prefab: " + obj.prefabName;
                                     continue;
                                 }
                                 GameObject val3 = UnityEngine.Object.Instantiate(val2, new Vector3(obj.px, obj.py, obj.pz), Quaternion.Euler(obj.rx, obj.ry, obj.rz));
@@ -444,7 +445,7 @@ public partial class LevelEditorManager : MonoBehaviour
                                 });
                             }
                         }
-                        status = "Loaded: " + path2;
+                        status = "Loaded: " + path2 + missing;
                         // The cleaned name with ".repo" becomes the selected level only after
                         // every record has been processed.
                         REPOLevelEditorPlugin.SetSelectedRepoLevel(text5 + ".repo");

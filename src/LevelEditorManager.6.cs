@@ -458,9 +458,12 @@ namespace REPOLevelEditor
                     continue;
                 }
 
-                // Only prefabs reachable by Resources.Load by name are spawned in play; any other
-                // entry is skipped without a message.
-                GameObject prefab = Resources.Load<GameObject>(objData.prefabName);
+                // A ref from the scan is preferred, as in Load; names unknown to it fall back to
+                // Resources.Load, and an entry neither resolves is skipped without a message.
+                GameObject prefab = null;
+                PrefabRef prefRef;
+                if (prefabRefByName.TryGetValue(objData.prefabName, out prefRef) && prefRef != null) prefab = prefRef.Prefab;
+                if (prefab == null) prefab = Resources.Load<GameObject>(objData.prefabName);
                 if (prefab == null)
                 {
                     continue;
@@ -655,8 +658,10 @@ namespace REPOLevelEditor
         private void OnGUI()
         {
             if (!Active) return;
-            // This is read in Update for the next frame, so clicks over either window are ignored.
-            pointerOverUI = windowRect.Contains(Event.current.mousePosition) || saveRect.Contains(Event.current.mousePosition);
+            // This is read in Update for the next frame, so clicks over either window or the
+            // property panel are ignored.
+            pointerOverUI = windowRect.Contains(Event.current.mousePosition) || saveRect.Contains(Event.current.mousePosition)
+                || (selectedPlaced >= 0 && selectedPlaced < placed.Count && placed[selectedPlaced].go != null && new Rect(Screen.width - 320, 10, 310, 260).Contains(Event.current.mousePosition));
 
             windowRect = GUI.Window(0, windowRect, DrawMainWindow, "REPO Level Editor");
             saveRect = GUI.Window(1, saveRect, DrawSaveWindow, "Save / Load");
@@ -693,13 +698,13 @@ namespace REPOLevelEditor
         {
             GUILayout.BeginHorizontal();
             GUILayout.Label(label, GUILayout.Width(50));
-            // Values shown with two decimals are re-parsed each event, so typing rounds the field
-            // to two places.
+            // Values are shown with two decimals; only edited text is parsed back, so typing
+            // rounds the field to two places but showing it does not.
             string text = GUILayout.TextField(value.ToString("F2"), GUILayout.Width(80));
             GUILayout.EndHorizontal();
             float result;
             // Text that does not parse, such as an empty field, keeps the previous value.
-            if (float.TryParse(text, out result))
+            if (text != value.ToString("F2") && float.TryParse(text, out result))
             {
                 return result;
             }
@@ -849,6 +854,8 @@ namespace REPOLevelEditor
                     if (!File.Exists(path))
                     {
                         status = "File not found: " + path;
+                        GUILayout.EndVertical();
+                        GUI.DragWindow();
                         return;
                     }
 
@@ -866,6 +873,7 @@ namespace REPOLevelEditor
                     placed.Clear();
                     selectedPlaced = -1;
 
+                    string missing = "";
                     foreach (PlacedObjectData objData in data.objects)
                     {
                         if (objData.prefabName == "__SpawnPoint__")
@@ -907,9 +915,8 @@ namespace REPOLevelEditor
                         if (prefab == null)
                         {
                             // A missing prefab is skipped and loading continues; status shows only
-                            // the last missing name, and is overwritten by "Loaded" when the loop
-                            // ends.
-                            status = "Missing prefab: " + objData.prefabName;
+                            // the last missing name, after "Loaded" when the loop ends.
+                            missing = ", missing prefab: " + objData.prefabName;
                             continue;
                         }
 
@@ -928,7 +935,7 @@ namespace REPOLevelEditor
                         placed.Add(new PlacedHandle { go = go, prefabName = objData.prefabName });
                     }
 
-                    status = "Loaded: " + path;
+                    status = "Loaded: " + path + missing;
                 }
                 catch (Exception ex)
                 {

@@ -522,6 +522,8 @@ namespace REPOLevelEditor
                 Destroy(previewObj);
                 previewObj = null;
                 previewPaletteIndex = -1;
+                // The next ghost is positioned even if nothing else changed meanwhile.
+                lastPreviewPalette = -999;
             }
             // The material lists are cleared even when no ghost exists, so they never refer to the
             // materials of a destroyed ghost.

@@ -616,6 +616,7 @@ namespace REPOLevelEditor
                     // the file name part is kept, so a path sent by another client cannot point
                     // elsewhere on this disk.
                     REPOLevelEditorPlugin.SetSelectedRepoLevel(Path.GetFileName(PhotonNetwork.CurrentRoom.CustomProperties["repo_level"] as string));
+                    file = REPOLevelEditorPlugin.SelectedRepoLevel ?? "";
                 }
             }
             catch { }

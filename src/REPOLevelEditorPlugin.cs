@@ -312,11 +312,11 @@ namespace REPOLevelEditor
                         {
                             return MenuAPI.CreateREPOButton(string.Equals(fileName, SelectedRepoLevel) ? "> " + fileName + " [current]" : fileName, () =>
                             {
-                                SetSelectedRepoLevel(fileName);
                                 string data = "";
                                 // The file is read when clicked, not when listed. If the read
-                                // fails, the name is still selected but an empty payload is sent.
-                                try { data = File.ReadAllText(file); } catch { }
+                                // fails, it is logged and nothing is selected or sent.
+                                try { data = File.ReadAllText(file); } catch (Exception ex) { Log.LogWarning("Could not read " + file + ": " + ex.Message); return; }
+                                SetSelectedRepoLevel(fileName);
                                 SyncRepoLevelData(data);
                                 page.ClosePage(false);
                             }, scrollView, Vector2.zero).rectTransform;

@@ -121,8 +121,9 @@ namespace REPOLevelEditor.Tests
                 "gui Scale", "frames 1", "drag " + ScaleX + " " + At5_3, "scene",
                 "gui Move", "frames 1", "drag " + MoveX + " " + At5_3, "scene",
                 // Local gizmo: the Z bar follows the vase's yaw of 270°, so it lies along -X at (3, 0, 3).
+                // The drag leaves Y a hair below 0, shown "-0.00".
                 "gui Local gizmo", "frames 1", "drag 1076.07 545.0 " + At0_3, "scene",
-                "type 0.00 => 2", "scene", "gui Ground Y=0", "scene",
+                "type -0.00 => 2", "scene", "gui Ground Y=0", "scene",
                 "gui Duplicate", "frames 1", "scene", "gui Copy prefab", "gui 2 Delete", "frames 1", "scene", "screen" }).ToArray());
 
             Assert.Matches("(?s)\"INSPECTOR\"\n[^\n]*\"Valuable Vase\".*field \"3.00\"", Blocks(output, "screen")[0]);
@@ -392,7 +393,8 @@ namespace REPOLevelEditor.Tests
             Assert.Contains("label \"Active level: level.repo\"", Last(output, "screen"));
         }
 
-        // Rule: Load skips a prefab this install lacks and builds the rest of the file.
+        // Rule: Load and Load .repo skip a prefab this install lacks, build the rest of the file and
+        // say what was missing.
         [Fact]
         public void LoadSkipsAMissingPrefab()
         {
@@ -400,26 +402,29 @@ namespace REPOLevelEditor.Tests
             Directory.CreateDirectory(HostRun.LevelsDir(game));
             File.WriteAllText(Levels(game, "mixed.repo"), "{\"objects\":[{\"prefabName\":\"Module - Nowhere\",\"px\":4},{\"prefabName\":\"" + Lib + "\",\"pz\":3}]}");
 
-            string output = EditIn(game, "type my_level => mixed", "gui Load", "scene", "screen");
+            string output = EditIn(game, "type my_level => mixed", "gui Load", "scene", "screen", "gui Load .repo", "frames 1", "screen");
 
             At(Objects(Last(output, "scene"), LibClone).Single(), 0, 0, 3);
             Assert.DoesNotContain("Module - Nowhere", Last(output, "scene"));
-            Assert.Contains($"box \"Loaded: {HostRun.LevelsDir(game)}/mixed.repo (2 objs)\" {Ok}", Last(output, "screen"));
+            string[] screens = Blocks(output, "screen");
+            Assert.Contains($"box \"Loaded: {HostRun.LevelsDir(game)}/mixed.repo (2 objs), missing prefab: Module - Nowhere\" {Err}", screens[0]);
+            Assert.Contains($"box \"Loaded: {HostRun.LevelsDir(game)}/mixed.repo, missing prefab: Module - Nowhere\" {Err}", screens[1]);
         }
 
-        // Rule: with nothing placed, Save takes the content root's children (here the vase that
-        // Clear All hid), and with no content at all the scene scan, which skips the editor's own
-        // camera, light and ground.
+        // Rule: with nothing placed, Save takes the content root's active children (not the vase
+        // that Clear All hid), and with no content at all the scene scan, which skips the editor's
+        // own camera, light and ground.
         [Fact]
         public void SaveFallsBackToContentThenToTheSceneScan()
         {
             string game = HostRun.NewGameDir();
 
-            EditIn(game, new[] { "type my_level => empty", "gui Save" }.Concat(PlaceVase).Concat(new[] { "gui Clear All", "type empty => cleared", "gui Save" }).ToArray());
+            EditIn(game, new[] { "type my_level => empty", "gui Save" }.Concat(PlaceVase).Concat(new[] { "gui Clear All", "type empty => cleared", "gui Save", "type cleared => cleared2", "gui Save .repo" }).ToArray());
 
             static string[] ObjectLines(string file) => File.ReadAllLines(file).Where(l => l.Length > 0 && !l.StartsWith("REPO2") && !l.StartsWith("L")).ToArray();
             Assert.Empty(ObjectLines(Levels(game, "empty.repo")));
-            Assert.Single(ObjectLines(Levels(game, "cleared.repo")));
+            Assert.Empty(ObjectLines(Levels(game, "cleared.repo")));
+            Assert.Empty(ObjectLines(Levels(game, "cleared2.repo")));
         }
     }
 }
