@@ -228,6 +228,9 @@ namespace REPOLevelEditor
             redoList.Clear();
             pendingDragUndo = null;
             doorCacheVersion = -1;
+            // The emptied scene counts as saved, so entering does not autosave it over the last
+            // autosave.
+            lastSavedVersion = placedVersion;
             REPOLevelEditorPlugin.Log.LogInfo($"Prev scene: {previousSceneName}");
 
             // New GameObjects go into the active scene, so activating the editor scene first keeps

@@ -284,6 +284,7 @@ namespace REPOLevelEditor.Tests
             string game = HostRun.NewGameDir();
 
             EditIn(game, "gui " + Lib, "click " + At0_3, "click " + At5_3, "wait 31", "click " + At0_14, "wait 5");
+            EditIn(game, "wait 1");   // the next start's empty editor leaves the autosave alone
 
             string[] lines = File.ReadAllLines(Levels(game, "autosave.repo"));
             Assert.StartsWith("REPO2 ", lines[0]);
