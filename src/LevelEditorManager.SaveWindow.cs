@@ -149,11 +149,11 @@ public partial class LevelEditorManager : MonoBehaviour
     private void DrawSaveWindow(int id)
     {
         pointerOverUI = true;
-        GUILayout.BeginVertical(Array.Empty<GUILayoutOption>());
-        GUILayout.Label("File name", styleLabelDim, Array.Empty<GUILayoutOption>());
+        GUILayout.BeginVertical();
+        GUILayout.Label("File name", styleLabelDim);
         fileName = GUILayout.TextField(fileName, styleField, GUILayout.Height(26f));
         GUILayout.Space(2f);
-        GUILayout.Label(REPOLevelEditorPlugin.GetLevelsDirectory(), styleLabelDim, Array.Empty<GUILayoutOption>());
+        GUILayout.Label(REPOLevelEditorPlugin.GetLevelsDirectory(), styleLabelDim);
         GUILayout.Space(6f);
         SectionHeader("Available Levels");
         // Each listed level becomes a button that copies its base name into fileName. The entry
@@ -182,24 +182,23 @@ public partial class LevelEditorManager : MonoBehaviour
             // which puts the message in status.
             try
             {
-                string directoryName = REPOLevelEditorPlugin.GetLevelsDirectory();
+                string levelsDir = REPOLevelEditorPlugin.GetLevelsDirectory();
                 // CreateDirectory does nothing if the folder already exists, so the first save
                 // also creates it.
-                Directory.CreateDirectory(directoryName);
+                Directory.CreateDirectory(levelsDir);
                 // An empty name becomes "level", then each invalid file-name character becomes
                 // '_'. For example, "a/b" turns into "a_b.repo". Load and Play repeat these steps,
                 // so all three reach the same file.
-                string text = (string.IsNullOrEmpty(fileName) ? "level" : fileName);
-                char[] invalidFileNameChars = Path.GetInvalidFileNameChars();
-                foreach (char oldChar in invalidFileNameChars)
+                string safeName = (string.IsNullOrEmpty(fileName) ? "level" : fileName);
+                foreach (char c in Path.GetInvalidFileNameChars())
                 {
-                    text = text.Replace(oldChar, '_');
+                    safeName = safeName.Replace(c, '_');
                 }
 
-                string path = Path.Combine(directoryName, text + ".repo");
+                string path = Path.Combine(levelsDir, safeName + ".repo");
                 // New record with its version string set; objects starts empty and is filled from
                 // one of the three sources below.
-                LevelData levelData = new LevelData
+                LevelData data = new LevelData
                 {
                     version = "1.0"
                 };
@@ -212,7 +211,7 @@ public partial class LevelEditorManager : MonoBehaviour
                     foreach (var h in placed)
                     {
                         if (h.go == null) continue;
-                        levelData.objects.Add(new PlacedObjectData
+                        data.objects.Add(new PlacedObjectData
                         {
                             prefabName = h.prefabName,
                             px = h.go.transform.position.x,
@@ -232,25 +231,24 @@ public partial class LevelEditorManager : MonoBehaviour
                     // Second source: direct active children of contentRoot. Their prefab name is
                     // the object name with "(Clone)" removed and trimmed, which undoes the name
                     // Load gives to the objects it creates.
-                    foreach (Transform child2 in contentRoot.transform)
+                    foreach (Transform child in contentRoot.transform)
                     {
-                        if (child2 == null || !child2.gameObject.activeSelf)
+                        if (child == null || !child.gameObject.activeSelf)
                         {
                             continue;
                         }
-                        string text2 = child2.name.Replace("(Clone)", "").Trim();
-                        levelData.objects.Add(new PlacedObjectData
+                        data.objects.Add(new PlacedObjectData
                         {
-                            prefabName = text2,
-                            px = child2.position.x,
-                            py = child2.position.y,
-                            pz = child2.position.z,
-                            rx = child2.rotation.eulerAngles.x,
-                            ry = child2.rotation.eulerAngles.y,
-                            rz = child2.rotation.eulerAngles.z,
-                            sx = child2.localScale.x,
-                            sy = child2.localScale.y,
-                            sz = child2.localScale.z
+                            prefabName = child.name.Replace("(Clone)", "").Trim(),
+                            px = child.position.x,
+                            py = child.position.y,
+                            pz = child.position.z,
+                            rx = child.rotation.eulerAngles.x,
+                            ry = child.rotation.eulerAngles.y,
+                            rz = child.rotation.eulerAngles.z,
+                            sx = child.localScale.x,
+                            sy = child.localScale.y,
+                            sz = child.localScale.z
                         });
                     }
                 }
@@ -259,62 +257,61 @@ public partial class LevelEditorManager : MonoBehaviour
                     // Last source: every active GameObject in the scene. Names containing Gizmo,
                     // Preview or Editor (ignoring case) are skipped. Objects hidden by an earlier
                     // Load are inactive, so FindObjectsOfType does not return them.
-                    GameObject[] array = UnityEngine.Object.FindObjectsOfType<GameObject>();
-                    foreach (GameObject val in array)
+                    foreach (GameObject o in UnityEngine.Object.FindObjectsOfType<GameObject>())
                     {
-                        if (val == null || val.name.IndexOf("Gizmo", StringComparison.OrdinalIgnoreCase) >= 0 || val.name.IndexOf("Preview", StringComparison.OrdinalIgnoreCase) >= 0 || val.name.IndexOf("Editor", StringComparison.OrdinalIgnoreCase) >= 0)
+                        if (o == null || o.name.IndexOf("Gizmo", StringComparison.OrdinalIgnoreCase) >= 0 || o.name.IndexOf("Preview", StringComparison.OrdinalIgnoreCase) >= 0 || o.name.IndexOf("Editor", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
                             continue;
                         }
                         // An object is kept if its name contains "(Clone)" or it has a Module,
                         // ValuableObject, Enemy or SpawnPoint component. One match is enough.
-                        bool flag = false;
-                        if (val.name.IndexOf("(Clone)", StringComparison.OrdinalIgnoreCase) >= 0)
+                        bool isPlaceable = false;
+                        if (o.name.IndexOf("(Clone)", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
-                            flag = true;
+                            isPlaceable = true;
                         }
-                        if (val.GetComponent<Module>() != null)
+                        if (o.GetComponent<Module>() != null)
                         {
-                            flag = true;
+                            isPlaceable = true;
                         }
-                        if (val.GetComponent<ValuableObject>() != null)
+                        if (o.GetComponent<ValuableObject>() != null)
                         {
-                            flag = true;
+                            isPlaceable = true;
                         }
-                        if (val.GetComponent<Enemy>() != null)
+                        if (o.GetComponent<Enemy>() != null)
                         {
-                            flag = true;
+                            isPlaceable = true;
                         }
-                        if (val.GetComponent<SpawnPoint>() != null)
+                        if (o.GetComponent<SpawnPoint>() != null)
                         {
-                            flag = true;
+                            isPlaceable = true;
                         }
-                        if (flag)
+                        if (isPlaceable)
                         {
-                            levelData.objects.Add(new PlacedObjectData
+                            data.objects.Add(new PlacedObjectData
                             {
-                                prefabName = val.name.Replace("(Clone)", "").Trim(),
-                                px = val.transform.position.x,
-                                py = val.transform.position.y,
-                                pz = val.transform.position.z,
-                                rx = val.transform.rotation.eulerAngles.x,
-                                ry = val.transform.rotation.eulerAngles.y,
-                                rz = val.transform.rotation.eulerAngles.z,
-                                sx = val.transform.localScale.x,
-                                sy = val.transform.localScale.y,
-                                sz = val.transform.localScale.z
+                                prefabName = o.name.Replace("(Clone)", "").Trim(),
+                                px = o.transform.position.x,
+                                py = o.transform.position.y,
+                                pz = o.transform.position.z,
+                                rx = o.transform.rotation.eulerAngles.x,
+                                ry = o.transform.rotation.eulerAngles.y,
+                                rz = o.transform.rotation.eulerAngles.z,
+                                sx = o.transform.localScale.x,
+                                sy = o.transform.localScale.y,
+                                sz = o.transform.localScale.z
                             });
                         }
                     }
                 }
                 // The file is written in full, and only then is this file marked as the selected
                 // level and the count shown.
-                string text3 = RepoSerializer.Serialize(levelData);
-                File.WriteAllText(path, text3);
+                string json = RepoSerializer.Serialize(data);
+                File.WriteAllText(path, json);
                 // Only the file name with its extension is passed, not the full path.
-                REPOLevelEditorPlugin.SetSelectedRepoLevel(text + ".repo");
-                status = "Saved: " + path + " (" + levelData.objects.Count + " objs)";
-                REPOLevelEditorPlugin.Log.LogInfo("Save json length: " + text3.Length + " objects: " + levelData.objects.Count);
+                REPOLevelEditorPlugin.SetSelectedRepoLevel(safeName + ".repo");
+                status = "Saved: " + path + " (" + data.objects.Count + " objs)";
+                REPOLevelEditorPlugin.Log.LogInfo("Save json length: " + json.Length + " objects: " + data.objects.Count);
             }
             catch (Exception ex)
             {
@@ -328,26 +325,25 @@ public partial class LevelEditorManager : MonoBehaviour
             // as "File not found".
             try
             {
-                string text4 = REPOLevelEditorPlugin.GetLevelsDirectory();
-                string text5 = (string.IsNullOrEmpty(fileName) ? "level" : fileName);
-                char[] invalidFileNameChars2 = Path.GetInvalidFileNameChars();
-                foreach (char oldChar2 in invalidFileNameChars2)
+                string levelsDir = REPOLevelEditorPlugin.GetLevelsDirectory();
+                string safeName = (string.IsNullOrEmpty(fileName) ? "level" : fileName);
+                foreach (char c in Path.GetInvalidFileNameChars())
                 {
-                    text5 = text5.Replace(oldChar2, '_');
+                    safeName = safeName.Replace(c, '_');
                 }
                 {
-                    string path2 = Path.Combine(text4, text5 + ".repo");
+                    string path = Path.Combine(levelsDir, safeName + ".repo");
                     // If the file is missing, only status changes and the scene is left as it was.
-                    if (!File.Exists(path2))
+                    if (!File.Exists(path))
                     {
-                        status = "File not found: " + path2;
+                        status = "File not found: " + path;
                     }
                     else
                     {
                         // The file is parsed before the undo push and before the scene is cleared,
                         // so a file that fails to parse throws into the catch and the current
                         // scene stays as it is.
-                        LevelData levelData2 = RepoSerializer.Deserialize(File.ReadAllText(path2));
+                        LevelData data = RepoSerializer.Deserialize(File.ReadAllText(path));
                         PushUndoBeforeAction();
                         // Old objects are hidden with SetActive(false), not destroyed, so they
                         // stay in the scene while placed is emptied.
@@ -364,17 +360,17 @@ public partial class LevelEditorManager : MonoBehaviour
                         placedVersion++;
                         selectedPlaced = -1;
                         string missing = "";
-                        foreach (PlacedObjectData obj in levelData2.objects)
+                        foreach (PlacedObjectData obj in data.objects)
                         {
                             // "__SpawnPoint__" is a reserved name with no prefab. The marker is
                             // built here: an empty object with a SpawnPoint component and a yellow
                             // sphere child at half scale.
                             if (obj.prefabName == "__SpawnPoint__")
                             {
-                                GameObject val2 = new GameObject("SpawnPoint");
-                                val2.AddComponent<SpawnPoint>();
+                                GameObject spawnGo = new GameObject("SpawnPoint");
+                                spawnGo.AddComponent<SpawnPoint>();
                                 GameObject sphere = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-                                sphere.transform.SetParent(val2.transform, false);
+                                sphere.transform.SetParent(spawnGo.transform, false);
                                 sphere.transform.localScale = Vector3.one * 0.5f;
                                 Renderer renderer = sphere.GetComponent<Renderer>();
                                 if (renderer != null)
@@ -388,73 +384,72 @@ public partial class LevelEditorManager : MonoBehaviour
                                     // The parent is set before the transform is applied, so the
                                     // stored world position and rotation and the local scale are
                                     // measured against contentRoot.
-                                    val2.transform.SetParent(contentRoot.transform, true);
+                                    spawnGo.transform.SetParent(contentRoot.transform, true);
                                 }
-                                val2.transform.position = new Vector3(obj.px, obj.py, obj.pz);
-                                val2.transform.rotation = Quaternion.Euler(obj.rx, obj.ry, obj.rz);
-                                val2.transform.localScale = new Vector3(obj.sx, obj.sy, obj.sz);
+                                spawnGo.transform.position = new Vector3(obj.px, obj.py, obj.pz);
+                                spawnGo.transform.rotation = Quaternion.Euler(obj.rx, obj.ry, obj.rz);
+                                spawnGo.transform.localScale = new Vector3(obj.sx, obj.sy, obj.sz);
                                 placed.Add(new PlacedHandle
                                 {
-                                    go = val2,
+                                    go = spawnGo,
                                     prefabName = "__SpawnPoint__"
                                 });
                             }
                             else
                             {
-                                GameObject val2 = null;
-                                // The palette lookup casts the entry to PrefabRef<GameObject> to
-                                // get its prefab. Names not in the palette are tried as a
-                                // Resources path.
-                                if (prefabRefByName.TryGetValue(obj.prefabName, out var value) && value != null)
+                                GameObject prefabGO = null;
+                                // The palette entry gives the prefab. Names not in the palette
+                                // are tried as a Resources path.
+                                if (prefabRefByName.TryGetValue(obj.prefabName, out var prefRef) && prefRef != null)
                                 {
-                                    val2 = ((PrefabRef<GameObject>)value).Prefab;
+                                    prefabGO = prefRef.Prefab;
                                 }
                                 else
                                 {
-                                    val2 = Resources.Load<GameObject>(obj.prefabName);
+                                    prefabGO = Resources.Load<GameObject>(obj.prefabName);
                                 }
                                 // A prefab that cannot be found is skipped and reported after the
                                 // load, and the remaining records still load.
-                                if (val2 == null)
+                                if (prefabGO == null)
                                 {
                                     missing = ", missing prefab: " + obj.prefabName;
                                     continue;
                                 }
-                                GameObject val3 = UnityEngine.Object.Instantiate(val2, new Vector3(obj.px, obj.py, obj.pz), Quaternion.Euler(obj.rx, obj.ry, obj.rz));
+                                GameObject go = UnityEngine.Object.Instantiate(prefabGO, new Vector3(obj.px, obj.py, obj.pz), Quaternion.Euler(obj.rx, obj.ry, obj.rz));
                                 // The clone is renamed to the prefab name plus "(Clone)", so a
                                 // fallback save that strips that suffix gets back the same name.
-                                val3.name = obj.prefabName + "(Clone)";
-                                DisablePhysics(val3);
+                                go.name = obj.prefabName + "(Clone)";
+                                DisablePhysics(go);
                                 if (contentRoot != null)
                                 {
-                                    val3.transform.SetParent(contentRoot.transform, true);
+                                    go.transform.SetParent(contentRoot.transform, true);
                                 }
                                 // Scale is set after parenting, so the stored value becomes the
                                 // local scale under contentRoot, as it was read on save.
-                                val3.transform.localScale = new Vector3(obj.sx, obj.sy, obj.sz);
+                                go.transform.localScale = new Vector3(obj.sx, obj.sy, obj.sz);
                                 // The module type is read from the source prefab, not the new
                                 // instance. Prefabs without a Module get the default type with
                                 // hasModuleType false.
-                                Module component = val2.GetComponent<Module>();
+                                Module moduleComp = prefabGO.GetComponent<Module>();
                                 placed.Add(new PlacedHandle
                                 {
-                                    go = val3,
+                                    go = go,
                                     prefabName = obj.prefabName,
-                                    moduleType = (component != null) ? component.type : default(Module.Type),
-                                    hasModuleType = component != null
+                                    moduleType = (moduleComp != null) ? moduleComp.type : default(Module.Type),
+                                    hasModuleType = moduleComp != null
                                 });
                             }
                         }
-                        status = "Loaded: " + path2 + missing;
+                        status = "Loaded: " + path + missing;
                         // The cleaned name with ".repo" becomes the selected level only after
                         // every record has been processed.
-                        REPOLevelEditorPlugin.SetSelectedRepoLevel(text5 + ".repo");
+                        REPOLevelEditorPlugin.SetSelectedRepoLevel(safeName + ".repo");
                     }
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                status = "Load failed: " + ex2.Message;
+                status = "Load failed: " + ex.Message;
             }
         }
         GUILayout.Space(8f);
@@ -464,20 +459,19 @@ public partial class LevelEditorManager : MonoBehaviour
             // text to SyncRepoLevelData, so the file and the synced data hold the same text.
             try
             {
-                string directoryName2 = REPOLevelEditorPlugin.GetLevelsDirectory();
-                Directory.CreateDirectory(directoryName2);
+                string levelsDir = REPOLevelEditorPlugin.GetLevelsDirectory();
+                Directory.CreateDirectory(levelsDir);
                 // Same cleanup as Save: an empty name becomes "level" and invalid characters
                 // become '_'.
-                string text6 = (string.IsNullOrEmpty(fileName) ? "level" : fileName);
-                char[] invalidFileNameChars3 = Path.GetInvalidFileNameChars();
-                foreach (char oldChar3 in invalidFileNameChars3)
+                string safeName = (string.IsNullOrEmpty(fileName) ? "level" : fileName);
+                foreach (char c in Path.GetInvalidFileNameChars())
                 {
-                    text6 = text6.Replace(oldChar3, '_');
+                    safeName = safeName.Replace(c, '_');
                 }
                 {
-                    string text7 = text6 + ".repo";
-                    string path3 = Path.Combine(directoryName2, text7);
-                    LevelData levelData3 = new LevelData
+                    string fileNameWithExt = safeName + ".repo";
+                    string path = Path.Combine(levelsDir, fileNameWithExt);
+                    LevelData data = new LevelData
                     {
                         version = "1.0"
                     };
@@ -489,7 +483,7 @@ public partial class LevelEditorManager : MonoBehaviour
                         foreach (var h in placed)
                         {
                             if (h.go == null) continue;
-                            levelData3.objects.Add(new PlacedObjectData
+                            data.objects.Add(new PlacedObjectData
                             {
                                 prefabName = h.prefabName,
                                 px = h.go.transform.position.x,
@@ -506,88 +500,86 @@ public partial class LevelEditorManager : MonoBehaviour
                     }
                     else if (contentRoot != null && contentRoot.transform.childCount > 0)
                     {
-                        foreach (Transform child3 in contentRoot.transform)
+                        foreach (Transform child in contentRoot.transform)
                         {
-                            if (child3 == null)
+                            if (child == null)
                             {
                                 continue;
                             }
-                            string text8 = child3.name.Replace("(Clone)", "").Trim();
-                            levelData3.objects.Add(new PlacedObjectData
+                            data.objects.Add(new PlacedObjectData
                             {
-                                prefabName = text8,
-                                px = child3.position.x,
-                                py = child3.position.y,
-                                pz = child3.position.z,
-                                rx = child3.rotation.eulerAngles.x,
-                                ry = child3.rotation.eulerAngles.y,
-                                rz = child3.rotation.eulerAngles.z,
-                                sx = child3.localScale.x,
-                                sy = child3.localScale.y,
-                                sz = child3.localScale.z
+                                prefabName = child.name.Replace("(Clone)", "").Trim(),
+                                px = child.position.x,
+                                py = child.position.y,
+                                pz = child.position.z,
+                                rx = child.rotation.eulerAngles.x,
+                                ry = child.rotation.eulerAngles.y,
+                                rz = child.rotation.eulerAngles.z,
+                                sx = child.localScale.x,
+                                sy = child.localScale.y,
+                                sz = child.localScale.z
                             });
                         }
                     }
                     else
                     {
-                        GameObject[] array7 = UnityEngine.Object.FindObjectsOfType<GameObject>();
-                        foreach (GameObject val4 in array7)
+                        foreach (GameObject o in UnityEngine.Object.FindObjectsOfType<GameObject>())
                         {
-                            if (val4 == null || val4.name.IndexOf("Gizmo", StringComparison.OrdinalIgnoreCase) >= 0 || val4.name.IndexOf("Preview", StringComparison.OrdinalIgnoreCase) >= 0 || val4.name.IndexOf("Editor", StringComparison.OrdinalIgnoreCase) >= 0)
+                            if (o == null || o.name.IndexOf("Gizmo", StringComparison.OrdinalIgnoreCase) >= 0 || o.name.IndexOf("Preview", StringComparison.OrdinalIgnoreCase) >= 0 || o.name.IndexOf("Editor", StringComparison.OrdinalIgnoreCase) >= 0)
                             {
                                 continue;
                             }
-                            bool flag2 = false;
-                            if (val4.name.IndexOf("(Clone)", StringComparison.OrdinalIgnoreCase) >= 0)
+                            bool isPlaceable = false;
+                            if (o.name.IndexOf("(Clone)", StringComparison.OrdinalIgnoreCase) >= 0)
                             {
-                                flag2 = true;
+                                isPlaceable = true;
                             }
-                            if (val4.GetComponent<Module>() != null)
+                            if (o.GetComponent<Module>() != null)
                             {
-                                flag2 = true;
+                                isPlaceable = true;
                             }
-                            if (val4.GetComponent<ValuableObject>() != null)
+                            if (o.GetComponent<ValuableObject>() != null)
                             {
-                                flag2 = true;
+                                isPlaceable = true;
                             }
-                            if (val4.GetComponent<Enemy>() != null)
+                            if (o.GetComponent<Enemy>() != null)
                             {
-                                flag2 = true;
+                                isPlaceable = true;
                             }
-                            if (val4.GetComponent<SpawnPoint>() != null)
+                            if (o.GetComponent<SpawnPoint>() != null)
                             {
-                                flag2 = true;
+                                isPlaceable = true;
                             }
-                            if (flag2)
+                            if (isPlaceable)
                             {
-                                levelData3.objects.Add(new PlacedObjectData
+                                data.objects.Add(new PlacedObjectData
                                 {
-                                    prefabName = val4.name.Replace("(Clone)", "").Trim(),
-                                    px = val4.transform.position.x,
-                                    py = val4.transform.position.y,
-                                    pz = val4.transform.position.z,
-                                    rx = val4.transform.rotation.eulerAngles.x,
-                                    ry = val4.transform.rotation.eulerAngles.y,
-                                    rz = val4.transform.rotation.eulerAngles.z,
-                                    sx = val4.transform.localScale.x,
-                                    sy = val4.transform.localScale.y,
-                                    sz = val4.transform.localScale.z
+                                    prefabName = o.name.Replace("(Clone)", "").Trim(),
+                                    px = o.transform.position.x,
+                                    py = o.transform.position.y,
+                                    pz = o.transform.position.z,
+                                    rx = o.transform.rotation.eulerAngles.x,
+                                    ry = o.transform.rotation.eulerAngles.y,
+                                    rz = o.transform.rotation.eulerAngles.z,
+                                    sx = o.transform.localScale.x,
+                                    sy = o.transform.localScale.y,
+                                    sz = o.transform.localScale.z
                                 });
                             }
                         }
                     }
                     // The text is written to disk, marked as the selected level and synced, in
                     // that order. If the write throws, nothing is selected or synced.
-                    string text9 = RepoSerializer.Serialize(levelData3);
-                    File.WriteAllText(path3, text9);
-                    REPOLevelEditorPlugin.SetSelectedRepoLevel(text7);
-                    REPOLevelEditorPlugin.SyncRepoLevelData(text9);
+                    string json = RepoSerializer.Serialize(data);
+                    File.WriteAllText(path, json);
+                    REPOLevelEditorPlugin.SetSelectedRepoLevel(fileNameWithExt);
+                    REPOLevelEditorPlugin.SyncRepoLevelData(json);
                     status = "Level ready. Exit editor, join a lobby, then start the game.";
                 }
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                status = "Play failed: " + ex3.Message;
+                status = "Play failed: " + ex.Message;
             }
         }
         GUILayout.Space(6f);
