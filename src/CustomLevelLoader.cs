@@ -45,7 +45,7 @@ internal static class CustomLevelLoader
     /// Binding flags for the reflected ModuleSpawn fields and for CreatePathRef, covering both
     /// public and non-public instance members.
     /// </summary>
-    private const BindingFlags Reflex = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+    private const BindingFlags AnyInstance = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
 
     /// <summary>
     /// Parsed level data keyed by the file name as passed in, not the full path; a name that only
@@ -172,10 +172,10 @@ internal static class CustomLevelLoader
     /// Fields of the ModuleSpawn type that PlanModulePatch reads (x, y) and overwrites (prefab,
     /// rotation); all four are null when the type itself could not be found.
     /// </summary>
-    private static readonly FieldInfo SpawnPrefabField = ModuleSpawnType == null ? null : ModuleSpawnType.GetField("prefab", Reflex);
-    private static readonly FieldInfo SpawnRotationField = ModuleSpawnType == null ? null : ModuleSpawnType.GetField("rotation", Reflex);
-    private static readonly FieldInfo SpawnXField = ModuleSpawnType == null ? null : ModuleSpawnType.GetField("x", Reflex);
-    private static readonly FieldInfo SpawnYField = ModuleSpawnType == null ? null : ModuleSpawnType.GetField("y", Reflex);
+    private static readonly FieldInfo SpawnPrefabField = ModuleSpawnType == null ? null : ModuleSpawnType.GetField("prefab", AnyInstance);
+    private static readonly FieldInfo SpawnRotationField = ModuleSpawnType == null ? null : ModuleSpawnType.GetField("rotation", AnyInstance);
+    private static readonly FieldInfo SpawnXField = ModuleSpawnType == null ? null : ModuleSpawnType.GetField("x", AnyInstance);
+    private static readonly FieldInfo SpawnYField = ModuleSpawnType == null ? null : ModuleSpawnType.GetField("y", AnyInstance);
 
     /// <summary>
     /// True when the grid field, the spawn list field and the spawn type all resolved; MegaTiles
@@ -510,7 +510,7 @@ internal static class CustomLevelLoader
         }
         catch (Exception e)
         {
-            REPOLevelEditorPlugin.Log.LogWarning((object)("ViewId pool estimate failed: " + e.Message));
+            REPOLevelEditorPlugin.Log.LogWarning("ViewId pool estimate failed: " + e.Message);
         }
     }
 
@@ -690,7 +690,7 @@ internal static class CustomLevelLoader
         }
         catch (Exception e)
         {
-            REPOLevelEditorPlugin.Log.LogError((object)("Custom level plan build failed: " + e));
+            REPOLevelEditorPlugin.Log.LogError("Custom level plan build failed: " + e);
             activePlan = null;
         }
         return activePlan;
@@ -712,7 +712,7 @@ internal static class CustomLevelLoader
         LevelData data = GetData(file);
         if (data == null || data.objects == null || data.objects.Count == 0)
         {
-            REPOLevelEditorPlugin.Log.LogWarning((object)("Custom level: no objects in " + file));
+            REPOLevelEditorPlugin.Log.LogWarning("Custom level: no objects in " + file);
             return null;
         }
         // The start room search and the module and prop lookups all need the prefab database.
@@ -746,7 +746,7 @@ internal static class CustomLevelLoader
         }
         if (startRoom == null)
         {
-            REPOLevelEditorPlugin.Log.LogWarning((object)("Custom level: no start room found in " + file));
+            REPOLevelEditorPlugin.Log.LogWarning("Custom level: no start room found in " + file);
             return null;
         }
         PrefabRef startPrefab;
@@ -754,7 +754,7 @@ internal static class CustomLevelLoader
         // is abandoned.
         if (!prefabCache.TryGetValue(startRoom.prefabName, out startPrefab) || startPrefab == null)
         {
-            REPOLevelEditorPlugin.Log.LogWarning((object)("Custom level: start room prefab not found: " + startRoom.prefabName));
+            REPOLevelEditorPlugin.Log.LogWarning("Custom level: start room prefab not found: " + startRoom.prefabName);
             return null;
         }
 
@@ -810,13 +810,13 @@ internal static class CustomLevelLoader
             // row -1, and the module is dropped.
             if (gy < 0)
             {
-                REPOLevelEditorPlugin.Log.LogWarning((object)("Custom level: module " + po.prefabName + " is behind the start room and cannot be placed; skipping."));
+                REPOLevelEditorPlugin.Log.LogWarning("Custom level: module " + po.prefabName + " is behind the start room and cannot be placed; skipping.");
                 continue;
             }
             if (type == Module.Type.Mega)
             {
                 // Mega room footprints are not reproduced; the tile is planned as a normal module.
-                REPOLevelEditorPlugin.Log.LogWarning((object)("Custom level: mega module " + po.prefabName + " will be placed as a single tile (mega rooms are approximated)."));
+                REPOLevelEditorPlugin.Log.LogWarning("Custom level: mega module " + po.prefabName + " will be placed as a single tile (mega rooms are approximated).");
             }
             ModuleEntry entry = new ModuleEntry();
             entry.prefabName = po.prefabName;
@@ -839,7 +839,7 @@ internal static class CustomLevelLoader
         }
         if (!any)
         {
-            REPOLevelEditorPlugin.Log.LogWarning((object)("Custom level: no room modules found in " + file));
+            REPOLevelEditorPlugin.Log.LogWarning("Custom level: no room modules found in " + file);
             return null;
         }
 
@@ -976,7 +976,7 @@ internal static class CustomLevelLoader
         }
         else
         {
-            REPOLevelEditorPlugin.Log.LogWarning((object)"Custom level: no module directly in front of the start room; the entrance may be blocked.");
+            REPOLevelEditorPlugin.Log.LogWarning("Custom level: no module directly in front of the start room; the entrance may be blocked.");
         }
 
         // The generator's size properties are set to the plan's, so they agree with the new grid
@@ -1028,7 +1028,7 @@ internal static class CustomLevelLoader
             GameObject go = SpawnNetworked(entry.prefab, entry.position, entry.rotation, lg.LevelParent);
             if (go == null)
             {
-                REPOLevelEditorPlugin.Log.LogWarning((object)("Custom level: failed to spawn prop " + entry.prefabName));
+                REPOLevelEditorPlugin.Log.LogWarning("Custom level: failed to spawn prop " + entry.prefabName);
                 continue;
             }
             // Scale is set after spawning because the spawn calls take only position and rotation.
@@ -1085,8 +1085,7 @@ internal static class CustomLevelLoader
         MethodInfo prepare = typeof(LevelGenerator).GetMethod("PrefabsPrepare", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
         if (prepare != null)
         {
-            object result = prepare.Invoke(lg, new object[] { new PrefabRef[] { plan.startPrefab }, null, null });
-            IEnumerator enumerator = result as IEnumerator;
+            IEnumerator enumerator = prepare.Invoke(lg, new object[] { new PrefabRef[] { plan.startPrefab }, null, null }) as IEnumerator;
             if (enumerator != null)
             {
                 yield return enumerator;
@@ -1189,7 +1188,7 @@ internal static class CustomLevelLoader
         string current = CustomLevelLoader.EffectiveFile();
         string[] files = CustomLevelLoader.GetLevelFileNames(current);
         ShowPrompt(files, current);
-        REPOLevelEditorPlugin.Log.LogInfo((object)"Custom level prompt: waiting for host choice (custom vs regular)...");
+        REPOLevelEditorPlugin.Log.LogInfo("Custom level prompt: waiting for host choice (custom vs regular)...");
 
         // While the host decides, the wait is announced over TTS every 100 seconds.
         float nextAnnounce = Time.realtimeSinceStartup;
@@ -1212,15 +1211,15 @@ internal static class CustomLevelLoader
                 promptChoiceIsCustom = !string.IsNullOrEmpty(current) && System.Array.IndexOf(files, current) >= 0;
                 promptChoiceFile = current;
                 promptChoiceMade = true;
-                REPOLevelEditorPlugin.Log.LogWarning((object)"Custom level prompt: 1h safety timeout, using default choice.");
+                REPOLevelEditorPlugin.Log.LogWarning("Custom level prompt: 1h safety timeout, using default choice.");
                 break;
             }
             yield return null;
         }
         HidePrompt();
-        REPOLevelEditorPlugin.Log.LogInfo((object)(promptChoiceIsCustom
+        REPOLevelEditorPlugin.Log.LogInfo(promptChoiceIsCustom
             ? "Custom level prompt: host chose custom level '" + promptChoiceFile + "'."
-            : "Custom level prompt: host chose a regular generated level."));
+            : "Custom level prompt: host chose a regular generated level.");
 
         if (promptChoiceIsCustom)
         {
@@ -1270,7 +1269,7 @@ internal static class CustomLevelLoader
                 yield return CustomStartRoom(lg, chosenPlan);
                 yield break;
             }
-            REPOLevelEditorPlugin.Log.LogWarning((object)"Custom level prompt: chosen custom level failed to build, falling back to regular.");
+            REPOLevelEditorPlugin.Log.LogWarning("Custom level prompt: chosen custom level failed to build, falling back to regular.");
         }
 
         // Regular level: restore the vanilla environment and run the procedural start room.
@@ -1352,8 +1351,7 @@ internal static class CustomLevelLoader
             MethodInfo prepare = typeof(LevelGenerator).GetMethod("PrefabsPrepare", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
             if (prepare != null)
             {
-                object result = prepare.Invoke(lg, new object[] { new PrefabRef[] { pick }, null, null });
-                IEnumerator enumerator = result as IEnumerator;
+                IEnumerator enumerator = prepare.Invoke(lg, new object[] { new PrefabRef[] { pick }, null, null }) as IEnumerator;
                 if (enumerator != null)
                 {
                     yield return enumerator;
@@ -1363,7 +1361,7 @@ internal static class CustomLevelLoader
         }
         else
         {
-            REPOLevelEditorPlugin.Log.LogError((object)"No start room available for regular level generation.");
+            REPOLevelEditorPlugin.Log.LogError("No start room available for regular level generation.");
         }
         yield return null;
         SetWaiting(lg, false);
@@ -1938,7 +1936,7 @@ internal static class CustomLevelLoader
             };
             foreach (List<PrefabRef> list in lists)
             {
-                if (LevelContains(list, key))
+                if (ListContainsPrefab(list, key))
                 {
                     return level;
                 }
@@ -1947,7 +1945,7 @@ internal static class CustomLevelLoader
         return null;
     }
 
-    private static bool LevelContains(List<PrefabRef> list, string key)
+    private static bool ListContainsPrefab(List<PrefabRef> list, string key)
     {
         if (list == null)
         {
@@ -2150,12 +2148,12 @@ internal static class CustomLevelLoader
         {
             PrefabRef result = new PrefabRef();
             Type baseType = typeof(PrefabRef).BaseType;
-            FieldInfo nameField = baseType.GetField("prefabName", Reflex);
-            FieldInfo pathField = baseType.GetField("resourcePath", Reflex);
+            FieldInfo nameField = baseType.GetField("prefabName", AnyInstance);
+            FieldInfo pathField = baseType.GetField("resourcePath", AnyInstance);
             if (nameField == null || pathField == null)
             {
                 List<FieldInfo> stringFields = new List<FieldInfo>();
-                foreach (FieldInfo field in baseType.GetFields(Reflex))
+                foreach (FieldInfo field in baseType.GetFields(AnyInstance))
                 {
                     if (field.FieldType == typeof(string))
                     {
@@ -2320,10 +2318,9 @@ internal static class CustomLevelLoader
     private static int ParseBase36(string s)
     {
         int result = 0;
-        string digits = s;
-        for (int i = 0; i < digits.Length; i++)
+        for (int i = 0; i < s.Length; i++)
         {
-            char ch = digits[i];
+            char ch = s[i];
             int d;
             if (ch >= '0' && ch <= '9') { d = ch - '0'; }
             else if (ch >= 'a' && ch <= 'z') { d = ch - 'a' + 10; }
@@ -2338,7 +2335,7 @@ internal static class CustomLevelLoader
     /// Scales and rounds to an integer; Math.Round rounds halves to even, so a yaw of 12.25 times
     /// 10 is 122.5 and becomes 122.
     /// </summary>
-    private static int Q(float v, int scale)
+    private static int Quantize(float v, int scale)
     {
         return (int)Math.Round((double)v * scale);
     }
@@ -2347,7 +2344,7 @@ internal static class CustomLevelLoader
     /// Divides the stored integer by the scale, so 122 at scale 10 reads back as 12.2; a field that
     /// is not an integer reads as 0.
     /// </summary>
-    private static float ParseQ(string s, float scale)
+    private static float ParseQuantized(string s, float scale)
     {
         int q;
         if (!int.TryParse(s, out q))
@@ -2431,9 +2428,9 @@ internal static class CustomLevelLoader
                 }
             }
             builder.Append(token).Append(' ');
-            builder.Append(Q(o.px, 100)).Append(' ').Append(Q(o.py, 100)).Append(' ').Append(Q(o.pz, 100)).Append(' ');
-            builder.Append(Q(o.rx, 10)).Append(' ').Append(Q(o.ry, 10)).Append(' ').Append(Q(o.rz, 10)).Append(' ');
-            builder.Append(Q(o.sx, 1000)).Append(' ').Append(Q(o.sy, 1000)).Append(' ').Append(Q(o.sz, 1000)).Append('\n');
+            builder.Append(Quantize(o.px, 100)).Append(' ').Append(Quantize(o.py, 100)).Append(' ').Append(Quantize(o.pz, 100)).Append(' ');
+            builder.Append(Quantize(o.rx, 10)).Append(' ').Append(Quantize(o.ry, 10)).Append(' ').Append(Quantize(o.rz, 10)).Append(' ');
+            builder.Append(Quantize(o.sx, 1000)).Append(' ').Append(Quantize(o.sy, 1000)).Append(' ').Append(Quantize(o.sz, 1000)).Append('\n');
         }
         return builder.ToString();
     }
@@ -2519,20 +2516,20 @@ internal static class CustomLevelLoader
             }
             PlacedObjectData o = new PlacedObjectData();
             o.prefabName = name;
-            o.px = ParseQ(f[1], 100f);
-            o.py = ParseQ(f[2], 100f);
-            o.pz = ParseQ(f[3], 100f);
-            o.rx = ParseQ(f[4], 10f);
-            o.ry = ParseQ(f[5], 10f);
-            o.rz = ParseQ(f[6], 10f);
-            o.sx = ParseQ(f[7], 1000f);
-            o.sy = ParseQ(f[8], 1000f);
-            o.sz = ParseQ(f[9], 1000f);
+            o.px = ParseQuantized(f[1], 100f);
+            o.py = ParseQuantized(f[2], 100f);
+            o.pz = ParseQuantized(f[3], 100f);
+            o.rx = ParseQuantized(f[4], 10f);
+            o.ry = ParseQuantized(f[5], 10f);
+            o.rz = ParseQuantized(f[6], 10f);
+            o.sx = ParseQuantized(f[7], 1000f);
+            o.sy = ParseQuantized(f[8], 1000f);
+            o.sz = ParseQuantized(f[9], 1000f);
             data.objects.Add(o);
         }
         if (fingerprint != null && fingerprint != codecFingerprint)
         {
-            REPOLevelEditorPlugin.Log.LogWarning((object)("Level file codebook fingerprint " + fingerprint + " does not match this install (" + codecFingerprint + "); decoding anyway, prefab names may be wrong. Re-save with this mod version to fix."));
+            REPOLevelEditorPlugin.Log.LogWarning("Level file codebook fingerprint " + fingerprint + " does not match this install (" + codecFingerprint + "); decoding anyway, prefab names may be wrong. Re-save with this mod version to fix.");
         }
         return data;
     }
@@ -2577,7 +2574,7 @@ internal static class CustomLevelLoader
             .Replace("__CODEC_COUNT__", codecNames.Count.ToString())
             .Replace("__CODEC_NAMES__", nameArray.ToString());
         File.WriteAllText(path, html);
-        REPOLevelEditorPlugin.Log.LogInfo((object)("Converter written: " + path + " (codebook " + codecFingerprint + ", " + codecNames.Count + " prefabs)"));
+        REPOLevelEditorPlugin.Log.LogInfo("Converter written: " + path + " (codebook " + codecFingerprint + ", " + codecNames.Count + " prefabs)");
     }
 
     // Single-file offline converter (old v1 JSON to v2), codebook and fingerprint embedded at generation.
@@ -2755,12 +2752,12 @@ drop.addEventListener('drop', function (e) { e.preventDefault(); drop.classList.
                 if (source != null && !ReferenceEquals(__instance.levelCurrent, source))
                 {
                     __instance.levelCurrent = source;
-                    REPOLevelEditorPlugin.Log.LogInfo((object)("Custom level: using environment level '" + source.name + "' for " + file + "."));
+                    REPOLevelEditorPlugin.Log.LogInfo("Custom level: using environment level '" + source.name + "' for " + file + ".");
                 }
             }
             catch (Exception e)
             {
-                REPOLevelEditorPlugin.Log.LogWarning((object)("SetRunLevel override failed: " + e.Message));
+                REPOLevelEditorPlugin.Log.LogWarning("SetRunLevel override failed: " + e.Message);
             }
         }
     }
@@ -2819,7 +2816,7 @@ drop.addEventListener('drop', function (e) { e.preventDefault(); drop.classList.
             }
             catch (Exception e)
             {
-                REPOLevelEditorPlugin.Log.LogWarning((object)("Custom start room hook failed, using procedural: " + e.Message));
+                REPOLevelEditorPlugin.Log.LogWarning("Custom start room hook failed, using procedural: " + e.Message);
                 return true;
             }
         }
@@ -2994,11 +2991,11 @@ drop.addEventListener('drop', function (e) { e.preventDefault(); drop.classList.
                 CustomLevelLoader.EnsureViewIdPool(plan);
                 CustomLevelLoader.ApplyGrid(__instance, plan);
                 CustomLevelLoader.SpawnPropsAndMarkers(__instance, plan);
-                REPOLevelEditorPlugin.Log.LogInfo((object)("Custom level plan applied: " + CustomLevelLoader.EffectiveFile() + " (" + plan.byTile.Count + " modules, " + plan.props.Count + " props, " + plan.spawns.Count + " spawn points, grid " + plan.width + "x" + plan.height + ")"));
+                REPOLevelEditorPlugin.Log.LogInfo("Custom level plan applied: " + CustomLevelLoader.EffectiveFile() + " (" + plan.byTile.Count + " modules, " + plan.props.Count + " props, " + plan.spawns.Count + " spawn points, grid " + plan.width + "x" + plan.height + ")");
             }
             catch (Exception e)
             {
-                REPOLevelEditorPlugin.Log.LogError((object)("Custom level grid apply failed: " + e));
+                REPOLevelEditorPlugin.Log.LogError("Custom level grid apply failed: " + e);
             }
         }
     }
@@ -3050,11 +3047,11 @@ drop.addEventListener('drop', function (e) { e.preventDefault(); drop.classList.
                         return;
                     }
                 }
-                REPOLevelEditorPlugin.Log.LogWarning((object)("Custom level: no planned spawn found for tile " + _x + "," + _y + " (" + entry.prefabName + ")"));
+                REPOLevelEditorPlugin.Log.LogWarning("Custom level: no planned spawn found for tile " + _x + "," + _y + " (" + entry.prefabName + ")");
             }
             catch (Exception e)
             {
-                REPOLevelEditorPlugin.Log.LogWarning((object)("PlanModule rewrite failed: " + e.Message));
+                REPOLevelEditorPlugin.Log.LogWarning("PlanModule rewrite failed: " + e.Message);
             }
         }
     }
@@ -3095,7 +3092,7 @@ drop.addEventListener('drop', function (e) { e.preventDefault(); drop.classList.
             }
             catch (Exception e)
             {
-                REPOLevelEditorPlugin.Log.LogWarning((object)("Block object type fix failed: " + e.Message));
+                REPOLevelEditorPlugin.Log.LogWarning("Block object type fix failed: " + e.Message);
             }
         }
     }
@@ -3125,8 +3122,7 @@ drop.addEventListener('drop', function (e) { e.preventDefault(); drop.classList.
                 {
                     return true;
                 }
-                bool spawnedAny = activePlan.props.Exists(delegate(PropEntry p) { return p.isValuable; });
-                if (!spawnedAny)
+                if (!activePlan.props.Exists(delegate(PropEntry p) { return p.isValuable; }))
                 {
                     // All saved props were non valuables, let vanilla use its generated numbers.
                     return true;
@@ -3158,12 +3154,12 @@ drop.addEventListener('drop', function (e) { e.preventDefault(); drop.classList.
                 // for them.
                 __instance.VolumesAndSwitchSetup();
                 __result = SuppressValuableSetup(__instance);
-                REPOLevelEditorPlugin.Log.LogInfo((object)("Custom level: using " + pendingValuableTarget + " saved valuables (procedural valuables suppressed)."));
+                REPOLevelEditorPlugin.Log.LogInfo("Custom level: using " + pendingValuableTarget + " saved valuables (procedural valuables suppressed).");
                 return false;
             }
             catch (Exception e)
             {
-                REPOLevelEditorPlugin.Log.LogWarning((object)("Valuable suppression failed, using procedural: " + e.Message));
+                REPOLevelEditorPlugin.Log.LogWarning("Valuable suppression failed, using procedural: " + e.Message);
                 return true;
             }
         }
@@ -3217,7 +3213,7 @@ drop.addEventListener('drop', function (e) { e.preventDefault(); drop.classList.
                     {
                         return true;
                     }
-                    REPOLevelEditorPlugin.Log.LogInfo((object)("Custom level: skipping spare-copy preparation for prefab preload (multiplayer)."));
+                    REPOLevelEditorPlugin.Log.LogInfo("Custom level: skipping spare-copy preparation for prefab preload (multiplayer).");
                     return false;
                 }
                 finally
