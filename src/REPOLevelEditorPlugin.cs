@@ -145,9 +145,9 @@ namespace REPOLevelEditor
                 // written if Harmony setup failed outright.
                 StartCoroutine(WriteConverterWhenReady());
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
-                Logger.LogError("Failed to apply Harmony patches: " + ex1);
+                Logger.LogError("Failed to apply Harmony patches: " + ex);
             }
 
             try
@@ -162,9 +162,9 @@ namespace REPOLevelEditor
                     }, parent, Vector2.zero);
                 });
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                Logger.LogError("Failed to add main menu button: " + ex2);
+                Logger.LogError("Failed to add main menu button: " + ex);
             }
 
             try
@@ -184,9 +184,9 @@ namespace REPOLevelEditor
                     });
                 });
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                Logger.LogError("Failed to add lobby menu button: " + ex3);
+                Logger.LogError("Failed to add lobby menu button: " + ex);
             }
 
             try
@@ -199,9 +199,9 @@ namespace REPOLevelEditor
                     }, parent, Vector2.zero);
                 });
             }
-            catch (Exception ex4)
+            catch (Exception ex)
             {
-                Logger.LogError("Failed to add pause menu button: " + ex4);
+                Logger.LogError("Failed to add pause menu button: " + ex);
             }
         }
 
@@ -264,8 +264,7 @@ namespace REPOLevelEditor
                 string path = Path.Combine(dir, "lobby_level_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".repo");
                 // The level is captured at click time from whatever level objects are in the
                 // scene, not from the editor's own data.
-                string text = RepoSerializer.Serialize(CaptureSceneLevel());
-                File.WriteAllText(path, text);
+                File.WriteAllText(path, RepoSerializer.Serialize(CaptureSceneLevel()));
                 Log.LogInfo("Saved lobby level to " + path);
                 try
                 {
@@ -372,10 +371,10 @@ namespace REPOLevelEditor
                     string payload = data;
                     if (payload == null) payload = "";
                     int oldCount = 0;
-                    ExitGames.Client.Photon.Hashtable repoPageTable = PhotonNetwork.CurrentRoom.CustomProperties;
+                    ExitGames.Client.Photon.Hashtable roomProperties = PhotonNetwork.CurrentRoom.CustomProperties;
                     // The count is stored as a string, so a value of any other type is ignored and
                     // oldCount stays 0.
-                    string oldCountStr = repoPageTable.ContainsKey("repo_data_n") ? (repoPageTable["repo_data_n"] as string) : null;
+                    string oldCountStr = roomProperties.ContainsKey("repo_data_n") ? (roomProperties["repo_data_n"] as string) : null;
                     if (oldCountStr != null)
                         int.TryParse(oldCountStr, out oldCount);
 
@@ -415,8 +414,7 @@ namespace REPOLevelEditor
             int currentBytes = 0;
             foreach (char ch in s)
             {
-                char[] c = { ch };
-                int byteCount = System.Text.Encoding.UTF8.GetByteCount(c);
+                int byteCount = System.Text.Encoding.UTF8.GetByteCount(new[] { ch });
                 // The current.Length check means a char wider than maxBytes still goes into a
                 // chunk of its own, instead of producing an empty chunk.
                 if (currentBytes + byteCount > maxBytes && current.Length > 0)
