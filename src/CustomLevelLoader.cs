@@ -35,12 +35,12 @@ internal static class CustomLevelLoader
     /// Edge length of one grid tile in world units; BuildPlan divides start-relative x and z by it,
     /// so a module saved 30 units to the right of the start room lands two columns over.
     /// </summary>
-    private const float ModuleSize = 15f;
+    internal const float ModuleSize = 15f;
     /// <summary>
     /// Half a tile, subtracted from z because the first grid row sits in front of the start room: z
     /// = 22.5 gives (22.5 - 7.5) / 15 = row 1, and z = 7.5 gives row 0.
     /// </summary>
-    private const float ModuleHalf = 7.5f;
+    internal const float ModuleHalf = 7.5f;
     /// <summary>
     /// Binding flags for the reflected ModuleSpawn fields and for CreatePathRef, covering both
     /// public and non-public instance members.

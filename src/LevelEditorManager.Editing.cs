@@ -61,7 +61,7 @@ namespace REPOLevelEditor
             PushUndoBeforeAction();
             // The copy is offset one unit along world +X so it does not sit exactly inside the
             // source.
-            GameObject dup = UnityEngine.Object.Instantiate(src.go, src.go.transform.position + Vector3.right * 1f, src.go.transform.rotation);
+            GameObject dup = UnityEngine.Object.Instantiate(src.go, src.go.transform.position + Vector3.right, src.go.transform.rotation);
             // The name is built from prefabName rather than the source's own name, so copies of
             // copies do not stack suffixes.
             dup.name = src.prefabName + "(Clone)";
@@ -106,25 +106,25 @@ namespace REPOLevelEditor
                 return;
             }
             // The search runs through rooms, valuables, monsters and carts in that order, and the
-            // first match wins. palIndex records the category number for that list (0, 1, 2 or 5),
-            // which becomes categoryIndex below. A name that is in none of these lists is refused
-            // with a status message.
-            int palIndex = -1;
+            // first match wins. foundCategory records the category number for that list (0, 1, 2
+            // or 5), which becomes categoryIndex below. A name that is in none of these lists is
+            // refused with a status message.
+            int foundCategory = -1;
             int foundIndex = roomRefs.FindIndex(pr => pr != null && pr.PrefabName == clipboardPrefabName);
-            if (foundIndex >= 0) palIndex = 0;
+            if (foundIndex >= 0) foundCategory = 0;
             if (foundIndex < 0)
             {
-                palIndex = 1;
+                foundCategory = 1;
                 foundIndex = valuableRefs.FindIndex(pr => pr != null && pr.PrefabName == clipboardPrefabName);
             }
             if (foundIndex < 0)
             {
-                palIndex = 2;
+                foundCategory = 2;
                 foundIndex = monsterRefs.FindIndex(pr => pr != null && pr.PrefabName == clipboardPrefabName);
             }
             if (foundIndex < 0)
             {
-                palIndex = 5;
+                foundCategory = 5;
                 foundIndex = cartRefs.FindIndex(pr => pr != null && pr.PrefabName == clipboardPrefabName);
             }
             if (foundIndex < 0)
@@ -132,7 +132,7 @@ namespace REPOLevelEditor
                 status = "Clipboard prefab not in palette: " + clipboardPrefabName;
                 return;
             }
-            categoryIndex = palIndex;
+            categoryIndex = foundCategory;
             // The palette must be rebuilt for the new category before searching currentPalette. If
             // the name is missing there, selectedPalette becomes -1.
             RefreshPalette();
@@ -265,7 +265,7 @@ namespace REPOLevelEditor
             bool startAnchor = false;
             foreach (PlacedHandle p in placed)
             {
-                if (p.go != null && IsStartRoomPlaced(p))
+                if (p.go != null && IsPlacedStartRoom(p))
                 {
                     anchor = p;
                     startAnchor = true;
@@ -502,8 +502,8 @@ namespace REPOLevelEditor
             // while there is a live selection. On a 1920-wide screen that spans x 1600–1910.
             if (selectedPlaced >= 0 && selectedPlaced < placed.Count && placed[selectedPlaced].go != null)
             {
-                Rect qr = new Rect(Screen.width - 320f, 10f, 310f, 340f);
-                if (qr.Contains(mp))
+                Rect inspectorRect = new Rect(Screen.width - 320f, 10f, 310f, 340f);
+                if (inspectorRect.Contains(mp))
                     return true;
             }
             return false;
@@ -651,8 +651,7 @@ namespace REPOLevelEditor
             bool overUi = IsPointerOverUI();
             // Any focused named control counts as text entry, and while one is focused the
             // movement keys are ignored so typing does not fly the camera.
-            string focusedName = GUI.GetNameOfFocusedControl();
-            bool textFocused = !string.IsNullOrEmpty(focusedName);
+            bool textFocused = !string.IsNullOrEmpty(GUI.GetNameOfFocusedControl());
 
             if (!overUi && Input.GetMouseButton(1))
             {

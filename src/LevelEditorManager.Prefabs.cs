@@ -97,10 +97,10 @@ namespace REPOLevelEditor
                 // Distance is measured in 3D with a 1-unit tolerance. A neighbour one tile away in
                 // X or Z but more than 1 unit higher or lower does not count. Top is +Z, bottom
                 // −Z, right +X and left −X.
-                bool top = modules.Exists(m => m != null && m != mod && Vector3.Distance(m.transform.position, p + Vector3.forward * 15f) < 1f);
-                bool bottom = modules.Exists(m => m != null && m != mod && Vector3.Distance(m.transform.position, p + Vector3.back * 15f) < 1f);
-                bool right = modules.Exists(m => m != null && m != mod && Vector3.Distance(m.transform.position, p + Vector3.right * 15f) < 1f);
-                bool left = modules.Exists(m => m != null && m != mod && Vector3.Distance(m.transform.position, p + Vector3.left * 15f) < 1f);
+                bool top = modules.Exists(m => m != null && m != mod && Vector3.Distance(m.transform.position, p + Vector3.forward * CustomLevelLoader.ModuleSize) < 1f);
+                bool bottom = modules.Exists(m => m != null && m != mod && Vector3.Distance(m.transform.position, p + Vector3.back * CustomLevelLoader.ModuleSize) < 1f);
+                bool right = modules.Exists(m => m != null && m != mod && Vector3.Distance(m.transform.position, p + Vector3.right * CustomLevelLoader.ModuleSize) < 1f);
+                bool left = modules.Exists(m => m != null && m != mod && Vector3.Distance(m.transform.position, p + Vector3.left * CustomLevelLoader.ModuleSize) < 1f);
                 // An exception from one module is swallowed, so the loop still goes on to the rest
                 // of the modules.
                 try { mod.ModuleConnectionSet(top, bottom, right, left, false); }

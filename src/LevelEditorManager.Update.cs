@@ -194,7 +194,7 @@ namespace REPOLevelEditor
                             fwd.Normalize();
                             // Example: nearest room at (30,0,15) with an identity rotation gives
                             // fwd (0,0,1), so the start room goes to (30,0,7.5).
-                            pos = nearest.go.transform.position - fwd * 7.5f;
+                            pos = nearest.go.transform.position - fwd * CustomLevelLoader.ModuleHalf;
                             snapped = true;
                         }
                     }
@@ -247,7 +247,7 @@ namespace REPOLevelEditor
                             // The block's centre is half a tile up in X and Z from its lowest
                             // tile. Example: anchor (0,0,0), not a start room, with gx=1 and gy=2
                             // gives tile (15,0,30) and a centre of (22.5,0,37.5).
-                            Vector3 centre = TileCentre(gx, gy, anchor, anchorIsStart) + Vector3.right * 7.5f + Vector3.forward * 7.5f;
+                            Vector3 centre = TileCentre(gx, gy, anchor, anchorIsStart) + Vector3.right * CustomLevelLoader.ModuleHalf + Vector3.forward * CustomLevelLoader.ModuleHalf;
                             float dx = centre.x - pos.x;
                             float dz = centre.z - pos.z;
                             float dist = Mathf.Sqrt(dx * dx + dz * dz);
@@ -476,7 +476,7 @@ namespace REPOLevelEditor
             return false;
         }
 
-        private bool IsStartRoomPlaced(PlacedHandle h)
+        private bool IsPlacedStartRoom(PlacedHandle h)
         {
             if (h == null || h.go == null) return false;
             Module.Type type;
@@ -488,18 +488,18 @@ namespace REPOLevelEditor
 
         private static void WorldToTile(Vector3 pos, Vector3 anchorPos, bool anchorIsStart, out int gx, out int gy)
         {
-            gx = Mathf.RoundToInt((pos.x - anchorPos.x) / 15f);
+            gx = Mathf.RoundToInt((pos.x - anchorPos.x) / CustomLevelLoader.ModuleSize);
             // This is the inverse of TileCentre. Example: with a start anchor at z=0, z=22.5 gives
             // dz=15 and gy=1, and TileCentre(0,1) returns z=22.5.
-            float dz = pos.z - anchorPos.z - (anchorIsStart ? 7.5f : 0f);
-            gy = Mathf.RoundToInt(dz / 15f);
+            float dz = pos.z - anchorPos.z - (anchorIsStart ? CustomLevelLoader.ModuleHalf : 0f);
+            gy = Mathf.RoundToInt(dz / CustomLevelLoader.ModuleSize);
         }
 
         private static Vector3 TileCentre(int gx, int gy, Vector3 anchorPos, bool anchorIsStart)
         {
             // Height always copies the anchor's y. A start anchor shifts the whole grid by half a
             // tile in Z.
-            return new Vector3(anchorPos.x + gx * 15f, anchorPos.y, anchorPos.z + (anchorIsStart ? 7.5f : 0f) + gy * 15f);
+            return new Vector3(anchorPos.x + gx * CustomLevelLoader.ModuleSize, anchorPos.y, anchorPos.z + (anchorIsStart ? CustomLevelLoader.ModuleHalf : 0f) + gy * CustomLevelLoader.ModuleSize);
         }
 
         private void DisablePhysics(GameObject go)
@@ -582,8 +582,7 @@ namespace REPOLevelEditor
                         Vector3 s = dragStartObjectScale;
                         // Scale on the chosen axis never drops below 0.01, so dragging past zero
                         // cannot flip or collapse the object.
-                        float val = Mathf.Max(0.01f, s[dragAxis] + amount);
-                        s[dragAxis] = val;
+                        s[dragAxis] = Mathf.Max(0.01f, s[dragAxis] + amount);
                         h.go.transform.localScale = s;
                     }
                     else if (gizmoMode == 1) // rotate
